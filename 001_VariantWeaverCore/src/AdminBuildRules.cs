@@ -1,0 +1,1 @@
+namespace VariantWeaver.Core; public static class AdminBuildRules{ public static bool Allows(bool serverAdmin,bool worldEdit,bool adminPowers,bool enabled,bool editing)=>serverAdmin&&worldEdit&&adminPowers&&enabled&&editing; }

@@ -1,0 +1,1 @@
+namespace VariantWeaver.Core; [System.Serializable] public class Assignment{ public string identity="" ,role="Moderator"; }
