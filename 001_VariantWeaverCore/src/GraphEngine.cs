@@ -110,6 +110,6 @@ void Step(Run r){if(string.IsNullOrEmpty(r.node)){if(r.calls.Count>0){var call=r
  default:if(n.kind=="Dialogue")r.dialogueAt=host.Now;r.waiting=Id.New();host.Effect(r,n);return;
  case"Start":Advance(r,n,next,output);return;}
  // D records which port was taken (0 true, 1 false) so Advance forks from the matching link list.
- int D(bool pass){output=pass?0:1;if(TraceDecisions)host.Trace(r,n,(pass?"True":"False")+" · "+DecisionReason(r,n,pass));return pass?n.next:n.otherwise;}}
+ string D(bool pass){output=pass?0:1;if(TraceDecisions)host.Trace(r,n,(pass?"True":"False")+" · "+DecisionReason(r,n,pass));return pass?n.next:n.otherwise;}}
 string DecisionReason(Run run,Node node,bool passed){string current="";(node.scope=="Execution"&&!node.global?run.variables:host.World.variables).TryGetValue(VariableKey(run,node),out current);return node.kind switch{"CheckFlag"=>node.key+" is "+(current??"unset"),"CompareVariable"=>node.key+" = '"+(current??"unset")+"', expected '"+node.text+"'","CompareNumber"=>node.key+" = "+(current??"0 (unset)")+" "+node.text+" "+node.number,"HasRole"=>"Role required: "+node.text,"Repeat"=>"Visit "+run.visits[node.id]+", limit "+node.number,"Cooldown"=>run.HasPlayer&&host is IGraphCooldownBypass bypass&&bypass.CanBypassCooldown(run.player,run.peer)?"Admin debug mode skipped this cooldown":!passed?"Saved cooldown has not elapsed":"Cooldown ready; started "+node.number+" seconds",_=>NodeCatalog.Name(node.kind)};}
 }}

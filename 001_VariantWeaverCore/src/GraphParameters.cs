@@ -134,7 +134,7 @@ public static class GraphParameters
             value = Normalize(parameter, value, !parameter.required);
             // Reference ids are checked against the world only when a world is passed in. Empty
             // optional values are never checked.
-            if (world != null && value != "" && ReferenceKind(parameter.kind) && !GraphReferences.Targets(world, parameter.kind).Any(target => target.ID == value)) throw new InvalidOperationException(parameter.name + ": The selected " + parameter.kind + " is unavailable.");
+            if (world != null && value != "" && ReferenceKind(parameter.kind) && !GraphReferences.Targets(world, parameter.kind).Any(target => target.id == value)) throw new InvalidOperationException(parameter.name + ": The selected " + parameter.kind + " is unavailable.");
             values.Add(parameter.name, value);
         }
 
@@ -327,7 +327,7 @@ public static class GraphParameters
                     if (input.kind == "Item" && item is not null && !item(value)) throw new InvalidOperationException(input.name + ": This item is not installed.");
                     if (!ReferenceKind(input.kind!)) continue;
                     // Target ids for each kind are loaded once, when that kind is first needed.
-                    if (!liveIds.TryGetValue(input.kind!, out var live)) { live = GraphReferences.Targets(world, input.kind!).Select(reference => reference.ID).ToHashSet(); liveIds.Add(input.kind!, live); }
+                    if (!liveIds.TryGetValue(input.kind!, out var live)) { live = GraphReferences.Targets(world, input.kind!).Select(reference => reference.id).ToHashSet(); liveIds.Add(input.kind!, live); }
                     if (!live.Contains(value)) throw new InvalidOperationException(input.name + ": The selected " + input.kind + " is unavailable.");
                 }
                 catch (InvalidOperationException exception) { Add(node, exception.Message); }

@@ -16,7 +16,7 @@ namespace VariantWeaver.Core
         public double resumeAt, expires, dialogueAt;
         public Dictionary<string, int> visits = new Dictionary<string, int>();
         public Dictionary<string, string> variables = new Dictionary<string, string>();
-        public Stack<(Graph graph, string id, List<string> links)> calls = new Stack<(Graph, string, List<string>)>();
+        public Stack<(Graph graph, string next, List<string> links)> calls = new Stack<(Graph, string, List<string>)>();
         public bool done, failed;
         public bool closedDialogue;
         internal FlowGroup flow;
