@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 namespace VariantWeaver.Core{
 [Serializable] public sealed class CostumeDefinition{public string prefab="";public string name="";public float scale=1;public float yaw;public Vec offset;public bool animate=true;public bool controlCreature;public bool hideBar;public CostumeDefinition Copy()=>(CostumeDefinition)MemberwiseClone();}
-[Serializable] public sealed class CostumeReward{public string id=Id.New();public string name="Costume";public CostumeDefinition costume=new CostumeDefinition();public string controls="Appearance";public double accessExpires;public CostumeReward Copy(){var copy=(CostumeReward)MemberwiseClone();copy.costume=costume?.Copy();return copy;}}
+[Serializable] public sealed class CostumeReward{public string id=Id.New();public string name="Costume";public CostumeDefinition costume=new CostumeDefinition();public string controls="Appearance";public double durationHours=-1;public double accessExpires;public CostumeReward Copy(){var copy=(CostumeReward)MemberwiseClone();copy.costume=costume?.Copy();return copy;}}
 [Serializable] public sealed class CostumeClaim{public string token="";public string player="";public string reward="";public double issued;public bool used;}
 [Serializable] public sealed class CostumeUnlock{public string player="";public string reward="";public double unlocked;public double expires;public bool expiryInitialized;}
 public static class CostumeRules{

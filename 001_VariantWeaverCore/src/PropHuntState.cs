@@ -16,6 +16,7 @@ public sealed class PropHuntRound
     public double hideDuration;
     public double whistleInterval;
     public double nextWhistle;
+    public double finished;
     public string result = "Waiting for players";
     public List<PropHuntMember> members = new();
 

@@ -40,7 +40,7 @@ namespace VariantWeaver
         public AdminPrivacyRoster adminPrivacy = new();
         public Dictionary<string, double> personalClaims = new();
         public List<Person> players = new();
-        public List<PlayerProfile> profiles = new();
+        public List<VariantWeaver.Core.PlayerProfile> profiles = new();
         public CostumeRoster costumes = new();
         public List<CostumeReward> availableCostumes = new();
         public List<CostumeReward> costumeRewardTemplates = new();

@@ -11,73 +11,62 @@ using Path = System.IO.Path;
 namespace VariantWeaver;
 public sealed partial class AdminUI {
     List<CardField> BuildCardFields(Node n) {
-      var fields=new List<CardField>(); var items=CardItems(); var family=NodeCatalog.Get(n.kind)?.Family;
-      // A picked label ending in "(kind)" stores only the part inside the last parentheses. Other
-      // text is stored as is. Only kinds in the same family are offered, so switching type cannot
-      // change the family.
-      if(family is "Condition Node" or "Action Node" or "Flow") Card("Type",()=>p.TypeLabel(n.kind),v=>n.kind=Regex.Match(v,@"\(([^)]+)\)$").Success?Regex.Match(v,@"\(([^)]+)\)$").Groups[1].Value:v,NodeCatalog.All.Where(def=>def.Family==family).Select(def=>(p.TypeLabel(def.Kind),def.Kind)));
+      // The field reads and writes live on NodeCardScope (AdminUI.43.cs); options are (stored value, label).
+      var s=new NodeCardScope{n=n,owner=this,family=NodeCatalog.Get(n.kind)?.Family,fields=new List<CardField>()}; var items=CardItems(); var w=p.View.world;
+      if(s.family is "Condition Node" or "Action Node" or "Flow") s.AddChoice("Type",s.ReadKind,s.WriteKind,NodeCatalog.All.Where(s.InFamily).Select(d=>(d.Kind,d.Name)));
       switch(n.kind){
-        case "Dialogue": Area("NPC text",()=>n.message??"",v=>n.message=v,true,110); Number("Text speed %",()=>n.cooldown,v=>n.cooldown=v); break;
-        case "Option": Area("Response",()=>n.message??string.Empty,v=>n.message=v,true,120); break;
-        case "Comment": Area("Note",()=>n.message??"",v=>n.message=v,true,Mathf.Max(70,n.height-48)); break;
-        case "Announce": case "Message": Area("Message",()=>n.message??"",v=>n.message=v,true,76); break;
-        case "HasRole": Card("Rank",()=>n.roleId??"",v=>n.roleId=v,new[]{("Admin","Admin")}.Concat(p.View.world.roles.Select(r=>(r.Name,r.Id))).Distinct()); break;
-        // The mode is stored in roleId, but the field shown next depends on n.number. When it is
-        // 0, the node picks a target node in this graph, leaving out itself and comments.
-        case "Bounce": Card("Mode",()=>n.roleId??"Bounce",v=>n.roleId=v,new[]{("Bounce","Bounce"),("Land","Land")}); if(n.number==0) Destination("Bounce to",graph!.nodes.Where(candidate=>candidate!=n&&candidate.kind!="Comment").Select(candidate=>($"{p.DisplayName(candidate)} ({candidate.kind})",candidate.id))); else Area("Land name",()=>n.keyScope??"",v=>n.keyScope=v.Trim(),false,28); break;
-        case "GiveKit": case "ClaimQuestReward": Destination("Kit",p.View.world.kits.Select(k=>(k.Name,k.Id))); break;
-        case "GrantCostume": case "HasCostume": Destination("Costume",p.View.costumeRewardTemplates.Select(c=>(c.Name,c.Id))); break;
-        case "IsPropHuntSeeker": case "IsPropHuntJoined": case "JoinPropHunt": case "StopPropHunt": case "LeavePropHunt": case "StartPropHunt": case "IsPropHuntPhase": Destination("Prop hunt",p.View.world.propHunts.Select(g=>(g.Name,g.Id))); if(n.kind=="IsPropHuntPhase") Card("Phase",()=>n.roleId??"Hiding",v=>n.roleId=v,new[]{"Lobby","Countdown","Hiding","Hunting","Finished","Cancelled"}.Select(s=>(s,s)).ToArray(),false); break;
+        case "Dialogue": s.AddText("NPC text",s.ReadText1,s.WriteText1,true,110); s.AddNumber("Text speed %",s.ReadTextSpeed,s.WriteTextSpeed); break;
+        case "Option": s.AddText("Response",s.ReadText2,s.WriteText2,true,120); break;
+        case "Comment": s.AddText("Note",s.ReadText3,s.WriteText3,true,Mathf.Max(70,n.height-48)); break;
+        case "Announce": case "Message": s.AddText("Message",s.ReadText4,s.WriteText4,true,76); break;
+        case "HasRole": s.AddChoice("Rank",s.ReadText5,s.WriteText5,new[]{("Admin","Admin")}.Concat(w.roles.Select(r=>(r.name,r.name))).Distinct()); break;
+        // Number 0 is a Bounce that jumps to a Land node of this graph; any other number is a Land node.
+        case "Bounce": s.AddChoice("Mode",s.ReadLanding,s.WriteLanding,new[]{("Bounce","Bounce"),("Land","Land")}); if(n.number==0) s.AddReferenceChoice("Bounce to",graph.nodes.Where(s.IsLandingBounce).Select(x=>(x.id,string.IsNullOrEmpty(x.key)?x.id:x.key))); else s.AddText("Land name",s.ReadKey1,s.WriteKey1); break;
+        case "GiveKit": case "ClaimQuestReward": s.AddReferenceChoice("Kit",w.kits.Select(k=>(k.id,k.name))); break;
+        case "GrantCostume": case "HasCostume": s.AddReferenceChoice("Costume",p.View.costumeRewardTemplates.Select(c=>(c.id,c.name))); break;
+        case "IsPropHuntSeeker": case "IsPropHuntJoined": case "JoinPropHunt": case "StopPropHunt": case "LeavePropHunt": case "StartPropHunt": case "IsPropHuntPhase": s.AddReferenceChoice("Prop hunt",w.propHunts.Select(g=>(g.id,g.name))); if(n.kind=="IsPropHuntPhase") s.AddChoice("Phase",s.ReadText6,s.WriteText6,new[]{"Lobby","Countdown","Hiding","Hunting","Finished","Cancelled"}.Select(v=>(v,v)).ToArray()); break;
         case "WinEvent": case "IsEventPhase": case "LeaveEvent": case "StartEvent": case "IsEventJoined": case "JoinEvent": case "StopEvent": case "AdvanceEventPhase": case "FinishEvent":
-          Destination("Custom event",p.View.world.customEvents.Select(e=>(e.Name,e.Id)));
-          // Built-in phases come first, followed by the phases of the event currently chosen as
-          // the target. With no matching event, only the built-in phases are offered.
-          if(n.kind=="IsEventPhase"){ var definition=p.View.world.customEvents.Find(e=>e.Id==n.target); Card("Phase",()=>n.roleId??"Results",v=>n.roleId=v,new[]{"Lobby","Countdown","Results","Cancelled"}.Select(s=>(s,s)).Concat(definition?.phases.Select(phase=>(phase.Name,phase.Id))??Enumerable.Empty<(string,string)>()).ToArray(),false); }
+          s.AddReferenceChoice("Custom event",w.customEvents.Select(e=>(e.id,e.name)));
+          // Built-in phases come first, followed by the phases of the event currently chosen.
+          if(n.kind=="IsEventPhase"){ var definition=w.customEvents.Find(s.IsReferencedEvent); s.AddChoice("Phase",s.ReadPhase,s.WritePhase,new[]{"Lobby","Countdown","Results","Cancelled"}.Select(v=>(v,v)).Concat(definition?.phases.Select(phase=>(phase.id,phase.name))??Enumerable.Empty<(string,string)>()).ToArray()); }
           break;
-        // The picker shows "Chest" for anything other than "Quest", but the branch below tests for
-        // "Chest" exactly. An unset scope therefore shows the quest-key fields.
-        case "HasKey": case "GiveKey": case "ConsumeKey": Card("For",()=>n.keyScope=="Quest"?"Quest":"Chest",v=>n.keyScope=v,new[]{("Chest","Chest"),("Quest","Quest")}); if(n.keyScope=="Chest") Destination("Chest",p.View.world.chests.Where(c=>c.ZoneId==zone!.Id).Select(c=>(c.Name,c.Id))); else { Card("Key type",()=>n.keyType??"Any",v=>n.keyType=v,WeaverKeys.Types.Select(t0=>(t0,t0))); Area("Quest key",()=>n.target??"",v=>n.target=v,false,28); } break;
-        case "Teleport": Destination("Warp",p.View.world.warps.Select(w=>(w.Name,w.Id))); break;
-        case "InGuild": Area("Guild name",()=>n.target??"",v=>n.target=v,false,28); break;
-        case "SameGuild": Card("Online player",()=>n.target??"",v=>n.target=v,p.View.players.Select(person=>(person.Name,person.SteamId))); break;
-        case "RemoveRank": case "GrantRank": Card("Rank",()=>n.roleId??"",v=>n.roleId=v,p.View.world.roles.Where(r=>!r.Everyone).Select(r=>(r.Name,r.Id))); break;
-        case "SetCheckpoint": Area("Key",()=>n.target??"",v=>n.target=v,false,28); Area("Name",()=>n.keyScope??"",v=>n.keyScope=v,false,28); Card("Destination",()=>n.roleId??"",v=>n.roleId=v,new[]{("","This NPC / zone")}.Concat(p.View.world.warps.Select(w=>(w.Name,w.Id)))); break;
-        case "HasCheckpoint": case "ClearCheckpoint": Area("Key · any if empty",()=>n.target??"",v=>n.target=v,false,28); break;
-        case "CameraCue": Destination("Camera shot",p.View.world.cameraCues.Select(q=>(q.Name,q.Id))); break;
-        case "PlayUrlAudio": Destination("Audio track",p.View.world.audioTracks.Select(t0=>(t0.Name,t0.Id))); Card("Continue",()=>n.roleId??"Started",v=>n.roleId=v,new[]{("Started","Continue immediately"),("Finished","Wait until finished")}); break;
-        case "StopUrlAudio": Card("Stop scope",()=>n.roleId??"Source",v=>n.roleId=v,new[]{("Source","This zone / graph source"),("All","All scripted music for this player")}); break;
-        case "GiveWalletFunds": case "TakeWalletFunds": case "HasWalletFunds": Area("Amount",()=>n.target??"",v=>n.target=v,false,28); break;
-        case "IsSkillRange": case "SetSkillLevel": Destination("Skill",Enum.GetValues(typeof(Skills.SkillType)).Cast<Skills.SkillType>().Where(t=>t!=Skills.SkillType.All&&t!=Skills.SkillType.None).Select(t=>(t.ToString(),t.ToString()))); Number(n.kind=="IsSkillRange"?"Minimum level":"Level",()=>n.number,v=>n.number=v); if(n.kind=="IsSkillRange") Number("Maximum level",()=>n.cooldown,v=>n.cooldown=v); break;
-        case "SetPlayerSize": Number("Size ×",()=>n.number,v=>n.number=v); Card("Duration",()=>n.sizeDuration,v=>n.sizeDuration=v,new[]{("Permanent","Permanent"),("Zone","While inside zone")}); if(n.sizeDuration=="Zone") Destination("Zone",p.View.world.zones.Select(z=>(z.Name,z.Id))); break;
-        case "IsPlayerSize": Card("Compare",()=>n.sizeDuration,v=>n.sizeDuration=v,new[]{("Equal","Equal to"),("AtLeast","At least"),("AtMost","At most")}); Number("Size ×",()=>n.number,v=>n.number=v); break;
-        case "Spawn": Destination("Prefab",p.Catalog.Entries.Where(c=>c.Name!="Player").Select(c=>(c.Name,c.Name))); break;
-        case "HandoffQuest": case "EnableNpc": Destination(n.kind=="HandoffQuest"?"Next NPC":"NPC",p.View.world.npcs.Select(q=>(p.DisplayName(q),q.Id))); break;
-        case "EnableZone": case "SetZoneEnemyProtection": case "IsZoneEnemyProtectionEnabled": Destination("Zone",p.View.world.zones.Select(z=>(z.Name,z.Id))); break;
-        case "ProtectChest": case "EnableChest": case "SetChestLocked": Destination("Chest",p.View.world.chests.Select(c=>(c.Name,c.Id))); break;
-        case "DespawnEncounter": case "WaitSpawnerClear": case "TriggerSpawner": Destination("Spawner",p.View.world.spawners.Select(s=>(s.Name,s.Id))); break;
-        case "Call": Destination("Graph",p.View.world.graphs.Select(g=>(g.Name,g.Id))); break;
+        case "HasKey": case "GiveKey": case "ConsumeKey": s.AddChoice("For",s.ReadKeyScope,s.WriteKeyScope,new[]{("Chest","Chest"),("Quest","Quest")}); if(n.keyScope=="Chest") s.AddReferenceChoice("Chest",w.chests.Select(c=>(c.id,c.name))); else { s.AddChoice("Key type",s.ReadKey2,s.WriteKey2,WeaverKeys.Types.Select(t=>(t,t))); s.AddText("Quest key",s.ReadReference1,s.WriteReference1); } break;
+        case "Teleport": s.AddReferenceChoice("Warp",w.warps.Select(x=>(x.id,x.name))); break;
+        case "InGuild": s.AddText("Guild name",s.ReadText7,s.WriteText7); break;
+        case "SameGuild": s.AddChoice("Online player",s.ReadText8,s.WriteText8,p.View.players.Select(person=>(person.identity,person.name))); break;
+        case "RemoveRank": case "GrantRank": s.AddChoice("Rank",s.ReadText9,s.WriteText9,w.roles.Where(r=>r.capabilities.Count==0&&r.name!="Admin").Select(r=>(r.name,r.name))); break;
+        case "SetCheckpoint": s.AddText("Key",s.ReadKey3,s.WriteKey3); s.AddText("Name",s.ReadText10,s.WriteText10); s.AddChoice("Destination",s.ReadReference2,s.WriteReference2,new[]{("","This NPC / zone")}.Concat(w.warps.Select(x=>(x.id,x.name)))); break;
+        case "HasCheckpoint": case "ClearCheckpoint": s.AddText("Key · any if empty",s.ReadKey4,s.WriteKey4); break;
+        case "CameraCue": s.AddReferenceChoice("Camera shot",w.cameraCues.Select(q=>(q.id,q.name))); break;
+        case "PlayUrlAudio": s.AddReferenceChoice("Audio track",w.audioTracks.Select(t=>(t.id,t.name))); s.AddChoice("Continue",s.ReadAudioWait,s.WriteAudioWait,new[]{("Started","Continue immediately"),("Finished","Wait until finished")}); break;
+        case "StopUrlAudio": s.AddChoice("Stop scope",s.ReadAudience,s.WriteAudience,new[]{("Source","This zone / graph source"),("All","All scripted music for this player")}); break;
+        case "GiveWalletFunds": case "TakeWalletFunds": case "HasWalletFunds": s.AddText("Amount",s.ReadText11,s.WriteText11); break;
+        // For IsSkillRange the upper bound is kept in timerSeconds.
+        case "IsSkillRange": case "SetSkillLevel": s.AddReferenceChoice("Skill",Enum.GetValues(typeof(Skills.SkillType)).Cast<Skills.SkillType>().Where(t=>t!=Skills.SkillType.All&&t!=Skills.SkillType.None).Select(t=>(t.ToString(),t.ToString()))); s.AddNumber(n.kind=="IsSkillRange"?"Minimum level":"Level",s.ReadNumber1,s.WriteNumber1); if(n.kind=="IsSkillRange") s.AddNumber("Maximum level",s.ReadTimerSeconds,s.WriteTimerSeconds); break;
+        case "SetPlayerSize": s.AddNumber("Size ×",s.ReadNumber2,s.WriteNumber2); s.AddChoice("Duration",s.ReadSizeDuration,s.WriteSizeDuration,new[]{("Permanent","Permanent"),("Zone","While inside zone")}); if(n.sizeDuration=="Zone") s.AddReferenceChoice("Zone",w.zones.Select(z=>(z.id,z.name))); break;
+        case "IsPlayerSize": s.AddChoice("Compare",s.ReadSizeComparison,s.WriteSizeComparison,new[]{("Equal","Equal to"),("AtLeast","At least"),("AtMost","At most")}); s.AddNumber("Size ×",s.ReadNumber3,s.WriteNumber3); break;
+        case "Spawn": s.AddReferenceChoice("Prefab",p.Catalog.Entries.Where(c=>c.kind!="Item"&&c.id!="Player").Select(c=>(c.id,c.name))); break;
+        case "HandoffQuest": case "EnableNpc": s.AddReferenceChoice(n.kind=="HandoffQuest"?"Next NPC":"NPC",w.npcs.Select(q=>(q.id,q.name))); break;
+        case "EnableZone": case "SetZoneEnemyProtection": case "IsZoneEnemyProtectionEnabled": s.AddReferenceChoice("Zone",w.zones.Select(z=>(z.id,z.name))); break;
+        case "ProtectChest": case "EnableChest": case "SetChestLocked": s.AddReferenceChoice("Chest",w.chests.Select(c=>(c.id,c.name))); break;
+        case "DespawnEncounter": case "WaitSpawnerClear": case "TriggerSpawner": s.AddReferenceChoice("Spawner",w.spawners.Select(x=>(x.id,x.name))); break;
+        case "Call": s.AddReferenceChoice("Graph",w.graphs.Select(g=>(g.id,g.name))); break;
       }
-      if(new[]{"HasItem","GiveItem","TakeItem","Trade","HasRecipe"}.Contains(n.kind)) Destination(n.kind=="HasRecipe"?"Recipe item":"Item",items);
-      if(n.kind=="Trade"){ Card("Payment",()=>n.roleId??"",v=>n.roleId=v,items,true); Area("Price",()=>n.keyScope??"",v=>n.keyScope=v,false,28); }
-      if(new[]{"HasQuest","HasCompletedQuest","HasQuestTimer","QuestTimeRemaining","HasExpiredQuest","GiveQuest","CompleteQuest","RemoveQuest","HandoffQuest","QuestStage","HasQuestObjectives","AdvanceQuestStage","ClaimQuestReward","WaitSpawnerClear"}.Contains(n.kind)) Area("Quest key",()=>n.target??"",v=>n.target=v,false,28);
-      if(n.kind=="GiveQuest"||n.kind=="HandoffQuest") Area("Quest name",()=>n.keyType??"",v=>n.keyType=v,false,28);
-      // The stage is rounded to a whole number and clamped to 0 through QuestStages.Maximum.
-      if(n.kind=="QuestStage") Number("Stage",()=>n.number,v=>n.number=Mathf.Max(0,Mathf.Min(QuestStages.Maximum,Mathf.Round((float)v))));
-      if(n.kind=="GiveQuest") Area("Instructions",()=>n.message??"",v=>n.message=v,true,88);
-      // Choosing a track item re-clamps the existing count, so a count from before stays valid.
-      // Clearing the item leaves the count untouched.
-      if(n.kind=="GiveQuest"){ Card("Track item",()=>QuestTargets.Has(n.roleId)?n.roleId:"",v=>{if(v=="") n.roleId="";
-      else{ n.roleId=v; n.number=QuestTargets.Clamp(n.number);} },items,true); Number("Target count",()=>n.number>0?n.number:null,v=>n.number=QuestTargets.Clamp(v)); Card("Map destination",()=>n.sizeDuration,v=>n.sizeDuration=v,p.View.world.warps.Select(w=>(w.Name,w.Id)),true); Number("Timer · 0 off",()=>n.shopCost,v=>n.shopCost=QuestTimers.Clamp(v)); Card("Time unit",()=>n.shopStock.ToString(),v=>n.shopStock=Mathf.Clamp(int.TryParse(v,out var unit)?unit:0,0,QuestTimers.Units.Length-1),QuestTimers.Units.Select(v=>(v,v))); Card("On expiry",()=>n.shopMaxStock==1?"Reset":"Expire",v=>n.shopMaxStock=v=="Reset"?1:0,new[]{("Expire","Expire quest"),("Reset","Reset for repeat")}); }
-      if(new[]{"SetVariable","AddVariable","CompareVariable","CompareNumber","CheckFlag","SetFlag"}.Contains(n.kind)) { Card("Scope",()=>n.roleId,v=>n.roleId=v,new[]{"Player","Entity","Global","Execution"}.Select(s=>(s,s))); Area(n.kind=="CheckFlag"||n.kind=="SetFlag"?"Flag name":"Name",()=>n.target??"",v=>n.target=v,false,28); }
-      if(n.kind=="SetVariable"||n.kind=="CompareVariable") Area("Value",()=>n.keyType??"",v=>n.keyType=v,false,28);
-      if(n.kind=="CompareNumber"||n.kind=="QuestTimeRemaining") Card("Compare",()=>n.keyType??VariableValues.Equal,v=>n.keyType=v,NumberComparison.Options,false);
-      if(n.kind=="QuestTimeRemaining") Number("Seconds",()=>n.number,v=>n.number=Mathf.Max(0,Mathf.Round((float)v)));
-      // Any value other than "Global" is stored as "Player".
-      if(n.kind=="Cooldown") Card("Scope",()=>n.roleId=="Global"?"Global":"Player",v=>n.roleId=v=="Global"?"Global":"Player",new[]{("Player","Per player"),("Global","Shared")});
-      // An empty roleId reads as True, so a new node defaults to true or enabled.
-      if(new[]{"SetFlag","EnableNpc","EnableZone","SetZoneEnemyProtection","SetChestLocked","ProtectChest","EnableChest"}.Contains(n.kind)) Card(n.kind=="SetFlag"?"Value":n.kind=="SetChestLocked"?"Locked":n.kind=="ProtectChest"?"Protected":"Enabled",()=>string.IsNullOrEmpty(n.roleId)||n.roleId=="true"?"True":"False",v=>n.roleId=v,new[]{("True","True"),("False","False")});
-      if(new[]{"HasItem","GiveItem","TakeItem","Trade","Spawn","AddVariable","CompareNumber","Cooldown","Delay","Repeat","HasFunds","GiveFunds","TakeFunds","WaitSpawnerClear"}.Contains(n.kind)) Number(n.kind=="Delay"||n.kind=="Cooldown"?"Seconds":n.kind=="WaitSpawnerClear"?"Timeout (s)":n.kind=="CompareNumber"||n.kind=="AddVariable"?"Value":"Amount",()=>n.number,v=>n.number=v);
-      return fields;
+      if(new[]{"HasItem","GiveItem","TakeItem","Trade","HasRecipe"}.Contains(n.kind)) s.AddReferenceChoice(n.kind=="HasRecipe"?"Recipe item":"Item",items);
+      if(n.kind=="Trade"){ s.AddChoice("Payment",s.ReadKey5,s.WriteKey5,items,true); s.AddText("Price",s.ReadText12,s.WriteText12); }
+      if(new[]{"HasQuest","HasCompletedQuest","HasQuestTimer","QuestTimeRemaining","HasExpiredQuest","GiveQuest","CompleteQuest","RemoveQuest","HandoffQuest","QuestStage","HasQuestObjectives","AdvanceQuestStage","ClaimQuestReward"}.Contains(n.kind)) s.AddText("Quest key",s.ReadKey6,s.WriteKey6);
+      if(n.kind=="GiveQuest") s.AddText("Quest name",s.ReadText13,s.WriteText13);
+      if(n.kind=="QuestStage") s.AddNumber("Stage",s.ReadNumber4,s.WriteNumber4);
+      if(n.kind=="GiveQuest"){ s.AddText("Instructions",s.ReadReference3,s.WriteReference3,true,88); s.AddChoice("Track item",s.ReadObjectiveItem,s.WriteObjectiveItem,items,true); s.AddNumber("Target count",s.ReadObjectiveCount,s.WriteObjectiveCount); s.AddChoice("Map destination",s.ReadDestination,s.WriteDestination,w.warps.Select(x=>(x.id,x.name)),true);
+        s.AddNumber("Timer · 0 off",s.ReadTimerAmount,s.WriteTimerAmount); s.AddChoice("Time unit",s.ReadTimerUnit,s.WriteTimerUnit,QuestTimers.Units.Select(v=>(v,v))); s.AddChoice("On expiry",s.ReadTimerMode,s.WriteTimerMode,new[]{("Expire","Expire quest"),("Reset","Reset for repeat")}); }
+      if(new[]{"SetVariable","AddVariable","CompareVariable","CompareNumber","CheckFlag","SetFlag"}.Contains(n.kind)) { s.AddChoice("Scope",s.ReadScope,s.WriteScope,new[]{"Player","Entity","Global","Execution"}.Select(v=>(v,v))); s.AddText(n.kind=="CheckFlag"||n.kind=="SetFlag"?"Flag name":"Name",s.ReadKey7,s.WriteKey7); }
+      if(n.kind=="SetVariable"||n.kind=="CompareVariable") s.AddText("Value",s.ReadText14,s.WriteText14);
+      if(n.kind=="CompareNumber"||n.kind=="QuestTimeRemaining") s.AddChoice("Compare",s.ReadText15,s.WriteText15,NumberComparison.Options.Select(o=>(o.Value,o.Label)));
+      if(n.kind=="QuestTimeRemaining") s.AddNumber("Seconds",s.ReadNumber5,s.WriteNumber5);
+      if(n.kind=="Cooldown") s.AddChoice("Scope",s.ReadVariableScope,s.WriteVariableScope,new[]{("Player","Per player"),("Global","Shared")});
+      if(new[]{"SetFlag","EnableNpc","EnableZone","SetZoneEnemyProtection","SetChestLocked","ProtectChest","EnableChest"}.Contains(n.kind)) s.AddChoice(n.kind=="SetFlag"?"Value":n.kind=="SetChestLocked"?"Locked":n.kind=="ProtectChest"?"Protected":"Enabled",s.ReadFlag,s.WriteFlag,new[]{("True","True"),("False","False")});
+      if(new[]{"HasItem","GiveItem","TakeItem","Trade","Spawn","AddVariable","CompareNumber","Cooldown","Delay","Repeat","HasFunds","GiveFunds","TakeFunds","WaitSpawnerClear"}.Contains(n.kind)) s.AddNumber(n.kind=="Delay"||n.kind=="Cooldown"?"Seconds":n.kind=="WaitSpawnerClear"?"Timeout (s)":n.kind=="CompareNumber"||n.kind=="AddVariable"?"Value":"Amount",s.ReadNumber6,s.WriteNumber6);
+      return s.fields;
     }
     /// <summary>
     /// Edits to the same field within 0.75 seconds share one undo step, so typing a word records

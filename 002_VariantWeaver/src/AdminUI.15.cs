@@ -1,11 +1,9 @@
 using System;
 using System.Linq;
 using BepInEx;
-using GuiFramework;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using VariantWeaver.Core;
-using static GuiFramework.UI;
 
 namespace VariantWeaver
 {

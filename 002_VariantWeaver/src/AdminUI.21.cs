@@ -238,7 +238,7 @@ namespace VariantWeaver {
         if(buildRecoveryStatus.Length>0)GUILayout.Label(buildRecoveryStatus,AdminDetailStyle);
     }
 
-    List<PlayerProfile> BuildMapPlayers(){
+    List<VariantWeaver.Core.PlayerProfile> BuildMapPlayers(){
         // The match list is rebuilt only when the profile list instance, search text or filter
         // changes. A rebuild returns to the first page.
         if(ReferenceEquals(buildProfileSource,p.View.profiles)&&buildCachedSearch==buildSearch&&buildCachedActivity==buildActivityFilter)return buildProfileMatches;
@@ -252,7 +252,7 @@ namespace VariantWeaver {
         return buildProfileMatches;
     }
 
-    bool BuildActivityMatches(PlayerProfile player){
+    bool BuildActivityMatches(VariantWeaver.Core.PlayerProfile player){
         if(buildActivityFilter=="All players")return true;
         var active=PlayerActivity.LastActive(player).HasValue;
         if(buildActivityFilter=="Unknown")return !active;
@@ -262,7 +262,7 @@ namespace VariantWeaver {
         return !player.online&&PlayerActivity.InactiveFor(player,DateTimeOffset.UtcNow,days);
     }
 
-    static string BuildLastActive(PlayerProfile player){
+    static string BuildLastActive(VariantWeaver.Core.PlayerProfile player){
         // A missing activity date becomes an empty string, which fails to parse below and shows as
         // "Unknown".
         return BuildActivityDate(PlayerActivity.LastActive(player)?.ToString("O",CultureInfo.InvariantCulture)??"");

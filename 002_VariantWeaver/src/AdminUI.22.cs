@@ -330,7 +330,7 @@ namespace VariantWeaver {
             if (V.GraphReferences.Targets(p.View.world, row.kind).Any(value => value.Item2 == row.Name)) GUILayout.Label(row.Name + " already exists. The import creates a separate copy.", small);
           GUILayout.Label("Graphs arrive as drafts. Placed content arrives disabled. Existing content is kept.", small);
           GUI.enabled = enabled && !contentBusy && !MediaClient.Busy && missingPrefabs.Count == 0;
-          WorkshopConfirm("Import this package", () => StartContentWork(ImportContentPackage()));
+          WorkshopConfirm("Import this package", () => StartContentWork(ImportContent()));
           GUI.enabled = enabled;
         }
         EndPanel();

@@ -126,6 +126,10 @@ namespace VariantWeaver {
         });
       }
     }
+    IEnumerator ExportContentPackage() => new ExportContentRoutine(0) { owner = this };
+    IEnumerator ExportLegacyImage(ContentPackage content, PreparedContentPackage scratch, WorldDecoration image) => new LegacyImageRoutine(0) { owner = this, content = content, scratch = scratch, image = image };
+    // Uploads from before the media library: image bytes stored on the decoration itself.
+    static bool LegacyImage(WorldDecoration decoration) => decoration.kind == "Image" && string.IsNullOrEmpty(decoration.mediaId) && (decoration.imageData != "" || decoration.uploaded);
     bool IsTrader => dialogueNode?.choices?.Any(choice => choice?.trade != null && choice.trade.Valid) ?? false;
     /// <summary>
     /// A choice becomes usable only after its delay in seconds has passed since the dialogue

@@ -477,7 +477,7 @@ namespace VariantWeaver
             return cachedGraveRows;
         }
 
-        private void OpenProfileGraves(PlayerProfile profile)
+        private void OpenProfileGraves(VariantWeaver.Core.PlayerProfile profile)
         {
             if (!p.Can("players.graves")) return;
             playersPage = "Graves";

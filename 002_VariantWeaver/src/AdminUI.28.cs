@@ -11,7 +11,7 @@ using Newtonsoft.Json.Linq;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using VariantWeaver.Core;
-using static VariantWeaver.OptionalIntegrations;
+using static VariantWeaver.OptionalIntegration;
 using UnityObject = UnityEngine.Object;
 
 namespace VariantWeaver {
@@ -311,7 +311,7 @@ public sealed partial class AdminUI {
         private static string HistoryIdentity(string name, string identity) =>
             string.IsNullOrWhiteSpace(name) ? identity : string.IsNullOrWhiteSpace(identity) ? name : $"{name}\n{identity}";
 
-        private void OpenProfileHistory(PlayerProfile profile) {
+        private void OpenProfileHistory(VariantWeaver.Core.PlayerProfile profile) {
             if (!p.Can("history.view")) return;
             ResetHistoryFilters();
             // The account is preferred over the identity. Saved names become aliases, so older

@@ -356,7 +356,7 @@ public sealed partial class AdminUI
             DrawManagedPlayerCostumes(profile.identity, ProfileName(profile), profile.online, profile.peer);
         }
 
-        private void SelectAdminProfile(PlayerProfile profile)
+        private void SelectAdminProfile(VariantWeaver.Core.PlayerProfile profile)
         {
             // Selecting the profile that is already selected keeps the note being edited and does
             // not reload it from the profile.
@@ -407,7 +407,7 @@ public sealed partial class AdminUI
             cachedProfileMatches = null;
             cachedProfileIdentities.Clear();
             cachedOnlineProfiles.Clear();
-            foreach (var profile in source ?? Enumerable.Empty<PlayerProfile>())
+            foreach (var profile in source ?? Enumerable.Empty<VariantWeaver.Core.PlayerProfile>())
             {
                 if (profile == null) continue;
                 var identity = profile.identity ?? "";
@@ -418,7 +418,7 @@ public sealed partial class AdminUI
             }
         }
 
-        private List<PlayerProfile> FilteredAdminProfiles()
+        private List<VariantWeaver.Core.PlayerProfile> FilteredAdminProfiles()
         {
             EnsureAdminProfileCache();
             // Search results are recomputed only when the source list or the search text changes.
@@ -431,7 +431,7 @@ public sealed partial class AdminUI
             return cachedProfileMatches;
         }
 
-        private PlayerProfile OnlineAdminProfile(Person selected)
+        private VariantWeaver.Core.PlayerProfile OnlineAdminProfile(Person selected)
         {
             EnsureAdminProfileCache();
             return cachedOnlineProfiles.TryGetValue(selected.peer, out var profile) ? profile : null;
@@ -463,7 +463,7 @@ public sealed partial class AdminUI
             });
         }
 
-        private static string ProfileName(PlayerProfile profile)
+        private static string ProfileName(VariantWeaver.Core.PlayerProfile profile)
             => !string.IsNullOrWhiteSpace(profile.name) ? profile.name : "Unnamed player";
 
         private bool AdminListButton(string name, string detail)

@@ -7,10 +7,6 @@ using UnityEngine;
 using UnityEngine.Networking;
 using UnityEngine.UI;
 using VariantWeaver.Core;
-using JsonExtensions = VariantWeaver.Core.JsonExtensions;
-using ModLoadingPlugin = VariantWeaver.Core.ModLoadingPlugin;
-using Category = VariantWeaver.Core.Category;
-using Condition = VariantWeaver.Core.Condition;
 
 namespace VariantWeaver
 {

@@ -80,10 +80,8 @@ public sealed partial class AdminUI
         GUILayout.Label("Timeline · " + CameraTimeline.Duration(sceneCue).ToString("0.##") + " seconds", heading);
         GUILayout.Label("Click a camera to edit. Drag a card onto another to reorder; arrow buttons also work. Cue times stay at their absolute position on the timeline.", small);
         int remove = -1; var moveFrom = -1; var moveTo = -1;
-        string CardText(int i) => sceneCue.points[i].name + Environment.NewLine + "Camera " +
-            (i + 1) + Environment.NewLine + sceneCue.points[i].seconds.ToString("0.##") + "s + " +
-            sceneCue.points[i].holdSeconds.ToString("0.##") + "s hold" +
-            Environment.NewLine + (i == 0 ? "Entrance" : "") + (i == sceneCue.points.Count - 1 ? " · Final exit" : "");
+        // The card text is built by CameraPointScope (AdminUI.43.cs) from today's camera point fields.
+        string CardText(int i) => new CameraPointScope { owner = this }.PointLabel(i);
         // Card height is the tallest wrapped card text at the 178 px content width plus 16 px
         // padding, never below 80, so every card in the lane shares one height; DefaultIfEmpty
         // keeps Max from throwing when the shot has no cameras.
@@ -139,8 +137,8 @@ public sealed partial class AdminUI
         }
         // Moves from dragging and from the arrow buttons run through the same single call once per
         // frame; the selection follows the moved camera to the index that call returns.
-        if (moveFrom >= 0 && !ShotLocked(sceneCue)) WorkshopAction(() =>
-            scenePointIndex = CameraTimeline.MovePoint(sceneCue, moveFrom, moveTo));
+        if (moveFrom >= 0 && !ShotLocked(sceneCue)) WorkshopAction(
+            new CameraPointScope { owner = this, moveFrom = moveFrom, moveTo = moveTo }.MovePoint);
         if (remove >= 0)
         {
             sceneCue.points.RemoveAt(remove);

@@ -27,10 +27,9 @@ public sealed partial class AdminUI
 			vendorSearch = "";
 			GUI.FocusControl(null);
 		}
-		// Listings with a null item, no payment prefab or a price of zero or less are hidden from
-		// buyers. The search text is matched against prefab, display name, crafter, station,
-		// details and payment name, and a null listings list counts as empty.
-		List<VendorListing> listings = ((IEnumerable<VendorListing>)(vendorShop.listings ?? new List<VendorListing>())).Where((Func<VendorListing, bool>)((VendorListing l) => l != null && l.item != null && l.paymentPrefab != null && l.paymentAmount > 0 && VendorMatches(vendorSearch, l.item.prefab, VendorName(l.item.prefab), l.item.crafterName, l.item.craftingStation, VendorItemDetails(l.item), VendorName(l.paymentPrefab)))).ToList();
+		// Listings are filtered by VendorScope.IsListed (AdminUI.43.cs): a null item or an amount of
+		// zero or less is hidden, and the search matches item and payment names and prefab ids.
+		List<VendorListing> listings = (vendorShop.listings ?? new List<VendorListing>()).Where(new VendorScope { owner = this }.IsListed).ToList();
 		// If the selected id is filtered out by the search or missing from the shop, the selection
 		// moves to the first visible listing, or to an empty id when none are left.
 		if (!listings.Any((VendorListing l) => l.id == vendorSelected))

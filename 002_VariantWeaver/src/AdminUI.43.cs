@@ -17,6 +17,7 @@ namespace VariantWeaver
 {
     public sealed partial class AdminUI
     {
+#if LEFT_OUT_REPEAT // decompiled repeat of the quest card rows (AdminUI.33.cs); its fields dth/dtj no longer exist
         private sealed partial class pq
         {
             internal string ItemLine(VariantWeaver.Core.ItemAmount item)
@@ -39,6 +40,7 @@ namespace VariantWeaver
                 return Mathf.Max(36f, this.dth.tradeSmall.CalcHeight(new GUIContent(this.ItemLine(value)), this.contentWidth - 46f)) + 12f;
             }
         }
+#endif
             private sealed class CameraPointScope
             {
                 public int moveFrom;
@@ -972,7 +974,7 @@ namespace VariantWeaver
                                     // MediaAsset and added to content.mediaAssets and
                                     // scratch.files. The media loop below then skips those through
                                     // IsUnprepared.
-                                    this.legacyImages = this.writer.export.content.decorations.Where(AdminUI.nu.czb ?? (AdminUI.nu.czb = new Func<VariantWeaver.Core.WorldDecoration, bool>(AdminUI.nu.ctl.diy))).GetEnumerator();
+                                    this.legacyImages = this.writer.export.content.decorations.Where(AdminUI.LegacyImage).GetEnumerator();
                                     this.state = -4;
                                     break;
                                 case 1:
@@ -1343,6 +1345,7 @@ namespace VariantWeaver
                         }
                     }
                 }
+#if LEFT_OUT_REPEAT // decompiled repeat of ImportContent (AdminUI.44.cs) without MoveNext; see README-left-out.md
                 private sealed partial class ur : IEnumerator<object>, IEnumerator, IDisposable
                 {
                     private int state;
@@ -1393,6 +1396,7 @@ namespace VariantWeaver
                         this.state = -2;
                     }
                 }
+#endif
 
     }
 }

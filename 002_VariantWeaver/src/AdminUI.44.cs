@@ -5,7 +5,6 @@ using BepInEx;
 using HarmonyLib;
 using UnityEngine;
 using VariantWeaver.Core;
-using GuiThemeStyles = VariantWeaver.Core.GuiThemeStyles;
 
 namespace VariantWeaver
 {
@@ -22,7 +21,7 @@ namespace VariantWeaver
       {
         // Media already in the world with the same digest is reused, and only its id is mapped, so
         // nothing is uploaded twice.
-        var existing = p.View.world.mediaAssets.Find(entry => Media.Equal(entry.digest, asset.digest));
+        var existing = p.View.world.mediaAssets.Find(new MediaMatchScope { asset = asset }.SameContent);
         if (existing != null)
         {
           replacements[asset.id] = existing.id;
@@ -37,12 +36,10 @@ namespace VariantWeaver
         var observed = Time.realtimeSinceStartup + 15f;
         // The server must list the new asset under this account with the same id and digest within
         // 15 s of real time before the package can point at it.
-        while (!p.View.world.mediaAssets.Any(entry =>
-            entry.owner == p.State.accountId && entry.id == uploaded.id && Media.Equal(entry.digest, uploaded.digest)) &&
+        while (!p.View.world.mediaAssets.Any(new UploadScope { uploaded = uploaded }.IsUploaded) &&
           Time.realtimeSinceStartup < observed)
           yield return null;
-        if (!p.View.world.mediaAssets.Any(entry =>
-            entry.owner == p.State.accountId && entry.id == uploaded.id && Media.Equal(entry.digest, uploaded.digest)))
+        if (!p.View.world.mediaAssets.Any(new UploadScope { uploaded = uploaded }.IsUploadedAsset))
           throw new InvalidOperationException("Refresh the media library before continuing the package import.");
         // A short real-time pause between uploads. It uses real time, so a paused game does not
         // stretch it.

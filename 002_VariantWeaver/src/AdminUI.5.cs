@@ -90,9 +90,9 @@ namespace VariantWeaver
         /// Ordinal comparison keeps identity lookups culture-independent. Identities that differ
         /// only in case stay separate entries.
         /// </summary>
-        readonly Dictionary<string, PlayerProfile> cachedProfileIdentities = new Dictionary<string, PlayerProfile>(StringComparer.Ordinal);
+        readonly Dictionary<string, VariantWeaver.Core.PlayerProfile> cachedProfileIdentities = new Dictionary<string, VariantWeaver.Core.PlayerProfile>(StringComparer.Ordinal);
 
-        readonly Dictionary<long, PlayerProfile> cachedOnlineProfiles = new Dictionary<long, PlayerProfile>();
+        readonly Dictionary<long, VariantWeaver.Core.PlayerProfile> cachedOnlineProfiles = new Dictionary<long, VariantWeaver.Core.PlayerProfile>();
 
         /// <summary>
         /// long.MinValue means no skill target is chosen, the same as onlineNotePeer.
@@ -219,7 +219,7 @@ namespace VariantWeaver
 
         string buildCachedActivity = "";
 
-        List<PlayerProfile> buildProfileMatches = new List<PlayerProfile>();
+        List<VariantWeaver.Core.PlayerProfile> buildProfileMatches = new List<VariantWeaver.Core.PlayerProfile>();
 
         bool buildShowZones = true;
 
@@ -812,7 +812,6 @@ namespace VariantWeaver
 
 
 
-        public AdminUI(Plugin plugin) { p = plugin; }
 
 
 

@@ -306,7 +306,7 @@ namespace VariantWeaver
                     id = packet.id,
                     token = packet.token,
                     flag = false,
-                    number = (int)VariantWeaverPlugin.TeleportConsentFailure.InvalidRecipient
+                    number = (int)Plugin.TeleportConsentFailure.InvalidRecipient
                 });
                 return;
             }
@@ -391,7 +391,7 @@ namespace VariantWeaver
             if (Time.unscaledTimeAsDouble >= teleportPromptDeadline)
             {
                 if (!teleportPromptAnswered)
-                    AnswerTeleportRequest(false, (int)VariantWeaverPlugin.TeleportConsentFailure.Expired);
+                    AnswerTeleportRequest(false, (int)Plugin.TeleportConsentFailure.Expired);
                 ClearTeleportRequest();
                 return true;
             }
@@ -399,7 +399,7 @@ namespace VariantWeaver
             // clears the prompt through AnswerTeleportRequest.
             if (!teleportPromptAnswered && (teleportPromptPlayer.IsDead() || teleportPromptPlayer.IsTeleporting()))
             {
-                AnswerTeleportRequest(false, (int)VariantWeaverPlugin.TeleportConsentFailure.InvalidRecipient);
+                AnswerTeleportRequest(false, (int)Plugin.TeleportConsentFailure.InvalidRecipient);
                 return true;
             }
             // An unfocused window only hides the view. The request and its deadline keep running.
@@ -438,7 +438,7 @@ namespace VariantWeaver
         }
 
         private void AnswerTeleportRequest(bool accept, int reason =
-            (int)VariantWeaverPlugin.TeleportConsentFailure.Declined)
+            (int)Plugin.TeleportConsentFailure.Declined)
         {
             // Any request is answered at most once, and only on the transport it arrived on.
             if (!HasTeleportRequest || teleportPromptAnswered || teleportPromptTransport != p.Net) return;

@@ -19,7 +19,7 @@ public sealed partial class AdminUI {
   int profilePage;
   Vector2 profileScroll;
   bool profileCacheReady;
-  List<PlayerProfile> cachedProfileSource, cachedProfileMatches;
+  List<VariantWeaver.Core.PlayerProfile> cachedProfileSource, cachedProfileMatches;
   GUIStyle adminDetailStyle, adminListStyle, adminStyleSource;
   AdminSkillsSnapshot playerSkills;
   int? selectedSkill;
@@ -161,7 +161,7 @@ public sealed partial class AdminUI {
   Vec buildCenter = new();
   Vector2 buildPlayerScroll, buildRecoveryScroll;
   int buildPlayerPage;
-  List<PlayerProfile> buildProfileSource;
+  List<VariantWeaver.Core.PlayerProfile> buildProfileSource;
   bool buildAllPlayers;
   Vector2 buildMapCenter;
   float buildMapSpan = 6667;

@@ -194,7 +194,7 @@ public static class ClientActions {
                     try {
                         var snapshot = InventoryAdminClient.Capture(p, local, m.id);
                         view = snapshot.text;
-                        viewJson = Transport.Json(snapshot, printNull: false);
+                        viewJson = Transport.Json(snapshot);
                     } catch (System.Exception error) {
                         view = "Inventory inspection failed: " + error.GetBaseException().Message;
                     }

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using HarmonyLib;
 using UnityEngine;
+using Object = UnityEngine.Object;
 using VariantWeaver.Core;
 
 namespace VariantWeaver;

@@ -113,7 +113,7 @@ internal sealed class MediaClient : MonoBehaviour
                     throw new InvalidOperationException("Too many active media files. Close unused previews first.");
                 // Copies the asset through JSON without file data, so the entry holds its own
                 // descriptor and later changes to the caller's object do not reach it.
-                reusable = new Entry { asset = Transport.Parse<MediaAsset>(Transport.Json(asset, includeFile: false)), key = key, touched = Time.unscaledTime };
+                reusable = new Entry { asset = Transport.Parse<MediaAsset>(Transport.Json(asset)), key = key, touched = Time.unscaledTime };
                 client.entries[key] = reusable;
             }
             reusable.users++;
@@ -372,7 +372,7 @@ internal sealed class MediaClient : MonoBehaviour
                 Fail(job, "The server media queue stayed busy. Retry later."); return;
             }
             job.waiting = false;
-            job.retryAfter = Time.unscaledTime + MediaPerformance.RetrySeconds(packet.value);
+            job.retryAfter = Time.unscaledTime + (float)MediaPerformance.RetrySeconds(packet.value);
             job.phase = "waiting for server";
             return;
         }

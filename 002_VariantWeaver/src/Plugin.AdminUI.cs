@@ -305,23 +305,15 @@ namespace VariantWeaver
         {
             if (q.objectives.Count > 0)
             {
-                // Non-Collect objectives are listed while they are not yet completed. Collect
-                // objectives are listed only once they are completed.
-                var objectives = q.objectives.Where(value => value.completed == value.kind.StartsWith("Collect.", StringComparison.Ordinal)).ToArray();
+                // Only the objectives of the quest's current stage are listed.
+                var journal = new JournalScope { q = q, maximumObjectives = maximumObjectives, owner = this };
+                var objectives = q.objectives.Where(journal.InStage).ToArray();
                 if (objectives.Length == 0) return "Objectives complete. Return for your reward.";
                 // In preview there are no counts. Every branch below returns early for preview
                 // before it reads counts.
                 var counts = PlayerMenuPreviewActive ? null : QuestObjectives.ItemCounts(objectives, q.completedObjectives, ClientActions.Available);
-                var text = "Stage " + q.stage + "\n" + string.Join("\n", objectives.Take(maximumObjectives).Select(value =>
-                {
-                    if (PlayerMenuPreviewActive) return "○ " + value.label + " · " + QuestObjectives.DetailLabel(value);
-                    if (counts.Complete.Contains(value)) return "✓ " + value.label + " · " + value.goal + " / " + value.goal + "\n   " + QuestObjectives.DetailLabel(value);
-                    if (value.kind.EndsWith(".Trigger", StringComparison.Ordinal)) return "○ " + value.label + "\n   " + QuestObjectives.DetailLabel(value);
-                    int target = QuestObjectives.TargetAmount(value), current = counts.Count.GetValueOrDefault(value);
-                    // The shown progress is clamped to 0..target, so an overshoot reads as target
-                    // / target.
-                    return "○ " + value.label + " · " + Math.Clamp(current, 0, target) + " / " + target + "\n   " + QuestObjectives.DetailLabel(value);
-                }));
+                // Each line is built by JournalLineScope (AdminUI.43.cs) from today's objective fields.
+                var text = "Stage " + q.stage + "\n" + string.Join("\n", objectives.Take(maximumObjectives).Select(new JournalLineScope { counts = counts, journal = journal }.ObjectiveLine));
                 // Objectives beyond the cap are summarized in one line instead of making the
                 // tracker longer.
                 if (objectives.Length > maximumObjectives) text += "\n+" + (objectives.Length - maximumObjectives) + " more in your journal";

@@ -158,7 +158,7 @@ namespace VariantWeaver {
         /// </summary>
         internal bool LocalAdminDebugBypass {
             get {
-                if (IsServer) return Server?.CanUseAdminDebugBypass() ?? false;
+                if (IsServer) return Server?.CanUseAdminDebugBypass(0) ?? false;
                 return Player.m_localPlayer && Player.m_debugMode && View.isAdmin &&
                     Can("admin.powers") && View.policy.AdminDebugBypass &&
                     View.policy.AllowDevcommands;
@@ -513,7 +513,7 @@ namespace VariantWeaver {
             SceneCameraPlacement.Reset();
             SceneClient.Reset(); WeaverTeleport.Reset(); WorldImageCache.Reset(); MediaClient.Reset();
             CloseServerForCleanup();
-            UI?.Dispose(); harmony?.UnpatchSelf(); Instance = null;
+            UI?.Dispose(); harmony?.UnpatchAll(harmony.Id); Instance = null;
         }
         /// <summary>
         /// Routing order matters: the first handler that claims a packet ends the search.
@@ -736,6 +736,7 @@ namespace VariantWeaver {
             propHuntSettings[key] = Config.Bind("Prop hunt", key, value,
                 new ConfigDescription(description, allowed));
         }
+        internal T HuntSetting<T>(string key) => ((ConfigEntry<T>)propHuntSettings[key]).Value;
 
         /// <summary>
         /// New events start on server rules, with the scoreboard default applied before the shared

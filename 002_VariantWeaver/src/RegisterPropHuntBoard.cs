@@ -1,5 +1,6 @@
 using HarmonyLib;
 using UnityEngine;
+using Object = UnityEngine.Object;
 using VariantWeaver.Core;
 
 namespace VariantWeaver;

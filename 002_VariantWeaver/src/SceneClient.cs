@@ -1015,7 +1015,7 @@ namespace VariantWeaver
             }
         }
 
-        void Reply(Packet packet, bool success, string message = "")
+        void Reply(Packet packet, bool success = true, string message = "")
         {
             if (packet == null || plugin == null || string.IsNullOrEmpty(packet.token)) return;
             // Once 1024 receipts build up, they are cleared along with the size-rejected set,

@@ -279,7 +279,7 @@ public sealed partial class Server : IGraphHost, IGraphCooldownBypass
             {
                 op = "teleportRequest", id = prepared.id, token = prepared.token,
                 text = prepared.requesterName, a = bring ? "bring" : "visit",
-                value = prepared.expires, number = (long)PlayerTeleportLifetime
+                value = prepared.expires, number = (int)PlayerTeleportLifetime
             });
         }
         catch (Exception exception)

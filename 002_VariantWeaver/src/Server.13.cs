@@ -69,7 +69,9 @@ public sealed partial class Server : IGraphHost, IGraphCooldownBypass
             candidate.peer == peer && Identity(candidate.peer) == candidate.identity);
         // Members who left count as ready, so only members still in the lobby hold back the start.
         var everyoneReady = round.members.All(member =>
-            member.left || member.ready);        return PropHuntAccess.StartProblem(EffectivePropHuntSettings(settings),
+            member.left || people.Any(candidate => candidate.peer == member.peer && candidate.identity == member.player
+                && zone != null && zone.enabled && zone.Contains(candidate.position)
+                && CostumeCharacterAlive(candidate.peer, CostumeCharacter(candidate.peer))));        return PropHuntAccess.StartProblem(EffectivePropHuntSettings(settings),
             round, peer, Identity(peer), Owner(peer), person != null
                 && zone != null && zone.enabled && zone.Contains(person.position)
                 && CostumeCharacterAlive(person.peer, CostumeCharacter(person.peer)),
@@ -452,7 +454,7 @@ public sealed partial class Server : IGraphHost, IGraphCooldownBypass
         if (p.HuntSetting<bool>("Allow event graphs") && rules.winnerGraph != ""
             && World.graphs.Any(value => value.name == rules.winnerGraph))
             foreach (var member in round.members.Where(value => !value.left
-                && (!value.spectator || value.team == winningSide)))
+                && (!value.spectator || (value.seeker ? "Seekers" : "Hiders") == winningSide)))
             {
                 var score = scores.Find(value => value.player == member.player);
                 if (score == null && scores.Count + rewarded.Count >= 500) continue;

@@ -267,7 +267,7 @@ public sealed partial class Server : IGraphHost, IGraphCooldownBypass
     void CancelDisconnectedAudioWaits(List<Person>people)
     {
         // Camera and audio waits for players who left are cancelled, since no receipt can come.
-        foreach (var old in pending.Where(x => (x.Value.Kind == "PlayUrlAudio"||x.Value.Kind=="CameraCue") && !people.Any(person => person.peer == x.Value.Peer)).ToArray())
+        foreach (var old in pending.Where(x => (x.Value.kind == "PlayUrlAudio"||x.Value.kind=="CameraCue") && !people.Any(person => person.peer == x.Value.peer)).ToArray())
         { Engine.Cancel(old.Key); pending.Remove(old.Key); }
     }
     bool SceneSetupRequest(long peer,Packet request)

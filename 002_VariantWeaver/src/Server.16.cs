@@ -30,8 +30,8 @@ namespace VariantWeaver
         {
             foreach (string c in combatUntil.Where(entry => entry.Value <= Now ||
                 !combatCharacters.TryGetValue(entry.Key, out var source) ||
-                !TryCombatCharacter(source.owner, out var current, out var zdo) ||
-                current != entry.Key || zdo != source.zdo).Select(entry => entry.Key).ToArray()) ClearCombat(c);
+                !TryCombatCharacter(source.Peer, out var current, out var zdo) ||
+                current != entry.Key || zdo != source.Character).Select(entry => entry.Key).ToArray()) ClearCombat(c);
             foreach (long actor in combatReports.Where(x => Now - x.Value > 20).Select(x => x.Key).ToArray()) combatReports.Remove(actor);
             foreach (long actor in combatNotices.Where(x => Now - x.Value > 20).Select(x => x.Key).ToArray()) combatNotices.Remove(actor);
         }

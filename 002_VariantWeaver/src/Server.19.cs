@@ -9,6 +9,7 @@ namespace VariantWeaver
     /// <summary>Server-authoritative encounters, ownership, recovery and persistence.</summary>
     public sealed partial class Server : IGraphHost, IGraphCooldownBypass
     {
+        private static bool Finite(float value) => !float.IsNaN(value) && !float.IsInfinity(value);
         private void ValidateSpawner(Spawner s)
         {
             if (s == null) throw new InvalidOperationException("Spawner is missing.");
@@ -33,7 +34,7 @@ namespace VariantWeaver
             {
                 var kit = World.kits.Find(k => k.id == s.lootKit) ?? throw new InvalidOperationException("Select an existing loot kit.");
                 // Costume items are refused outright in creature loot, whatever their quantity.
-                if (kit.items.Any(i => i.isCostume)) throw new InvalidOperationException("Costume claims belong in player kits or chest rewards, not creature loot.");
+                if (kit.items.Any(i => i.costumeReward != "")) throw new InvalidOperationException("Costume claims belong in player kits or chest rewards, not creature loot.");
                 // Every quantity is stored with the spawner.  Bound that
                 // stored payload at a 1,000-item ceiling.  This rejects the
                 // save instead of returning a modified copy.
@@ -199,7 +200,7 @@ namespace VariantWeaver
         private readonly HashSet<string> customEventHookClaims = new HashSet<string>();
         private readonly Dictionary<long, double> customEventRequests = new Dictionary<long, double>();
         private readonly HashSet<string> paydayOnline = new HashSet<string>();
-        private readonly Dictionary<long, (int page, string kind)> economyPages = new Dictionary<long, (int, string)>();
+        private readonly Dictionary<long, (int page, string search)> economyPages = new Dictionary<long, (int, string)>();
         private readonly Dictionary<string, ZDO> graveBindingCandidates = new Dictionary<string, ZDO>(StringComparer.Ordinal);
         private readonly HashSet<string> duplicateGraveIdentities = new HashSet<string>(StringComparer.Ordinal);
         private readonly HashSet<string> unavailableGraveIdentities = new HashSet<string>(StringComparer.Ordinal);
@@ -225,7 +226,7 @@ namespace VariantWeaver
         private readonly Dictionary<string, SizeZoneSession> playerSizeZones = new Dictionary<string, SizeZoneSession>(StringComparer.Ordinal);
         private string playerSizeZoneWorld = "";
         private readonly Dictionary<string, SizeChange> playerSizeChanges = new Dictionary<string, SizeChange>();
-        private readonly Dictionary<string, (Packet packet, double time, long actor, float scale)> playerSizeReceipts = new Dictionary<string, (Packet, double, long, float)>();
+        private readonly Dictionary<string, (Packet packet, double expires, long actor, float scale)> playerSizeReceipts = new Dictionary<string, (Packet, double, long, float)>();
         private readonly Dictionary<long, double> playerSizeRates = new Dictionary<long, double>();
         private readonly Dictionary<string, float> savedPlayerSizes = new Dictionary<string, float>(StringComparer.Ordinal);
         private readonly Dictionary<string, PlayerTeleportRequest> playerTeleportRequests = new Dictionary<string, PlayerTeleportRequest>();
@@ -238,23 +239,23 @@ namespace VariantWeaver
         private readonly Dictionary<string, PropHuntRound> propHuntRounds = new Dictionary<string, PropHuntRound>();
         private readonly Dictionary<string, double> propHuntOutside = new Dictionary<string, double>();
         private readonly Dictionary<long, double> propHuntRequests = new Dictionary<long, double>();
-        private readonly Dictionary<long, (string round, double time)> propHuntViewers = new Dictionary<long, (string, double)>();
+        private readonly Dictionary<long, (string eventId, double expires)> propHuntViewers = new Dictionary<long, (string, double)>();
         private readonly System.Random propHuntRandom = new System.Random();
         private readonly Dictionary<long, PropHuntSwordLease> propHuntSwords = new Dictionary<long, PropHuntSwordLease>();
-        private readonly Dictionary<string, (PropHuntEvent rule, long revision, PropHuntEvent restore)> propHuntRuleCache = new Dictionary<string, (PropHuntEvent, long, PropHuntEvent)>();
+        private readonly Dictionary<string, (PropHuntEvent report, long sharedRevision, PropHuntEvent shared)> propHuntRuleCache = new Dictionary<string, (PropHuntEvent, long, PropHuntEvent)>();
         private readonly Dictionary<string, QuestItemReceipt> questItemReceipts = new Dictionary<string, QuestItemReceipt>();
         private readonly HashSet<string> questTurnIns = new HashSet<string>();
         private readonly Dictionary<string, string> dialogueReactions = new Dictionary<string, string>();
-        private readonly Dictionary<long, (string session, double time)> audioWarmups = new Dictionary<long, (string, double)>();
-        private readonly Dictionary<long, (string session, double time)> audioScopes = new Dictionary<long, (string, double)>();
+        private readonly Dictionary<long, (string Json, double At)> audioWarmups = new Dictionary<long, (string, double)>();
+        private readonly Dictionary<long, (string Json, double At)> audioScopes = new Dictionary<long, (string, double)>();
         private readonly Dictionary<string, double> combatUntil = new Dictionary<string, double>();
-        private readonly Dictionary<string, (long peer, ZDOID id)> combatCharacters = new Dictionary<string, (long, ZDOID)>();
+        private readonly Dictionary<string, (long Peer, ZDOID Character)> combatCharacters = new Dictionary<string, (long, ZDOID)>();
         private readonly Dictionary<long, double> combatReports = new Dictionary<long, double>();
         private readonly Dictionary<long, double> combatNotices = new Dictionary<long, double>();
         private readonly Dictionary<string, string> zoneResults = new Dictionary<string, string>();
         private readonly Dictionary<long, double> layoutRate = new Dictionary<long, double>();
-        private readonly Dictionary<string, (KeyIssue key, bool changed)> keyReceipts = new Dictionary<string, (KeyIssue, bool)>();
-        private readonly Dictionary<string, (long peer, string hash, string idem, string result, bool delete)> keyQueries = new Dictionary<string, (long, string, string, string, bool)>();
+        private readonly Dictionary<string, (KeyIssue key, bool give)> keyReceipts = new Dictionary<string, (KeyIssue, bool)>();
+        private readonly Dictionary<string, (long peer, string token, string type, string binding, bool spend)> keyQueries = new Dictionary<string, (long, string, string, string, bool)>();
         private readonly Dictionary<string, PatrolState> patrolStates = new Dictionary<string, PatrolState>();
         // Runtime-only greeting pacing; cleared on restart.
         private readonly Dictionary<string, double> greetingTimes = new Dictionary<string, double>();
@@ -279,16 +280,16 @@ namespace VariantWeaver
         private readonly Dictionary<string, HashSet<string>> occupants = new Dictionary<string, HashSet<string>>();
         private readonly Dictionary<string, double> lastStay = new Dictionary<string, double>();
         private readonly Dictionary<string, double> noticeTimes = new Dictionary<string, double>();
-        private readonly Dictionary<string, (long peer, string item, string node, double time)> pending = new Dictionary<string, (long, string, string, double)>();
-        private readonly Dictionary<string, (long peer, long id, string decision, double time)> inventoryRequests = new Dictionary<string, (long, long, string, double)>();
-        private readonly Dictionary<string, (long peer, long id, string command, string target, double time, double amount, string result, string item)> commandReceipts = new Dictionary<string, (long, long, string, string, double, double, string, string)>();
+        private readonly Dictionary<string, (long peer, string token, string kind, double expires)> pending = new Dictionary<string, (long, string, string, double)>();
+        private readonly Dictionary<string, (long target, long requester, string token, double expires)> inventoryRequests = new Dictionary<string, (long, long, string, double)>();
+        private readonly Dictionary<string, (long target, long requester, string token, string claim, double claimed, double expires, string kind, string chest)> commandReceipts = new Dictionary<string, (long, long, string, string, double, double, string, string)>();
         private string tradePath = "";
         private readonly Dictionary<long, double> tradeRates = new Dictionary<long, double>();
         private readonly Dictionary<long, int> tradePages = new Dictionary<long, int>();
         private string vendorPath = "";
         private readonly VendorRequestGate vendorRates = new VendorRequestGate();
         private readonly VendorReceiptGate vendorReceiptRates = new VendorReceiptGate();
-        private readonly Dictionary<string, (long peer, Packet packet, double time)> vendorSaveWaits = new Dictionary<string, (long, Packet, double)>();
+        private readonly Dictionary<string, (long peer, Packet packet, double expires)> vendorSaveWaits = new Dictionary<string, (long, Packet, double)>();
         private readonly Dictionary<string, long> observers = new Dictionary<string, long>();
         private readonly Dictionary<string, string> latestTrace = new Dictionary<string, string>();
         private readonly ReturnLedger returnTrips = new ReturnLedger();

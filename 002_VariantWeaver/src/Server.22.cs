@@ -36,10 +36,12 @@ public sealed partial class Server: IGraphHost, IGraphCooldownBypass
         // admin's bypass cannot apply to another player's run.
         return peer != -1 && !string.IsNullOrEmpty(player) && CanUseAdminDebugBypass(peer) && Identity(peer) == player;
     }
+    static bool IsTemplateInput(Graph template, string value, string kind) => template != null && GraphParameters.DeclaredToken(template, value, kind);
     void ValidateReference(Node n, Graph template = null)
     {
         // Each check accepts a reference that Own reports for its kind, or else one found among
         // the saved world entries; otherwise publishing fails with the message shown.
+        bool Own(string value, string kind) => IsTemplateInput(template, value, kind);
         if (n.optionRewardKit != "" && !Own(n.optionRewardKit, "Kit") && !World.kits.Any(k => k.id == n.optionRewardKit)) throw new InvalidOperationException("Reply reward preview uses a missing kit.");
         if (n.dialogueAudio != "" && !Own(n.dialogueAudio, "Audio") && !World.audioTracks.Any(t => t.id == n.dialogueAudio)) throw new InvalidOperationException("Choose a saved NPC voice clip.");
         foreach (var objective in n.questObjectives)
@@ -155,7 +157,7 @@ public sealed partial class Server: IGraphHost, IGraphCooldownBypass
             {
                 // Expired inventory requests are pruned here, on the next inventory request, so
                 // the table cannot grow without bound.
-                foreach (var old in inventoryRequests.Where(v => v.Value.Expires <= Now).Select(v => v.Key).ToArray()) inventoryRequests.Remove(old);
+                foreach (var old in inventoryRequests.Where(v => v.Value.expires <= Now).Select(v => v.Key).ToArray()) inventoryRequests.Remove(old);
                 var id = Id.New();
                 var token = Id.New();
                 inventoryRequests[id] = (m.peer, sender, token, Now + PlayerTeleportLifetime);

@@ -54,6 +54,105 @@ namespace VariantWeaver
                 throw new InvalidOperationException("Move closer to this vendor to trade.");
         }
 
+        private void ReceiveVendor(long peer, Packet packet)
+        {
+            try
+            {
+                LoadVendors(); LoadTrades(); Person actor = TradePerson(peer);
+                // Receipts have their own gate so a burst of finished transfers is not refused as
+                // repeated actions.
+                if (packet.op == "vendorResult")
+                {
+                    if (!vendorReceiptRates.Allow(peer, packet.id, Now)) throw new InvalidOperationException("Please wait a moment.");
+                    CompleteVendor(peer, actor, packet);
+                    return;
+                }
+                if (!vendorRates.Allow(peer, packet.op, Now)) throw new InvalidOperationException("Please wait a moment.");
+                if ((packet.json?.Length ?? 0) > 65536 || (packet.b?.Length ?? 0) > 64) throw new InvalidOperationException("The vendor request is too large.");
+                switch (packet.op)
+                {
+                    case "vendorBrowse": ListVendors(peer, packet.flag && Owner(peer)); return;
+                    case "vendorOpen": ShowVendor(peer, vendors.FindShop(packet.id) ?? throw new InvalidOperationException("That vendor no longer exists.")); return;
+                    case "vendorResume": foreach (var transfer in PendingVendorTransfers(peer)) SendVendorTransfer(peer, transfer); return;
+                    case "vendorPlace": PlaceVendor(peer, actor, packet); return;
+                    case "vendorBuy":
+                    {
+                        RequireVendorEnabled();
+                        var shop = vendors.FindShop(packet.id) ?? throw new InvalidOperationException("That vendor no longer exists.");
+                        RequireVendorNear(peer, shop);
+                        StageVendor(peer, () => vendors.ReservePurchase(actor.identity, shop.id, (long)packet.value, RequestId(packet), packet.b));
+                        return;
+                    }
+                    case "vendorDeposit":
+                    {
+                        RequireVendorEnabled();
+                        var shop = ManagedVendor(peer, packet.id);
+                        var listing = Transport.Parse<VendorListing>(packet.json) ?? throw new InvalidOperationException("Choose an inventory stack.");
+                        CheckVendorItem(listing.item, false); CheckVendorPayment(listing.paymentPrefab);
+                        if (listing.paymentAmount < 1 || listing.paymentAmount > p.VendorPriceLimit.Value) throw new InvalidOperationException("The asking price must be between 1 and " + p.VendorPriceLimit.Value + ".");
+                        if (shop.listings.Count >= p.VendorListings.Value) throw new InvalidOperationException("This vendor has no free listing slots.");
+                        StageVendor(peer, () => vendors.ReserveStock(actor.identity, shop.id, (long)packet.value, RequestId(packet), listing.item, listing.paymentPrefab, listing.paymentAmount));
+                        return;
+                    }
+                    // Withdrawing stock and collecting earnings stay open while vendors are
+                    // disabled, so owners can always recover what they stored.
+                    case "vendorWithdraw":
+                        StageVendor(peer, () => vendors.ReserveWithdraw(actor.identity, packet.id, (long)packet.value, RequestId(packet), packet.b));
+                        return;
+                    case "vendorEarnings":
+                        StageVendor(peer, () => vendors.ReserveCollect(actor.identity, packet.id, (long)packet.value, RequestId(packet), EarningsIndex(packet.b)));
+                        return;
+                    case "vendorPack":
+                    {
+                        var shop = ManagedVendor(peer, packet.id);
+                        ChangeVendor(() => vendors.SetPlaced(shop.owner, shop.id, (long)packet.value, false));
+                        SyncVendor(shop); ShowVendor(peer, shop);
+                        VendorNotice(peer, "Vendor packed. Place it again from My Vendors.");
+                        return;
+                    }
+                    case "vendorAppearance":
+                    {
+                        RequireVendorEnabled();
+                        var shop = ManagedVendor(peer, packet.id);
+                        var look = Transport.Parse<Npc>(packet.json) ?? throw new InvalidOperationException("Missing vendor appearance.");
+                        var n = Transport.Parse<Npc>(Transport.Json(shop.npc, false));
+                        n.name = VendorLabel(look.name, 64, n.name); n.title = VendorLabel(look.title, 80, "");
+                        n.model = look.model == 1 ? 1 : 0;
+                        n.hair = VendorStyle(look.hair, true, n.hair); n.beard = VendorStyle(look.beard, false, n.beard);
+                        n.skin = VendorColor(look.skin); n.hairColor = VendorColor(look.hairColor);
+                        n.helmet = VendorOutfit(look.helmet, n.helmet, "helmet", ItemDrop.ItemData.ItemType.Helmet);
+                        n.chest = VendorOutfit(look.chest, n.chest, "chest", ItemDrop.ItemData.ItemType.Chest);
+                        n.legs = VendorOutfit(look.legs, n.legs, "legs", ItemDrop.ItemData.ItemType.Legs);
+                        n.cape = VendorOutfit(look.cape, n.cape, "cape", ItemDrop.ItemData.ItemType.Shoulder);
+                        n.left = VendorOutfit(look.left, n.left, "left hand", ItemDrop.ItemData.ItemType.Shield, ItemDrop.ItemData.ItemType.Bow, ItemDrop.ItemData.ItemType.TwoHandedWeaponLeft, ItemDrop.ItemData.ItemType.Torch);
+                        n.right = VendorOutfit(look.right, n.right, "right hand", ItemDrop.ItemData.ItemType.OneHandedWeapon, ItemDrop.ItemData.ItemType.TwoHandedWeapon, ItemDrop.ItemData.ItemType.Tool, ItemDrop.ItemData.ItemType.Torch);
+                        n.pose = VendorPose(look.pose, n.pose);
+                        ChangeVendor(() => vendors.UpdateShop(shop.owner, shop.id, (long)packet.value, n, shop.placed));
+                        SyncVendor(vendors.FindShop(shop.id)); ShowVendor(peer, vendors.FindShop(shop.id));
+                        VendorNotice(peer, "Appearance saved.");
+                        return;
+                    }
+                    case "vendorRemove":
+                    {
+                        if (!Owner(peer)) throw new InvalidOperationException("Only an admin can remove a vendor.");
+                        var shop = vendors.FindShop(packet.id) ?? throw new InvalidOperationException("That vendor no longer exists.");
+                        ChangeVendor(() => vendors.RemoveShop(shop.id, (long)packet.value, actor.identity, actor.name, DateTimeOffset.UtcNow.ToUnixTimeSeconds()));
+                        SyncVendor(shop);
+                        Record(actor.identity, "Vendor removed", shop.npc.name + " · " + shop.ownerName, shop.owner, shop.ownerName);
+                        ListVendors(peer, packet.flag); ShowVendor(peer, shop);
+                        VendorNotice(peer, "Vendor removed. Its stock and earnings stay stored for the owner.");
+                        return;
+                    }
+                    default: throw new InvalidOperationException("Unknown vendor action.");
+                }
+            }
+            catch (Exception error)
+            {
+                VendorNotice(peer, error.GetBaseException().Message, true);
+                p.LogWarning("Vendor: " + error.GetBaseException().Message);
+            }
+        }
+
         private void ShowVendor(long peer, VendorShop shop)
         {
             // Owners and admins may view from anywhere; buyers must be within range of a placed

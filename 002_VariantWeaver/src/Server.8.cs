@@ -6,7 +6,6 @@ using System.Linq;
 using Newtonsoft.Json;
 using UnityEngine;
 using Object = UnityEngine.Object;
-using V = VariantWeaver.Core.VariantValidator;
 
 namespace VariantWeaver;
 

@@ -151,7 +151,7 @@ namespace VariantWeaver; public sealed partial class Server {
   }
   void SetPlayerCostumeExpiration(long peer,Packet request) {
     Demand(peer,"admin.powers");Demand(peer,"players.view");
-    PlayerProfile? profile=AdminProfiles().Find(row=>row.identity==request.a||row.recordIdentity==request.a);
+    VariantWeaver.Core.PlayerProfile? profile=AdminProfiles().Find(row=>row.identity==request.a||row.recordIdentity==request.a);
     if(profile==null||!CostumeAccess.ValidDuration(request.value)||request.value<0) throw new InvalidOperationException("Choose a known player and 0 to 8760 hours. 0 is unlimited.");
     InitializeCostumeAccess();
     CostumeUnlock[] unlocks=World.costumeUnlocks.Where(unlock=>unlock.reward==request.id&&PlayerProfiles.ResolveAccount(unlock.player,World.identities)==profile.account).ToArray();
@@ -272,7 +272,7 @@ namespace VariantWeaver; public sealed partial class Server {
   }
   void ManagePlayerCostumes(long peer,Packet request) {
     Demand(peer,"admin.powers");Demand(peer,"players.view");
-    string identity=request.a??"";PlayerProfile? profile=AdminProfiles().Find(row=>row.identity==identity);
+    string identity=request.a??"";VariantWeaver.Core.PlayerProfile? profile=AdminProfiles().Find(row=>row.identity==identity);
     if(identity.Length==0||identity.Length>200||profile==null) throw new InvalidOperationException("Choose a player from the online or known player list.");
     // Matching is by account, so every character of that account currently wearing a costume is
     // affected.

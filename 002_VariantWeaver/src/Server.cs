@@ -94,7 +94,7 @@ public sealed partial class Server : IGraphHost, IGraphCooldownBypass
         return allowedCharacter != ZDOID.None && CostumeCharacter(peer) == allowedCharacter;
     }
 
-    private List<PlayerProfile> AdminProfiles()
+    private List<VariantWeaver.Core.PlayerProfile> AdminProfiles()
     {
         string now = DateTime.UtcNow.ToString("u");
         return PlayerProfiles.Build(World, People().Select(person => new OnlinePlayerProfile
@@ -126,7 +126,7 @@ public sealed partial class Server : IGraphHost, IGraphCooldownBypass
         rate[peer] = Now;
         // The id may match either the stored record identity or the live identity, so notes work
         // for both online and offline players.
-        PlayerProfile profile = AdminProfiles().FirstOrDefault(candidate =>
+        VariantWeaver.Core.PlayerProfile profile = AdminProfiles().FirstOrDefault(candidate =>
             candidate.recordIdentity == packet.id || candidate.identity == packet.id);
         if (profile == null || string.IsNullOrEmpty(packet.id))
             throw new InvalidOperationException("That player is no longer in the known player list. Refresh and retry.");

@@ -23,6 +23,63 @@ namespace VariantWeaver
         internal readonly Dictionary<string, string> files = new Dictionary<string, string>();
     }
 
+    /// <summary>
+    /// The content workshop's readiness check: every authored record in the world, with its
+    /// broken links and the items and creatures this server does not have.
+    /// </summary>
+    internal static class ContentReadiness
+    {
+        internal static List<ContentIssue> Review(WorldData world, Func<string, bool> hasItem, Func<string, bool> hasPrefab)
+        {
+            var issues = new List<ContentIssue>();
+            // Drafts come first, so a draft is checked in place of its published graph.
+            var graphs = world.drafts.Concat(world.graphs).GroupBy(graph => graph.id).Select(group => group.First()).ToList();
+            var all = new ContentPackage { graphs = graphs, npcs = world.npcs, zones = world.zones, spawners = world.spawners, chests = world.chests, kits = world.kits,
+                warps = world.warps, warpPortals = world.warpPortals, decorations = world.decorations, lightPresets = world.lightPresets, cameraCues = world.cameraCues,
+                audioTracks = world.audioTracks, mediaAssets = world.mediaAssets, costumeRewards = world.costumeRewards, propHunts = world.propHunts,
+                customEvents = world.customEvents, objectGroups = world.objectGroups };
+            var rows = ContentPackages.Records(all).Where(row => row.value != null).ToList();
+            var known = new HashSet<string>(rows.Select(row => row.kind + ":" + row.Id));
+            foreach (var row in rows)
+            {
+                void Add(bool error, string message) => issues.Add(new ContentIssue { error = error, kind = row.kind, id = row.Id, name = row.Name, message = message });
+                if (row.value is Graph graph)
+                {
+                    foreach (var issue in GraphIssues.Review(graph, world, hasItem, hasPrefab)) Add(issue.error, issue.message);
+                    continue;
+                }
+                foreach (var (kind, id) in ContentPackages.Dependencies(row, graphs))
+                    if (!string.IsNullOrEmpty(id) && !GraphParameters.IsToken(id) && !known.Contains(kind + ":" + id)) Add(true, "Links to a missing " + kind.ToLowerInvariant() + ": " + id);
+                foreach (string item in Items(row).Where(item => item != "" && !GraphParameters.IsToken(item)).Distinct())
+                    if (!hasItem(item)) Add(true, "Item not available on this server: " + item);
+                if (row.value is Spawner spawner && !hasPrefab(spawner.prefab)) Add(true, "Creature not available on this server: " + spawner.prefab);
+            }
+            // Things to fix are listed before notes.
+            return issues.OrderByDescending(issue => issue.error).ToList();
+        }
+
+        /// <summary>Item prefabs a record hands out, asks for or wears.</summary>
+        internal static IEnumerable<string> Items(ContentRecord record)
+        {
+            switch (record.value)
+            {
+                case Graph graph:
+                    foreach (var n in graph.nodes.Where(n => n != null))
+                    {
+                        if (new[] { "HasItem", "GiveItem", "TakeItem", "Trade", "HasRecipe" }.Contains(n.kind)) yield return n.reference ?? "";
+                        if (n.kind == "Trade") yield return n.key ?? "";
+                        if (n.kind == "GiveQuest") yield return n.objectiveItem ?? "";
+                        foreach (var objective in n.questObjectives.Where(value => value.kind == "Item")) yield return objective.reference ?? "";
+                        foreach (var requirement in n.optionRequirements.Where(value => value.kind == "Item")) yield return requirement.key ?? "";
+                    }
+                    break;
+                case Kit kit: foreach (var item in kit.items) yield return item.prefab ?? ""; break;
+                case EventChest chest: if (chest.locked) yield return chest.keyItem ?? ""; break;
+                case Npc npc: foreach (string item in new[] { npc.helmet, npc.chest, npc.legs, npc.cape, npc.left, npc.right }) yield return item ?? ""; break;
+            }
+        }
+    }
+
     internal static class ContentPackageArchive
     {
         internal static void Write(string path, ContentPackage content, string metadata,

@@ -1,0 +1,249 @@
+// GameHost: plays the host's part (the game on a listen server, with BepInEx) for the plug-in, in text mode.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Text;
+using BepInEx;
+using BepInEx.Bootstrap;
+using BepInEx.Logging;
+using UnityEngine;
+using VariantWeaver;
+using Object = UnityEngine.Object;
+
+namespace GameHost
+{
+    /// <summary>
+    /// One game session in this process: BepInEx folders under WorkDir, the plug-in loaded as BepInEx does,
+    /// a listen-server world (ZNet, ZDOMan, ZNetScene, ObjectDB, one local Player who owns it), and frames.
+    /// Unity state is static: one Host at a time per process; Dispose tears it down.
+    /// </summary>
+    public sealed class Host : IDisposable
+    {
+        public const float FrameSeconds = 1f / 30f;
+        public string WorkDir { get; private set; }
+        public string PlayerName { get; set; } = "Host";
+        public long PlayerId { get; set; } = 1001;
+        public Plugin Plugin { get; private set; }
+        public Player LocalPlayer { get; private set; }
+        /// <summary>Every line the plug-in logged, as "[Level:Source] text".</summary>
+        public List<string> Log { get; } = new List<string>();
+        /// <summary>Error lines: the plug-in's log at Error/Fatal, and Unity's Debug.LogError/LogException.</summary>
+        public List<string> Errors { get; } = new List<string>();
+        public List<string> LastScreen { get; private set; } = new List<string>();
+        readonly Action<string> output;
+        GameObject prefabRoot;
+        TextWriter originalError;
+
+        public Host(Action<string> output = null) { this.output = output ?? System.Console.WriteLine; }
+
+        public static Host Start(string workDir = null, Action<string> output = null)
+        {
+            var host = new Host(output);
+            host.Load(workDir);
+            return host;
+        }
+
+        /// <summary>BepInEx loads plug-ins before the world exists, so the plug-in's patches are in place when the world's Awake methods run.</summary>
+        public void Load(string workDir)
+        {
+            WorkDir = Path.GetFullPath(workDir ?? Directory.CreateTempSubdirectory("gamehost-").FullName);
+            originalError = System.Console.Error;
+            System.Console.SetError(new LineWriter(originalError, line => { lock (Errors) Errors.Add(line); }));
+            BepInEx.Logging.Logger.LogWritten += OnLog;
+            Paths.SetRoot(WorkDir);
+            var meta = (BepInPlugin)Attribute.GetCustomAttribute(typeof(Plugin), typeof(BepInPlugin));
+            Chainloader.PluginInfos[meta.GUID] = new PluginInfo { Metadata = meta };
+            Plugin = new GameObject("BepInEx_Manager").AddComponent<Plugin>();
+            CreateWorld();
+        }
+
+        void OnLog(LogLevel level, string source, string text)
+        {
+            string line = "[" + level + ":" + source + "] " + text;
+            lock (Log) Log.Add(line);
+            if ((level & (LogLevel.Error | LogLevel.Fatal)) != 0) lock (Errors) Errors.Add(line);
+        }
+
+        void CreateWorld()
+        {
+            prefabRoot = new GameObject("Prefabs");
+            prefabRoot.SetActive(false);
+            var main = new GameObject("_GameMain");
+            PlayerProfile.s_directory = Path.Combine(WorkDir, "characters");
+            main.AddComponent<Game>().m_playerProfile = new PlayerProfile(PlayerName);
+            main.AddComponent<ZoneSystem>();
+            main.AddComponent<EnvMan>();
+            main.AddComponent<MessageHud>();
+            CreateNetwork(main);
+            var db = Inactive("_ObjectDB").AddComponent<ObjectDB>();
+            db.m_items.AddRange(new[]
+            {
+                Item("Coins", "$item_coins", ItemDrop.ItemData.ItemType.Material, 999, 0f),
+                Item("Wood", "$item_wood", ItemDrop.ItemData.ItemType.Material, 50, 2f),
+                Item("SwordBronze", "$item_sword_bronze", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1, 0.8f),
+                Item("CrossbowArbalest", "$item_crossbow_arbalest", ItemDrop.ItemData.ItemType.Bow, 1, 3f),
+                Item("CryptKey", "$item_cryptkey", ItemDrop.ItemData.ItemType.Misc, 1, 0.1f),
+                Item("Club", "$item_club", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1, 2f),
+            });
+            db.gameObject.SetActive(true);
+            var scene = Inactive("_NetScene").AddComponent<ZNetScene>();
+            scene.m_prefabs.Add(Creature("Player", true));
+            scene.m_prefabs.Add(Creature("Troll", false));
+            scene.m_prefabs.Add(Piece("piece_chest_wood", "$piece_chestwood", true));
+            scene.m_prefabs.Add(Piece("portal_wood", "$piece_portal", false));
+            scene.m_prefabs.Add(Piece("sign", "$piece_sign", false));
+            scene.m_prefabs.AddRange(db.m_items);
+            scene.gameObject.SetActive(true);
+            SpawnLocalPlayer();
+        }
+
+        /// <summary>The session: this process is the server of a listen server; the local player is peer 0.</summary>
+        void CreateNetwork(GameObject main)
+        {
+            var net = main.AddComponent<ZNet>();
+            net.m_isServer = true;
+            net.m_worldName = "GameHostWorld";
+            net.m_worldUID = 424242L;
+        }
+
+        void SpawnLocalPlayer()
+        {
+            var prefab = ZNetScene.instance.GetPrefab("Player");
+            LocalPlayer = Object.Instantiate(prefab, new Vector3(0f, 32f, 0f), Quaternion.identity).GetComponent<Player>();
+            LocalPlayer.SetLocalPlayer();
+            LocalPlayer.SetPlayerID(PlayerId, PlayerName);
+            Game.instance.m_playerProfile.SavePlayerData(LocalPlayer);
+            LocalPlayer.OnSpawned(false);
+        }
+
+        static GameObject Inactive(string name) { var go = new GameObject(name); go.SetActive(false); return go; }
+
+        GameObject Prefab(string name, params Type[] components)
+        {
+            var go = new GameObject(name);
+            go.transform.SetParent(prefabRoot.transform, false);
+            go.AddComponent<ZNetView>().m_persistent = true;
+            foreach (var type in components) go.AddComponent(type);
+            return go;
+        }
+
+        GameObject Item(string name, string label, ItemDrop.ItemData.ItemType type, int stack, float weight)
+        {
+            var go = Prefab(name, typeof(ZSyncTransform), typeof(Rigidbody), typeof(BoxCollider));
+            var drop = go.AddComponent<ItemDrop>();
+            var shared = drop.m_itemData.m_shared;
+            shared.m_name = label; shared.m_description = label + "_description"; shared.m_itemType = type;
+            shared.m_maxStackSize = stack; shared.m_weight = weight; shared.m_questItem = name == "CryptKey";
+            drop.m_itemData.m_dropPrefab = go;
+            return go;
+        }
+
+        GameObject Creature(string name, bool player)
+        {
+            var go = Prefab(name, typeof(ZSyncTransform), typeof(ZSyncAnimation), typeof(Rigidbody), typeof(CapsuleCollider), typeof(VisEquipment), typeof(FootStep));
+            if (player)
+            {
+                go.AddComponent<Player>().m_name = "Human";
+                go.AddComponent<PlayerController>();
+                go.GetComponent<VisEquipment>().m_isPlayer = true;
+            }
+            else
+            {
+                var troll = go.AddComponent<Humanoid>();
+                troll.m_name = "$enemy_troll"; troll.m_faction = Character.Faction.ForestMonsters; troll.m_health = 600f;
+                go.AddComponent<MonsterAI>();
+                go.AddComponent<CharacterDrop>();
+            }
+            var visual = new GameObject("Visual");
+            visual.transform.SetParent(go.transform, false);
+            visual.AddComponent<CharacterAnimEvent>();
+            return go;
+        }
+
+        GameObject Piece(string name, string label, bool chest)
+        {
+            var go = Prefab(name, typeof(WearNTear), typeof(BoxCollider));
+            go.AddComponent<Piece>().m_name = label;
+            if (chest) { var c = go.AddComponent<Container>(); c.m_name = label; c.m_width = 5; c.m_height = 2; }
+            var model = new GameObject("New");
+            model.transform.SetParent(go.transform, false);
+            model.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = name };
+            model.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Custom/Piece")) { name = name + "_mat" };
+            return go;
+        }
+
+        /// <summary>One frame: Time advances, Update/LateUpdate/coroutines, then OnGUI (Layout, the key's KeyDown if any, Repaint).</summary>
+        public void Frame(KeyCode key = KeyCode.None)
+        {
+            if (key != KeyCode.None) Input.Press(key);
+            EngineHost.Frame(FrameSeconds);
+            GuiRecorder.BeginFrame(EventType.Layout);
+            EngineHost.Send("OnGUI");
+            if (key != KeyCode.None)
+            {
+                GuiRecorder.BeginFrame(EventType.KeyDown);
+                Event.current.keyCode = key;
+                EngineHost.Send("OnGUI");
+            }
+            GuiRecorder.BeginFrame(EventType.Repaint);
+            EngineHost.Send("OnGUI");
+            var screen = new List<string>(GuiRecorder.Lines);
+            screen.AddRange(GuiRecorder.CanvasLines());
+            LastScreen = screen;
+        }
+
+        public void Frames(int n) { for (int i = 0; i < n; i++) Frame(); }
+
+        /// <summary>What OnGUI drew in the last frame, then the canvas texts; requests not yet answered are noted.</summary>
+        public List<string> Screen()
+        {
+            var lines = new List<string>(LastScreen);
+            foreach (var p in GuiRecorder.Pending) lines.Add("(pending: " + p + ")");
+            return lines;
+        }
+
+        /// <summary>Runs one command line; returns false on quit. key/click/type run one frame after queuing their input.</summary>
+        public bool Run(string line)
+        {
+            line = line?.Trim() ?? "";
+            if (line.Length == 0 || line.StartsWith("#")) return true;
+            int space = line.IndexOf(' ');
+            string cmd = (space < 0 ? line : line.Substring(0, space)).ToLowerInvariant();
+            string arg = space < 0 ? "" : line.Substring(space + 1).Trim();
+            switch (cmd)
+            {
+                case "frames": Frames(arg.Length == 0 ? 1 : int.Parse(arg, CultureInfo.InvariantCulture)); break;
+                case "key": Frame(Enum.Parse<KeyCode>(arg, true)); break;
+                case "click": GuiRecorder.Click(arg); Frame(); break;
+                case "type": GuiRecorder.Type(arg); Frame(); break;
+                case "screen": foreach (var s in Screen()) output(s); break;
+                case "quit": return false;
+                default: output("Unknown command: " + line + " (frames N, key KEY, click TEXT, type TEXT, screen, quit)"); break;
+            }
+            return true;
+        }
+
+        /// <summary>Destroys every object (the plug-in's OnDestroy saves and removes its patches) and restores the console.</summary>
+        public void Dispose()
+        {
+            foreach (var go in GameObject.All()) if (go && go.transform.parent == null) Object.Destroy(go);
+            BepInEx.Logging.Logger.LogWritten -= OnLog;
+            if (originalError != null) { System.Console.Error.Flush(); System.Console.SetError(originalError); originalError = null; }
+            Chainloader.PluginInfos.Clear();
+        }
+
+        sealed class LineWriter : TextWriter
+        {
+            readonly TextWriter inner; readonly Action<string> onLine; readonly StringBuilder line = new StringBuilder();
+            public LineWriter(TextWriter inner, Action<string> onLine) { this.inner = inner; this.onLine = onLine; }
+            public override Encoding Encoding => inner.Encoding;
+            public override void Write(char value)
+            {
+                inner.Write(value);
+                if (value == '\n') { onLine(line.ToString().TrimEnd('\r')); line.Clear(); } else line.Append(value);
+            }
+            public override void Flush() => inner.Flush();
+        }
+    }
+}
