@@ -41,5 +41,10 @@ namespace VariantWeaver.Core
         /// Drops node ids whose nodes were deleted.
         /// </summary>
         public static void RemoveMissing(Graph graph) { foreach (var section in graph.sections) section.nodeIds.RemoveAll(id => graph.Find(id) == null); }
+        /// <summary>
+        /// Moves the nodes into the section, out of every other one (a node belongs to one section).
+        /// A null section only takes them out.
+        /// </summary>
+        public static void Assign(Graph graph, GraphSection section, IEnumerable<string> nodeIds) { var ids = nodeIds.Where(id => graph.Find(id) != null).Distinct().ToList(); foreach (var other in graph.sections) other.nodeIds.RemoveAll(ids.Contains); section?.nodeIds.AddRange(ids); }
     }
 }

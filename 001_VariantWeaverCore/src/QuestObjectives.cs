@@ -74,6 +74,17 @@ namespace VariantWeaver.Core
         }
 
         /// <summary>
+        /// One display line: a tick when done, the label (or item name, "Visit NPC", "Clear
+        /// encounter"), held / needed for items, and "(optional)".
+        /// </summary>
+        public static string Progress(QuestObjective objective, IReadOnlyCollection<string> completed, Func<string, int> available, Func<string, string> itemName)
+        {
+            bool done = completed.Contains(objective.id);
+            string label = objective.label != "" ? objective.label : objective.kind == "Item" ? itemName(objective.reference) : objective.kind == "Npc" ? "Visit NPC" : "Clear encounter";
+            return (done ? "✓ " : "") + label + (objective.kind != "Item" ? "" : ": " + (done ? objective.count : Math.Min(objective.count, Math.Max(0, available(objective.reference)))) + " / " + objective.count) + (objective.optional ? " (optional)" : "");
+        }
+
+        /// <summary>
         /// True only for an active quest whose current stage has objectives, every required
         /// non-item objective done, and every unfinished required item total held.
         /// </summary>

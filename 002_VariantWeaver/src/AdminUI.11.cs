@@ -96,7 +96,7 @@ namespace VariantWeaver
                 GUILayout.Label(rows.Length == 0 ? "Nothing saved yet. Create one above." : "No matches. Change the search or filter.", small);
             EndPanel();
         }
-        private void DrawEntityDependencies(string kind, string id, IEnumerable<(string graph, string node)> outgoing = null)
+        private void DrawEntityDependencies(string kind, string id, params IEnumerable<(string graph, string node)> outgoing)
         {
             if (!p.ShowDependencies.Value) return;
             // Links with an empty graph id are dropped, and a null outgoing list counts as having

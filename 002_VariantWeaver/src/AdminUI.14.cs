@@ -167,7 +167,7 @@ public sealed partial class AdminUI
         var source = bindTarget != "" ? bindTarget : p.View.world.npcs.Find(n => n.graph == graph.id)?.id
             ?? p.View.world.zones.Find(z => new[] { z.enter, z.exit, z.stay, z.first, z.last }.Contains(graph.id))?.id ?? "preview";
         previewRequestId = Id.New();
-        p.Net.Request(new Packet { op = "previewState", json = Transport.Json(graph, indented: false), a = source, token = previewRequestId });
+        p.Net.Request(new Packet { op = "previewState", json = Transport.Json(graph, false), a = source, token = previewRequestId });
     }
     public void LoadPreview(string json, string requestId = "")
     {
@@ -431,9 +431,9 @@ public sealed partial class AdminUI
             // Aligning needs at least two nodes.
             GUI.enabled = enabled && count > 1;
             if (GUILayout.Button("Align row", GUILayout.Width(TextButtonWidth("Align row", 75))))
-            { Remember(); GraphEditing.Align(SelectedGraphNodes(), row: true); SaveNodeLayout(); }
+            { Remember(); GraphEditing.Align(SelectedGraphNodes(), horizontal: true); SaveNodeLayout(); }
             if (GUILayout.Button("Align column", GUILayout.Width(TextButtonWidth("Align column", 90))))
-            { Remember(); GraphEditing.Align(SelectedGraphNodes(), row: false); SaveNodeLayout(); }
+            { Remember(); GraphEditing.Align(SelectedGraphNodes(), horizontal: false); SaveNodeLayout(); }
             GUI.enabled = enabled;
         }
         GUILayout.EndHorizontal();

@@ -282,7 +282,7 @@ namespace VariantWeaver
             style.normal.background = ThemedTexture(Theme.Background, Theme.Border, 4); style.border = new RectOffset(5, 5, 5, 5); style.padding = new RectOffset(1, 1, 1, 1); style.margin = new RectOffset(3, 3, 3, 3); style.overflow = new RectOffset(); style.contentOffset = Vector2.zero;
             if (vertical) { style.fixedWidth = 14f; style.fixedHeight = 0f; } else { style.fixedHeight = 14f; style.fixedWidth = 0f; }
         }
-        void SetThumb(GUIStyle style, bool vertical, bool scrollbar)
+        void SetThumb(GUIStyle style, bool vertical, bool scrollbar = false)
         {
             style.normal.background = ThemedTexture(Theme.Border, Theme.Border, 4); style.hover.background = ThemedTexture(Theme.Accent, Theme.Accent, 4); style.active.background = style.hover.background;
             style.border = new RectOffset(5, 5, 5, 5); style.padding = new RectOffset(); style.margin = new RectOffset(); style.overflow = new RectOffset(); style.contentOffset = Vector2.zero;
@@ -298,12 +298,12 @@ namespace VariantWeaver
         {
             GUILayout.EndVertical();
         }
-        bool Section(string key, string text, bool defaultOpen = true, string summary = "")
+        bool Section(string key, string text, bool expanded = true, string summary = "")
         {
             // Stored states are read from disk only once, on first use, even if remembering
             // sections is off.
             LoadSections();
-            bool open = sectionStates.TryGetValue(key, out bool stored) ? stored : defaultOpen;
+            bool open = sectionStates.TryGetValue(key, out bool stored) ? stored : expanded;
             string heading = (open ? "▾  " : "▸  ") + text + (summary != "" ? "  ·  " + summary : "");
             float height = TextButtonHeight(heading, MenuContentWidth, 34f, sectionStyle);
             if (GUILayout.Button(heading, sectionStyle, GUILayout.MinWidth(0f), GUILayout.MinHeight(height)))

@@ -109,7 +109,7 @@ public sealed partial class AdminUI
         GUILayout.BeginHorizontal();
         Button("Apply hex colour", () =>
         {
-            if (!LightColors.TryParseHex(lightHexText, out var parsed))
+            if (!LightColors.TryHex(lightHexText, out var parsed))
             {
                 lightHexError = "Enter six hexadecimal channel digits, for example #A066D8.";
                 return;

@@ -189,12 +189,19 @@ namespace VariantWeaver {
       chestRewardLeave = new GUIStyle(tradeButton) { fontSize = chestRewardFont + 2, padding = new(8, 8, 4, 4) };
     }
 
+    // A reward row holds the 52 px icon, the name and chance lines from x 78, and the amount column at the right.
+    float RewardAmountWidth(V.ItemAmount item, GUIStyle amountStyle) => Mathf.Max(48, amountStyle.CalcSize(new GUIContent("× " + item.amount)).x);
+    float AmountColumnWidth(V.ItemAmount item, GUIStyle amountStyle) => RewardAmountWidth(item, amountStyle);
+    float RewardTextWidth(float rowWidth, float amountWidth) => Mathf.Max(60, rowWidth - 78 - amountWidth - 28);
+    float RewardItemHeight(V.ItemAmount item, float rowWidth, GUIStyle label, GUIStyle small, GUIStyle amountStyle) =>
+      Mathf.Max(76, label.CalcHeight(new GUIContent(TradeName(item.prefab)), RewardTextWidth(rowWidth, RewardAmountWidth(item, amountStyle))) + 19 + Mathf.Max(24, small.lineHeight) + 12);
+
     int DrawChestReward(float width, float height) {
       ChestRewardStyles();
       var label = chestRewardLabel;
       var small = chestRewardHint;
       var amountStyle = chestRewardAmount;
-      var rewardItems = Dialogue.chestReward?.items ?? Array.Empty<V.ItemAmount>();
+      var rewardItems = Dialogue.chestReward?.items ?? new System.Collections.Generic.List<V.ItemAmount>();
       GUI.Label(new Rect(28, 110, width - 56, 26), "REWARD ITEMS", small);
       bool hadRandomItems = rewardItems.Any(item => item != null && item.chance < 100);
       GUI.Label(new Rect(28, 142, width - 56, 44), hadRandomItems ? "Each item rolls separately when you claim." : "Claim the items below. Make room in your inventory first.", label);

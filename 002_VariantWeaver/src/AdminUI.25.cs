@@ -355,5 +355,132 @@ namespace VariantWeaver
         }
 
         private string TestScenariosPath => Path.Combine(Paths.ConfigPath, "WeaverEditor", "editor", "test-scenarios.json");
+
+        // Test scenarios are kept on this PC only. A chosen scenario replaces the copied inventory
+        // and progress when a preview starts.
+        void LoadTestScenarios()
+        {
+            if (testScenariosLoaded) return;
+            testScenariosLoaded = true; testScenarioLoadFailed = false; testScenarios.Clear();
+            try
+            {
+                var file = new FileInfo(TestScenariosPath); if (!file.Exists) return;
+                if (file.Length > MaximumScenarioFileBytes) throw new InvalidOperationException("The local scenario file is too large.");
+                var loaded = Transport.Parse<System.Collections.Generic.List<EditorTestScenario>>(File.ReadAllText(file.FullName)) ?? new System.Collections.Generic.List<EditorTestScenario>();
+                if (loaded.Count > EditorTestScenarios.MaximumScenarios) throw new InvalidOperationException("Keep at most 64 saved test scenarios.");
+                loaded.ForEach(CheckTestScenario);
+                if (loaded.Select(scenario => scenario.id).Distinct().Count() != loaded.Count) throw new InvalidOperationException("Saved test scenarios have duplicate IDs.");
+                testScenarios.AddRange(loaded);
+            }
+            catch (Exception error) { testScenarioLoadFailed = true; p.Status = "Could not load local test scenarios: " + error.Message + " The file was kept."; }
+        }
+        void CheckTestScenario(EditorTestScenario scenario)
+        {
+            EditorTestScenarios.Validate(scenario);
+            if (ContentTransfer.ByteCount(Transport.Json(scenario)) > MaximumScenarioBytes) throw new InvalidOperationException("Keep each test scenario below 64 KB.");
+        }
+        bool StoreTestScenario(EditorTestScenario scenario, bool remove = false)
+        {
+            if (testScenarioLoadFailed) { p.Status = "Fix or move the existing local scenario file, then reload it first."; return false; }
+            try
+            {
+                if (!remove) CheckTestScenario(scenario);
+                var list = testScenarios.Where(value => value.id != scenario.id).ToList();
+                if (!remove && list.Count >= EditorTestScenarios.MaximumScenarios) throw new InvalidOperationException("The local scenario library is full.");
+                int index = testScenarios.FindIndex(value => value.id == scenario.id);
+                if (!remove) list.Insert(index < 0 ? list.Count : index, Copy(scenario));
+                // A side file replaces the real one, so an interrupted write never leaves half a file.
+                Directory.CreateDirectory(Path.GetDirectoryName(TestScenariosPath)); string temporary = TestScenariosPath + ".tmp";
+                File.WriteAllText(temporary, Transport.Json(list, true));
+                if (File.Exists(TestScenariosPath)) File.Replace(temporary, TestScenariosPath, null); else File.Move(temporary, TestScenariosPath);
+                testScenarios.Clear(); testScenarios.AddRange(list);
+                if (!remove) p.Status = "Test scenario saved on this PC. It is never sent to the server.";
+                return true;
+            }
+            catch (Exception error) { p.Status = "Check the test scenario first: " + error.Message; return false; }
+        }
+        void DrawTestScenarioSelector()
+        {
+            LoadTestScenarios();
+            GUILayout.Label("Preview scenario", heading);
+            Pick("Test scenario", pendingTestScenario?.id ?? "", id => pendingTestScenario = testScenarios.Find(value => value.id == id),
+                new[] { ("", "Copied progress and inventory") }.Concat(testScenarios.Select(value => (value.id, value.name))));
+            ActionButtons(index => index != 1 || pendingTestScenario != null,
+                ("New scenario", () => { testScenarioDraft = new EditorTestScenario(); testScenarioEditorOpen = true; }),
+                ("Edit scenario", () => { testScenarioDraft = Copy(pendingTestScenario); testScenarioEditorOpen = true; }),
+                ("Reload scenarios", () => { testScenariosLoaded = false; pendingTestScenario = null; }));
+            if (testScenarioEditorOpen && testScenarioDraft != null) DrawTestScenarioEditor(testScenarioDraft);
+        }
+        void DrawTestScenarioEditor(EditorTestScenario scenario)
+        {
+            BeginPanel();
+            scenario.name = Field("Scenario name", scenario.name);
+            scenario.rewardsFit = MenuToggle(scenario.rewardsFit, "Rewards fit in inventory");
+            scenario.teleportAllowed = MenuToggle(scenario.teleportAllowed, "Travel is allowed");
+            testScenarioScroll = GUILayout.BeginScrollView(testScenarioScroll, GUILayout.Height(150));
+            foreach (var row in scenario.items.ToArray()) TestScenarioRow("Item · " + row.Key + " × " + row.Value, () => scenario.items.Remove(row.Key));
+            foreach (var row in scenario.skills.ToArray()) TestScenarioRow("Skill · " + row.Key + " · " + row.Value.ToString("0.#"), () => scenario.skills.Remove(row.Key));
+            foreach (var row in scenario.keys.ToArray()) TestScenarioRow("Key · " + row.Key + " × " + row.Value, () => scenario.keys.Remove(row.Key));
+            foreach (var quest in scenario.quests.ToArray()) TestScenarioRow("Quest · " + quest.name + " · " + quest.state + " · stage " + quest.stage, () => scenario.quests.Remove(quest));
+            foreach (var role in scenario.roles.ToArray()) TestScenarioRow("Role · " + role, () => scenario.roles.Remove(role));
+            GUILayout.EndScrollView();
+            // One amount serves as item count, skill level and key count.
+            testAmount = Number("Amount or level", testAmount);
+            ItemPicker("Item", testItem, value => testItem = value);
+            testSkill = Field("Skill", testSkill);
+            testKey = Field("Personal key", testKey);
+            Pick("Quest", testQuest, value => testQuest = value, p.View.world.graphs.SelectMany(g => g.nodes).Where(n => n.kind == "GiveQuest" && n.key != "").GroupBy(n => n.key).Select(g => (g.Key, g.First().text)));
+            var chosen = scenario.quests.Find(quest => quest.key == testQuest);
+            if (chosen != null)
+            {
+                Pick("Quest state", chosen.state, value => chosen.state = value, ("active", "Active"), ("complete", "Complete"), ("expired", "Expired"), ("cooldown", "Cooldown"), ("reset", "Reset"));
+                chosen.stage = Mathf.Clamp((int)Number("Quest stage", chosen.stage), 1, 17);
+            }
+            Pick("Add role", "", role => { if (!scenario.roles.Contains(role)) scenario.roles.Add(role); }, p.View.world.roles.Where(r => r.name != "Admin").Select(r => (r.name, r.name)));
+            ActionButtons(("Set item", () => { if (testItem != "") scenario.items[testItem] = Mathf.Clamp((int)testAmount, 0, 100000); }),
+                ("Set skill", () => { if (testSkill.Trim() != "") scenario.skills[testSkill.Trim()] = Mathf.Clamp(testAmount, 0, 100); }),
+                ("Set key", () => { if (EditorTestScenarios.ValidKey(testKey)) scenario.keys[testKey] = Mathf.Clamp((int)testAmount, 0, 100000); else p.Status = "Check the item counts, skill levels, personal keys and non-admin roles."; }),
+                ("Add quest", () =>
+                {
+                    var start = p.View.world.graphs.SelectMany(g => g.nodes).FirstOrDefault(n => n.kind == "GiveQuest" && n.key == testQuest);
+                    if (start != null && chosen == null) scenario.quests.Add(new EditorTestQuest { key = start.key, name = start.text, instruction = start.reference, objectives = start.questObjectives.Select(o => o.Copy()).ToList() });
+                }));
+            ActionButtons(("Save scenario", () => { if (StoreTestScenario(scenario)) { pendingTestScenario = testScenarios.Find(value => value.id == scenario.id); testScenarioEditorOpen = false; } }),
+                ("Close", () => { testScenarioEditorOpen = false; testScenarioDraft = null; }));
+            if (testScenarios.Any(value => value.id == scenario.id))
+                ConfirmButton("Delete scenario", () => { if (StoreTestScenario(scenario, true)) { if (pendingTestScenario?.id == scenario.id) pendingTestScenario = null; testScenarioEditorOpen = false; testScenarioDraft = null; } });
+            EndPanel();
+        }
+        void TestScenarioRow(string text, Action remove)
+        {
+            GUILayout.BeginHorizontal(); GUILayout.Label(text, small);
+            if (GUILayout.Button("×", iconButtonStyle, GUILayout.Width(28))) remove();
+            GUILayout.EndHorizontal();
+        }
+        // Checked before a preview is requested, so a broken scenario never half-applies.
+        bool PrepareTestScenario()
+        {
+            if (pendingTestScenario == null) return true;
+            try { CheckTestScenario(pendingTestScenario); return true; }
+            catch (Exception error) { p.Status = "Check the test scenario first: " + error.Message; return false; }
+        }
+        void ApplyTestScenario(PreviewSeed seed)
+        {
+            previewScenarioPlayer = seed.player;
+            if (pendingTestScenario != null) EditorTestScenarios.Apply(pendingTestScenario, preview, seed.player);
+        }
+        void DrawPreviewScenarioSave()
+        {
+            GUILayout.Label(pendingTestScenario == null ? "Copied progress and inventory" : "Test scenario: " + pendingTestScenario.name, small);
+            if (!GUILayout.Button("Save as test scenario", GUILayout.Width(TextButtonWidth("Save as test scenario", 160)))) return;
+            LoadTestScenarios();
+            try { var captured = EditorTestScenarios.Capture(preview, previewScenarioPlayer, pendingTestScenario?.name ?? "Preview " + DateTime.Now.ToString("yyyy-MM-dd HH:mm")); if (StoreTestScenario(captured)) pendingTestScenario = testScenarios.Find(value => value.id == captured.id); }
+            catch (Exception error) { p.Status = "Check the test scenario first: " + error.Message; }
+        }
+        void ResetTestScenarioUI()
+        {
+            testScenarioEditorOpen = false; testScenarioDraft = pendingTestScenario = null; testScenarioScroll = Vector2.zero;
+            previewScenarioPlayer = testItem = testSkill = testKey = testQuest = ""; testAmount = 1f;
+        }
     }
 }

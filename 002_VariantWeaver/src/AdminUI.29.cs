@@ -110,6 +110,8 @@ public sealed partial class AdminUI
         var listRect = new Rect(body.x, body.y, listWidth, body.height);
         var rowWidth = listWidth - 20;
         var titleHeight = Mathf.Max(28, inventoryLabel.lineHeight + inventoryLabel.padding.vertical + 2);
+        // A row fits the title, the wrapped location below it and the 43 px icon.
+        float RowHeight(InventoryEntry entry) => Mathf.Max(76, titleHeight + 18 + inventoryMuted.CalcHeight(new GUIContent(entry.location), rowWidth - 77));
         // The content height adds up the same per-entry heights as the loop below, skipping nulls,
         // so the scrollbar matches what is drawn.
         var contentHeight = entries.Where(entry => entry != null).Sum(RowHeight);

@@ -16,7 +16,7 @@ namespace VariantWeaver;
 
 public sealed partial class AdminUI
 {
-    int EqualColumnTabs(int selected, string[] labels, int maximumColumns = 4,
+    int EqualColumnTabs(int selected, string[] labels, int maxPerRow = 4,
         float minimumHeight = 36f, Func<int, bool> allowed = null)
     {
         if (labels == null || labels.Length == 0) return selected;
@@ -44,7 +44,7 @@ public sealed partial class AdminUI
         // At least one column always, and never more than the caller's maximum or the number of
         // labels, so a short list does not leave empty cells.
         int columns = Mathf.Clamp(Mathf.FloorToInt((MenuContentWidth + 6f) /
-            (cellMinimum + 6f)), 1, Math.Min(maximumColumns, labels.Length));
+            (cellMinimum + 6f)), 1, Math.Min(maxPerRow, labels.Length));
         float cellWidth = (MenuContentWidth - 6f * (columns - 1)) / columns;
         // Every row uses the height of the tallest wrapped label at this cell width, so all cells
         // line up even when one label wraps to two lines.
@@ -203,7 +203,7 @@ public sealed partial class AdminUI
         GUILayout.EndHorizontal();
     }
 
-    void DrawPowerSwitches((string, bool, string)[] switches)
+    void DrawPowerSwitches(params (string, bool, string)[] switches)
     {
         // One column per 180 pixels of content, from 1 to 4; each toggle is 170 wide, leaving
         // about 10 pixels of gap.

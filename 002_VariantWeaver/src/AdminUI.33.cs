@@ -92,6 +92,14 @@ namespace VariantWeaver
             return replyIndex;
         }
 
+        // A reply row fits its number badge, the wrapped text and, when locked, the reason below it.
+        float ReplyRowHeight(float rowWidth, int i)
+        {
+            var reply = dialogueNode.choices[i]; string lock_ = ReplyLockReason(reply);
+            float textHeight = tradeLabel.CalcHeight(new GUIContent(reply.text), rowWidth - 74f);
+            return Mathf.Max(60f, textHeight + 24f + (lock_ != "" ? tradeSmall.CalcHeight(new GUIContent(lock_), rowWidth - 74f) + 8f : 0f));
+        }
+
         void DrawQuestDialogueCard(Rect area, QuestDialogueCard card)
         {
             if (card == null) return;
@@ -100,13 +108,13 @@ namespace VariantWeaver
             cardTitle.normal.textColor = Theme.Accent;
             float contentWidth = area.width - 42f, titleHeight = cardTitle.CalcHeight(new GUIContent(card.title), contentWidth);
             // Hidden objectives still appear once completed, so finished work stays listed.
-            var objectives = card.objectives.Where(o => o.visible || card.completed.Contains(o.id)).ToArray();
+            var objectives = card.objectives.Where(o => o.stage == card.stage || card.completed.Contains(o.id)).ToArray();
             var balance = QuestObjectives.ItemCounts(objectives, card.completed, TradeBalance);
             // Precomputes the whole card height with the same sizes and spacing used when drawing,
             // so the scroll view's content rect covers everything.
             float neededHeight = titleHeight + 66f + tradeLabel.CalcHeight(new GUIContent(card.instruction), contentWidth)
-                + objectives.Sum(o => Mathf.Max(38f, tradeSmall.CalcHeight(new GUIContent(QuestObjectives.Progress(o, card.completed, TradeBalance, p.ItemName)), contentWidth - 48f))) + (card.rewards.Count > 0 ? WireSegments : 0)
-                + card.rewards.Sum(r => Mathf.Max(36f, tradeSmall.CalcHeight(new GUIContent(r.amount.ToString() + " " + p.ItemName(r.prefab)), contentWidth - 46f)));
+                + objectives.Sum(o => Mathf.Max(38f, tradeSmall.CalcHeight(new GUIContent(QuestObjectives.Progress(o, card.completed, TradeBalance, TradeName)), contentWidth - 48f))) + (card.rewards.Count > 0 ? WireSegments : 0)
+                + card.rewards.Sum(r => Mathf.Max(36f, tradeSmall.CalcHeight(new GUIContent(r.amount.ToString() + " " + TradeName(r.prefab)), contentWidth - 46f)));
             questDetailsScroll = GUI.BeginScrollView(new Rect(area.x + 14f, area.y + 14f, area.width - 28f, area.height - 28f), questDetailsScroll, new Rect(0f, 0f, contentWidth, Mathf.Max(area.height - 28f, neededHeight)));
             GUI.Label(new Rect(0f, 0f, contentWidth, titleHeight), card.title, cardTitle);
             float y = titleHeight + 12f;
@@ -117,7 +125,7 @@ namespace VariantWeaver
             y += instructionHeight + 22f;
             foreach (var objective in objectives)
             {
-                string progress = QuestObjectives.Progress(objective, card.completed, TradeBalance, p.ItemName);
+                string progress = QuestObjectives.Progress(objective, card.completed, TradeBalance, TradeName);
                 float rowHeight = Mathf.Max(38f, tradeSmall.CalcHeight(new GUIContent(progress), contentWidth - 48f));
                 if (objective.kind == "Item") TradeIcon(new Rect(0f, y, 38f, 38f), objective.reference);
                 else DrawMenuGlyph(new Rect(0f, y, 38f, 38f), objective.kind == "Npc" ? "NPCs" : "Spawners");
@@ -131,7 +139,7 @@ namespace VariantWeaver
                 foreach (var reward in card.rewards)
                 {
                     TradeIcon(new Rect(0f, y, 36f, 36f), reward.prefab);
-                    string rewardText = reward.amount + " " + p.ItemName(reward.prefab);
+                    string rewardText = reward.amount + " " + TradeName(reward.prefab);
                     float rewardTextHeight = Mathf.Max(36f, tradeSmall.CalcHeight(new GUIContent(rewardText), contentWidth - 46f));
                     GUI.Label(new Rect(46f, y, contentWidth - 46f, rewardTextHeight), rewardText, tradeSmall);
                     y += rewardTextHeight + 12f;

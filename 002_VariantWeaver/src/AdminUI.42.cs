@@ -110,13 +110,13 @@ public sealed partial class AdminUI
         public void Dispose(){EndDrag();if(root)UnityEngine.Object.Destroy(root);}
         private static RectTransform Rect(string name,Transform parent){var obj=new GameObject(name,typeof(RectTransform));obj.transform.SetParent(parent,false);return obj.GetComponent<RectTransform>();}
         private static Image Image(string name,Transform parent){var image=Rect(name,parent).gameObject.AddComponent<Image>();image.raycastTarget=false;return image;}
-        private static Text Label(string name,Transform parent,bool bold=false){var text=Rect(name,parent).gameObject.AddComponent<Text>();text.raycastTarget=false;text.supportRichText=false;text.fontStyle=bold?FontStyle.Bold:FontStyle.Normal;text.horizontalOverflow=HorizontalWrapMode.Wrap;text.verticalOverflow=VerticalWrapMode.Truncate;return text;}
+        internal static Text Label(string name,Transform parent,bool bold=false){var text=Rect(name,parent).gameObject.AddComponent<Text>();text.raycastTarget=false;text.supportRichText=false;text.fontStyle=bold?FontStyle.Bold:FontStyle.Normal;text.horizontalOverflow=HorizontalWrapMode.Wrap;text.verticalOverflow=VerticalWrapMode.Truncate;return text;}
         /// <summary>
         /// Every element is anchored top-left with y measured downward, matching the layout numbers
         /// used above; negative widths become 0.
         /// </summary>
-        private static void Place(RectTransform rect,float x,float y,float width,float height){rect.pivot=rect.anchorMin=rect.anchorMax=new Vector2(0,1);rect.anchoredPosition=new Vector2(x,-y);rect.sizeDelta=new Vector2(Mathf.Max(0,width),height);}
-        private static void Stretch(RectTransform rect){rect.anchorMin=Vector2.zero;rect.anchorMax=Vector2.one;rect.offsetMin=rect.offsetMax=Vector2.zero;}
+        internal static void Place(RectTransform rect,float x,float y,float width,float height){rect.pivot=rect.anchorMin=rect.anchorMax=new Vector2(0,1);rect.anchoredPosition=new Vector2(x,-y);rect.sizeDelta=new Vector2(Mathf.Max(0,width),height);}
+        internal static void Stretch(RectTransform rect){rect.anchorMin=Vector2.zero;rect.anchorMax=Vector2.one;rect.offsetMin=rect.offsetMax=Vector2.zero;}
     }
     private sealed partial class TeleportConsentView {
         private AdminUI ui;GameObject root;RectTransform frame;Image shade,back,header,portal,top,bottom,left,right,timerBack,timerFill;
@@ -173,6 +173,8 @@ public sealed partial class AdminUI
         /// </summary>
         private static Button ActionButton(string text,Transform parent,UnityEngine.Events.UnityAction action,out Text label){var image=Image(text,parent,true);var button=image.gameObject.AddComponent<Button>();button.targetGraphic=image;button.navigation=new Navigation{mode=Navigation.Mode.None};button.onClick.AddListener(action);label=Label(text+" label",image.transform,true);Stretch(label.rectTransform);label.text=text;return button;}
         private static RectTransform Rect(string name,Transform parent){var obj=new GameObject(name,typeof(RectTransform));obj.transform.SetParent(parent,false);return obj.GetComponent<RectTransform>();}
+        private static Text Label(string name,Transform parent,bool bold=false)=>QuestTrackerView.Label(name,parent,bold);
+        private static void Place(RectTransform rect,float x,float y,float width,float height)=>QuestTrackerView.Place(rect,x,y,width,height);private static void Stretch(RectTransform rect)=>QuestTrackerView.Stretch(rect);
         private static Image Image(string name,Transform parent,bool raycast=false){var image=Rect(name,parent).gameObject.AddComponent<Image>();image.raycastTarget=raycast;return image;}
     }
 }

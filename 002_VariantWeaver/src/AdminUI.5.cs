@@ -256,7 +256,7 @@ namespace VariantWeaver
         /// </summary>
         int costumeScanFrame = -1;
 
-        readonly List<(Content, string)> costumeCatalog = new List<(Content, string)>();
+        readonly List<(Content content, string kind)> costumeCatalog = new List<(Content content, string kind)>();
 
         CostumeReward costumeRewardDraft = new CostumeReward();
 

@@ -439,6 +439,7 @@ namespace VariantWeaver
             bool vertical = BeginFieldRow(label, 144f)
                 ; value = GUILayout.TextField(value ?? "", GUILayout.MinWidth(0f)); EndFieldRow(vertical); return value;
         }
+        double Number(string label, double value, float labelWidth = 144f) => Number(label, (float)value, labelWidth);
         float Number(string label, float value, float labelWidth = 144f)
         {
             // Keys depend on call order through numberIndex, so adding or removing a Number call
@@ -495,7 +496,7 @@ namespace VariantWeaver
             float buttonWidth = Mathf.Min(MenuContentWidth, TextButtonWidth(label, 110f, null));
             if (GUILayout.Button(label, GUILayout.Width(buttonWidth), GUILayout.MinHeight(TextButtonHeight(label, buttonWidth, 34f, null)))) action();
         }
-        void Pick(string label, string value, Action<string> selected, IEnumerable<(string id, string name)> items)
+        void Pick(string label, string value, Action<string> selected, params IEnumerable<(string id, string name)> items)
         {
             // Materialises the sequence once, so lazy queries are not re-run by the lookup and the
             // picker.

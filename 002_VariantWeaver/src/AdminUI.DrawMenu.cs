@@ -395,7 +395,7 @@ public sealed partial class AdminUI
     void BeginPropHuntPlacement()
     {
         if (propHuntDraft is null) return;
-        EndWorldSelection(restore: false);
+        EndWorldSelection(reopen: false);
         EndPlacement();
         inspectEnabled = false;
         viewingZone = false;

@@ -40,7 +40,7 @@ public sealed partial class AdminUI {
   GUISkin menuSkin;
   Texture2D background, panel, accent;
   Action<string> picker;
-  List<(string value, string label)> pickItems;
+  List<(string id, string name)> pickItems;
   Vector2 pickScroll;
   const int PickerWindowId = 934013;
   Rect pickerRect;

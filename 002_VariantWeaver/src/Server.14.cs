@@ -267,10 +267,8 @@ namespace VariantWeaver
         // if the quest is still active on the same stage.
         if(success&&quest?.state=="active"&&quest.stage==stage&&QuestObjectives.Complete(quest)){
           if(advance){
-            var next=QuestObjectives.Stage(node.reference,quest.stage+1);
-            // When there is no next stage, the quest stays on its current stage but its progress
-            // is still cleared.
-            quest.stage=next?.id??quest.stage;quest.progress.Clear();
+            // Records the stage's item objectives and moves to the next stage that exists.
+            QuestObjectives.Advance(quest);
             dirty=true;Save();PublishView(run.peer,null);
           }
           // The run is only completed if it is still waiting on the same step that started the
@@ -316,13 +314,14 @@ namespace VariantWeaver
         if(run.done||run.waiting!=token)return;
         // Item counts only pass if the client query also succeeded. A false success fails every
         // item requirement.
-        string problem=DialogueRequirements.Check(World,run.player,option.optionRequirements,UnlockKnown,(playerKey,amount)=>success&&CountItem(peer,playerKey)>=amount);
-        Engine.RelayNarrator(run.id,problem);
-        if(problem=="")return;
-        Engine.CrossCooldowns(run.id,run.sourceKind,run.sourceReference);Engine.Complete(run.id,peer,false);
+        string problem=DialogueRequirements.Check(World,run.player,option.optionRequirements,rank=>HasRole(run.player,rank),(playerKey,amount)=>success);
+        // A locked reply tells the player why and leaves the dialogue open for another choice; a
+        // reply that passes is selected as an unchecked reply would be.
+        if(problem!=""){p.Net.Reply(peer,new Packet{op="notice",text=problem});return;}
+        pending.Remove(packet.id);Engine.Complete(run.id,peer,true,packet.number);
       };
       // A requirement other than an item that already fails skips the client query.
-      if(DialogueRequirements.Check(World,run.player,option.optionRequirements,UnlockKnown,null)!=""){finish(false);return true;}
+      if(DialogueRequirements.Check(World,run.player,option.optionRequirements,rank=>HasRole(run.player,rank),null)!=""){finish(false);return true;}
       var items=option.optionRequirements.Where(value=>value.kind=="Item").GroupBy(value=>value.key)
         .Select(group=>new ItemAmount{prefab=group.Key,amount=group.Max(value=>value.count)}).ToList();
       // Returning false means the option had no item requirement, so the caller handles it.

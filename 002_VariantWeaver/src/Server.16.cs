@@ -91,7 +91,7 @@ namespace VariantWeaver
                     Demand(peer, "chests.edit"); CheckRevision(m);
                     // Besides the node's key, the node's serialized table is searched for the id
                     // as plain text, so any node that names the chest anywhere blocks the delete.
-                    if (AuthoredGraphs().Any(g => g.nodes.Any(n => (n.kind is "OpenChest" or "PeekChest") && (n.key == m.id || JsonConvert.SerializeObject(n.table).Contains(m.id))))) throw new InvalidOperationException("Unlink this chest from published graphs and waiting quests first.");
+                    if (AuthoredGraphs().Any(g => g.nodes.Any(n => (n.kind is "OpenChest" or "PeekChest") && (n.key == m.id || JsonConvert.SerializeObject(n).Contains(m.id))))) throw new InvalidOperationException("Unlink this chest from published graphs and waiting quests first.");
                     var victim = World.chests.Find(c => c.id == m.id); World.chests.RemoveAll(c => c.id == m.id);
                     Changed(peer, m.op, m.id); if (victim != null) DestroyChest(victim); return true;
                 }
@@ -123,7 +123,7 @@ namespace VariantWeaver
                     foreach (ItemAmount item in kit.items) if (!p.Catalog.HasItem(item.prefab)) throw new InvalidOperationException("Chest reward item is unavailable: " + item.prefab);
                     // A key counts only if it was issued to this player for this chest, has a
                     // token of more than 20 characters, and its type has been observed.
-                    if (type != "" && !World.issuedKeys.Any(k => k.weaverType == type && k.player == player.identity && k.binding == binding && k.token.Length > 20 && p.Weaver.ObservedTypes.Contains(type)))
+                    if (type != "" && !World.issuedKeys.Any(k => WeaverKeys.Matches(k, player.identity, type, binding) && k.token.Length > 20 && p.Catalog.HasItem(WeaverKeys.Prefab(type))))
                         throw new InvalidOperationException("You need an unused personal " + WeaverKeys.Name(type) + " issued for " + chest.name + ".");
                     // Resolve first, persist before granting, and announce only the confirmed active keys.
                     var reward = RollKit(kit);

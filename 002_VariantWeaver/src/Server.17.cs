@@ -109,7 +109,7 @@ public sealed partial class Server : IGraphHost, IGraphCooldownBypass {
   // lets FinishKeyEffect put it back if the client reports failure.
   var spent=SpendKey(peer,query.type,query.binding,packet.text);keyReceipts[packet.id]=(spent,false);SendEffect(peer,new Packet{id=packet.id,token=packet.token,a="UseWeaverKey",json=Transport.Json(spent)});
  }
- void GiveChestKey(long peer,string id){Demand(peer,"chests.edit");var target=KeyTarget(new Node{reference=id});var key=IssueKey(Identity(peer),target.type,target.binding,target.label);SendEffect(peer,new Packet{a="GiveWeaverKey",json=Transport.Json(key)},issued:key,requireConfirmation:true);}
+ void GiveChestKey(long peer,string id){Demand(peer,"chests.edit");var target=KeyTarget(new Node{reference=id});var key=IssueKey(Identity(peer),target.type,target.binding,target.label);SendEffect(peer,new Packet{a="GiveWeaverKey",json=Transport.Json(key)},key:key,grant:true);}
 
  Vec NpcPosition(Npc npc)=>Plugin.Data(ZDOMan.instance.GetZDO(new ZDOID(npc.zdoUser,npc.zdoId))?.GetPosition()??Plugin.Unity(npc.position));
  void ValidateRoutine(Npc npc){if(npc.patrol==null||npc.patrol.Count>32||npc.patrol.Any(v=>!v.Finite||v.DistanceSquared(npc.position)>500*500)||!float.IsFinite(npc.patrolSpeed)||npc.patrolSpeed<.25f||npc.patrolSpeed>6||!float.IsFinite(npc.patrolWait)||npc.patrolWait<0||npc.patrolWait>600||!float.IsFinite(npc.greetRadius)||npc.greetRadius<1||npc.greetRadius>30||!float.IsFinite(npc.greetCooldown)||npc.greetCooldown<5||npc.greetCooldown>3600||npc.greeting==null||npc.greeting.Length>500)throw new InvalidOperationException("NPC routines need up to 32 nearby points, speed 0.25–6, pause 0–600, and greeting cooldown 5–3600 seconds.");}

@@ -63,7 +63,7 @@ namespace VariantWeaver {
                 Demand(peer,"spawners.edit"); CheckRevision(m);
                 // Deletion is refused while any waiting quest or authored graph, including graphs
                 // held inside suspended quests, still refers to this spawner.
-                if(World.quests.Any(item=>item.spawner==m.id) || AuthoredGraphs().Any(graph=>graph.Blocks().Any(block=>block.Node.scope=="Spawner" && block.Node.reference==m.id)))
+                if(World.quests.Any(item=>item.spawner==m.id) || AuthoredGraphs().Any(graph=>graph.nodes.Any(node=>GraphReferences.Kind(node)=="Spawner" && node.reference==m.id)))
                     throw new InvalidOperationException("Unlink published graphs and waiting quests from this spawner first.");
                 World.spawners.RemoveAll(item=>item.id==m.id); Changed(peer,m.op,m.id); return true;
             case "triggerSpawner": {

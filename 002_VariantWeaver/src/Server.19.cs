@@ -23,9 +23,9 @@ namespace VariantWeaver
             if (!Finite(s.radius) || s.radius < 0 || s.radius > 100) throw new InvalidOperationException("Spawn radius must be 0–100 meters.");
             if (!Finite(s.scale) || s.scale < .1f || s.scale > 10) throw new InvalidOperationException("Size must be 0.1–10.");
             if (string.IsNullOrWhiteSpace(s.id) || s.id.Length > 64 || string.IsNullOrWhiteSpace(s.name) || s.name.Length > 100 || s.displayName == null || s.displayName.Length > 100 || !s.position.Finite || !Finite(s.yaw) || !Finite(s.maxHealth) || s.maxHealth < 0 || s.maxHealth > 10000000 || !Finite(s.damage) || s.damage < 0 || s.damage > 100 || s.level < 1 || s.level > 10 || !new[]{"Default","Add","Replace"}.Contains(s.lootMode)) throw new InvalidOperationException("Check the spawner name, position, health, damage, level and loot mode.");
-            // A new save may not reuse an existing patrol capture. This call is meant to throw on
+            // A save does not need an enabled patrol zone. This call is meant to throw on
             // invalid patrol settings before anything is stored.
-            SpawnerPatrolRules.Capture(s, World.zones, allowExisting: false);
+            SpawnerPatrolRules.Capture(s, World.zones, requireActive: false);
             var prefab = ZNetScene.instance.GetPrefab(s.prefab);
             // The catalog check runs before the Character check so that an unregistered prefab is
             // rejected first. The GetComponent call assumes GetPrefab found the prefab.
@@ -90,9 +90,9 @@ namespace VariantWeaver
         private void TriggerSpawner(Spawner s, long actor = -1)
         {
             ValidateSpawner(s);
-            // Here allowExisting is true, so a patrol already captured for this spawner is
-            // accepted. ValidateSpawner runs its own capture with allowExisting false first.
-            var patrol = SpawnerPatrolRules.Capture(s, World.zones, allowExisting: true);
+            // Here requireActive is true, so a Zone patrol also needs its zone enabled.
+            // ValidateSpawner runs its own capture with requireActive false first.
+            var patrol = SpawnerPatrolRules.Capture(s, World.zones, requireActive: true);
             // An actor of -1 means no player triggered the spawn, so no bypass is possible.
             bool bypass = actor != -1 && CanUseAdminDebugBypass(actor);
             if (!s.enabled) throw new InvalidOperationException("Spawner is disabled.");

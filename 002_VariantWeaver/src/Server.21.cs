@@ -240,7 +240,7 @@ public sealed partial class Server : IGraphHost, IGraphCooldownBypass
                     // the entry stays pending.
                     if (effectKind == "Dialogue" && m.number != -2)
                     {
-                        var run = Engine.Runs.Find(x => x.waiting == m.id);
+                        var run = Engine.Runs.Find(x => x.id == m.id);
                         if (run?.graph.Find(run.node) == null || !Engine.ReplyReady(run, m.number) || SelectCheckedReply(peer, m, run)) break;
                     }
                     // While a key query is outstanding, the effect stays pending and is completed
@@ -262,7 +262,7 @@ public sealed partial class Server : IGraphHost, IGraphCooldownBypass
                     // 64 is a squared distance, so the player must be within 8 units of the NPC.
                     if (actor.position.DistanceSquared(NpcPosition(npc)) > 64d) throw new InvalidOperationException("Move closer to the NPC.");
                     // An open dialogue with this NPC is resumed instead of starting a second run.
-                    var open = Engine.Runs.LastOrDefault(x => x.identity == actor.identity && x.source == npc.id);
+                    var open = Engine.Runs.LastOrDefault(x => x.player == actor.identity && x.source == npc.id);
                     if (MarkQuestObjective(actor.identity, "Npc", npc.id, "")) PublishView(peer, null);
                     if (open != null)
                     {
@@ -335,12 +335,12 @@ public sealed partial class Server : IGraphHost, IGraphCooldownBypass
                     CheckRevision(m);
                     // Deletion is refused while anything still points at the graph. A graph's own
                     // self-references do not block it.
-                    if (World.quests.Any(x => x.graph == m.id) ||
-                        World.chests.Any(x => x.graph == m.id) ||
+                    if (World.quests.Any(x => x.graph?.id == m.id) ||
+                        World.chests.Any(x => x.onClaim == m.id) ||
                         World.npcs.Any(x => x.graph == m.id) ||
                         World.notices.Any(x => x.graph == m.id) ||
-                        World.zones.Any(x => x.graph == m.id) ||
-                        World.graphs.Any(x => x.id != m.id && x.nodes.Any(node => node.graph == m.id)))
+                        World.zones.Any(x => new[] { x.enter, x.exit, x.stay, x.first, x.last }.Contains(m.id)) ||
+                        World.graphs.Any(x => x.id != m.id && x.nodes.Any(node => GraphReferences.Kind(node) == "Graph" && node.reference == m.id)))
                         throw new InvalidOperationException("Unlink this graph from NPCs, zones, chests, schedules, waiting quests and reusable calls first.");
                     World.drafts.RemoveAll(x => x.id == m.id);
                     World.graphs.RemoveAll(x => x.id == m.id);
@@ -393,7 +393,7 @@ public sealed partial class Server : IGraphHost, IGraphCooldownBypass
                 {
                     Demand(peer, "npcs.edit");
                     CheckRevision(m);
-                    if (World.quests.Any(x => x.npc == m.id) || AuthoredGraphs().Any(x => x.nodes.Any(node => node.npc == m.id)))
+                    if (World.quests.Any(x => x.npc == m.id) || AuthoredGraphs().Any(x => x.nodes.Any(node => GraphReferences.Kind(node) == "Npc" && node.reference == m.id)))
                         throw new InvalidOperationException("Unlink graphs and waiting quests from this NPC first.");
                     var removed = World.npcs.Find(x => x.id == m.id) ?? throw new InvalidOperationException("NPC is unavailable. Refresh the list.");
                     // ToArray is needed because Cancel changes Engine.Runs while it is being
@@ -429,7 +429,7 @@ public sealed partial class Server : IGraphHost, IGraphCooldownBypass
                     Demand(peer, "zones.edit");
                     CheckRevision(m);
                     // Spawners need a patrol zone, so linked zones cannot be deleted.
-                    if (World.spawners.Any(x => x.zone == m.id)) throw new InvalidOperationException("Choose another patrol area for linked spawners before deleting this zone.");
+                    if (World.spawners.Any(x => x.patrolMode == "Zone" && x.patrolZone == m.id)) throw new InvalidOperationException("Choose another patrol area for linked spawners before deleting this zone.");
                     World.zones.RemoveAll(x => x.id == m.id);
                     occupants.Remove(m.id);
                     Changed(peer, m.op, m.id);
@@ -475,7 +475,7 @@ public sealed partial class Server : IGraphHost, IGraphCooldownBypass
                     if (kit == null || kit.items == null || kit.items.Count > p.Policy.MaxKitEntries ||
                         string.IsNullOrEmpty(kit.id) || string.IsNullOrWhiteSpace(kit.name) || kit.name.Length > 100 ||
                         kit.cooldown < 0d || kit.cooldown > 3.1536e+07 || double.IsNaN(kit.cooldown) || double.IsInfinity(kit.cooldown) ||
-                        kit.items.Any(x => x.amount < 1 || x.amount > p.Policy.MaxKitAmount || double.IsNaN(x.chance) || x.chance < 0d || x.chance > 100d || !p.Catalog.HasItem(x.item)))
+                        kit.items.Any(x => x.amount < 1 || x.amount > p.Policy.MaxKitAmount || double.IsNaN(x.chance) || x.chance < 0d || x.chance > 100d || !p.Catalog.HasItem(x.prefab)))
                         throw new InvalidOperationException("Invalid kit items, chance or cooldown. Chance must be 0 to 100%. Server limits: " + p.Policy.MaxKitEntries.ToString() + " rows, " + p.Policy.MaxKitAmount.ToString() + " items per row.");
                     ValidateCostumeKit(kit);
                     World.kits.RemoveAll(x => x.id == kit.id);
@@ -486,7 +486,7 @@ public sealed partial class Server : IGraphHost, IGraphCooldownBypass
                 case "deleteKit":
                     Demand(peer, "kits.edit");
                     CheckRevision(m);
-                    if (World.spawners.Any(x => x.kit == m.id) || World.chests.Any(x => x.kit == m.id) || AuthoredGraphs().Any(x => x.nodes.Any(node => node.kit == m.id)))
+                    if (World.spawners.Any(x => x.lootKit == m.id) || World.chests.Any(x => x.kit == m.id) || AuthoredGraphs().Any(x => x.nodes.Any(node => GraphReferences.Kind(node) == "Kit" && node.reference == m.id)))
                         throw new InvalidOperationException("Unlink this kit from spawners, chests and graphs first.");
                     World.kits.RemoveAll(x => x.id == m.id);
                     Changed(peer, m.op, m.id);

@@ -141,7 +141,7 @@ namespace VariantWeaver
             int examined = 0;
             ZDO zdo = null;
             // Each frame is capped both by object count and by about 2 ms of wall time.
-            while (examined < p.BuildScanBudget.Value && clock.Elapsed.TotalMilliseconds < 2 && scan.objects.TryNext(ref zdo))
+            while (examined < p.BuildScanBudget.Value && clock.Elapsed.TotalMilliseconds < 2 && scan.objects.TryNext(out zdo))
             {
                 examined++;
                 if (!IsPlayerBuild(zdo) || !BuildRecoveryRules.InArea(Plugin.Data(zdo.GetPosition()), scan.center, scan.radius)) continue;

@@ -189,12 +189,12 @@ namespace VariantWeaver
                     case "economyTax":
                         if (!Owner(peer)) throw new InvalidOperationException("Only an admin can run PayDay or TaxMan.");
                         RequireEconomy();
-                        // The settings string passed to Advance holds the PayDay amount with its
+                        // The settings string passed to RunEconomy holds the PayDay amount with its
                         // decimal count, or the tax percent, so a repeat request with the same
                         // settings can be recognised as already completed.
                         string settings = packet.op == "economyPayday" ? TradeMoney.Parse(p.EconomyPaydayAmount.Value, trades.State.decimals).ToString(CultureInfo.InvariantCulture) + ":" + trades.State.decimals : TaxPercent(p.EconomyTaxPercent.Value).ToString(CultureInfo.InvariantCulture);
                         bool applied = false;
-                        ChangeTrade(() => applied = trades.Advance(packet.op == "economyPayday" ? "payday" : "tax", settings, Now));
+                        ChangeTrade(() => applied = trades.RunEconomy(packet.token, actor.identity, packet.op, settings, packet.op == "economyPayday" ? PayOnline : TaxAccounts));
                         EconomyNotice(peer, !applied ? "This economy request was already completed." : packet.op == "economyPayday" ? "PayDay paid online accounts." : "TaxMan applied to available balances.");
                         break;
                     case "economyDeposit":
@@ -206,7 +206,7 @@ namespace VariantWeaver
                         if (deposit.prefab != p.EconomyItemPrefab.Value) throw new InvalidOperationException("Choose the server's currency item.");
                         // The credited units are the stack count times the configured item value,
                         // read at the time of the request.
-                        StageTrade(peer, () => trades.Deposit(actor.identity, deposit.count * CurrencyItemUnits()));
+                        StageTrade(peer, () => trades.CurrencyDeposit(actor.identity, VendorCharacter(peer), packet.token, deposit, CurrencyItemUnits()));
                         break;
                     }
                     case "economyWithdraw":
@@ -222,7 +222,7 @@ namespace VariantWeaver
                         // inventory slot.
                         withdrawal.gridX = withdrawal.gridY = -1;
                         withdrawal.equipped = false;
-                        StageTrade(peer, () => trades.Withdraw(actor.identity, withdrawal, CurrencyItemUnits()));
+                        StageTrade(peer, () => trades.CurrencyWithdraw(actor.identity, VendorCharacter(peer), packet.token, withdrawal, CurrencyItemUnits()));
                         break;
                     }
                     default: throw new InvalidOperationException("Unknown economy action.");

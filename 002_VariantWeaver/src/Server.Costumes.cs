@@ -247,7 +247,7 @@ namespace VariantWeaver; public sealed partial class Server {
     case "costumeRewardDelete": {
       Demand(peer,"admin.powers");CheckRevision(request);
       // A reward cannot be deleted while a kit or any authored graph node text refers to its id.
-      if(World.kits.Any(k=>k.costumeReward==request.id)||AuthoredGraphs().Any(g=>g.nodes.Any(n=>n.text==request.id))) throw new InvalidOperationException("Unlink this reward from kits and graphs first.");
+      if(World.kits.Any(k=>k.items.Any(i=>i.costumeReward==request.id))||AuthoredGraphs().Any(g=>g.nodes.Any(n=>n.text==request.id))) throw new InvalidOperationException("Unlink this reward from kits and graphs first.");
       ChangeCostumeRewards(peer,"Delete costume reward",request.id!,()=>World.costumeRewards.RemoveAll(row=>row.id==request.id));
       return true;
     }
@@ -276,7 +276,7 @@ namespace VariantWeaver; public sealed partial class Server {
     if(identity.Length==0||identity.Length>200||profile==null) throw new InvalidOperationException("Choose a player from the online or known player list.");
     // Matching is by account, so every character of that account currently wearing a costume is
     // affected.
-    var target=costumes.Where(entry=>entry.Value.character.Peer.account==profile.account).ToArray();
+    var target=costumes.Where(entry=>PlayerProfiles.ResolveAccount(Identity(entry.Key),World.identities)==profile.account).ToArray();
     if(request.op=="costumePlayerRemove") {
       if(target.Length==0) throw new InvalidOperationException("That player is not wearing a costume.");
       Record(Identity(peer),"Remove player costume",profile.name);

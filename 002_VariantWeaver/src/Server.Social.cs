@@ -278,7 +278,7 @@ public sealed partial class Server : IGraphHost, IGraphCooldownBypass
                 if (target.peer == peer || target.identity == actor.identity || actor.position.DistanceSquared(target.position) > maximum * maximum)
                     throw new InvalidOperationException("Choose another nearby player.");
                 TradeSession invitation = null;
-                ChangeTrade(() => invitation = trades.Invite(actor.identity, target.identity, Now + 300));
+                ChangeTrade(() => invitation = trades.Invite(packet.token, new TradeParty { identity = actor.identity, name = actor.name, character = VendorCharacter(actor.peer) }, new TradeParty { identity = target.identity, name = target.name, character = VendorCharacter(target.peer) }, Now + 300));
                 ShowTradeParties(invitation);
                 p.Net.Reply(target.peer, new Packet { op = "notice", text = actor.name + " invited you to trade. Use /trade to accept." });
                 return;
@@ -292,12 +292,12 @@ public sealed partial class Server : IGraphHost, IGraphCooldownBypass
             if (session.expires < Now) throw new InvalidOperationException("This trade expired. Start a new invitation.");
             switch (packet.op)
             {
-                case "tradeAccept": ChangeTrade(() => trades.Accept(actor.identity)); break;
+                case "tradeAccept": ChangeTrade(() => trades.Accept(actor.identity, packet.id, packet.number)); break;
                 case "tradeDeposit":
                     var item = Transport.Parse<VendorItem>(packet.json) ?? throw new InvalidOperationException("Choose an inventory stack.");
-                    CheckVendorItem(item); StageTrade(peer, () => trades.Deposit(actor.identity, packet.id, packet.number, item, VendorPart(peer))); break;
-                case "tradeWithdraw": StageTrade(peer, () => trades.Withdraw(actor.identity, packet.id, packet.number, Id.New(), VendorPart(peer))); break;
-                case "tradeWallet": RequireEconomy(); ChangeTrade(() => trades.SetWallet(actor.identity, packet.id, packet.number)); break;
+                    CheckVendorItem(item, false); StageTrade(peer, () => trades.Deposit(actor.identity, packet.id, packet.number, packet.token, item)); break;
+                case "tradeWithdraw": StageTrade(peer, () => trades.WithdrawOffer(actor.identity, packet.id, packet.number, packet.b, packet.token)); break;
+                case "tradeWallet": RequireEconomy(); ChangeTrade(() => trades.SetWallet(actor.identity, packet.id, packet.number, TradeMoney.Parse(packet.text, trades.State.decimals))); break;
                 case "tradeConfirm":
                     // A confirm that involves wallet money is refused while wallets are off.
                     // Item-only trades still go through.
@@ -351,7 +351,7 @@ public sealed partial class Server : IGraphHost, IGraphCooldownBypass
         }
         // Removed items are checked before the ledger changes, so a bad item throws without
         // changing anything.
-        foreach (VendorItem item in result.removed ?? []) CheckVendorItem(item);
+        foreach (VendorItem item in result.removed ?? []) CheckVendorItem(item, false);
         ChangeTrade(() => transfer = trades.Acknowledge(actor.identity, result));
         vendorSaveWaits.Remove(result.id);
         SendVendorTransfer(peer, transfer);

@@ -79,7 +79,7 @@ public class Character : MonoBehaviour, Hoverable
     public virtual void StopMovement() { m_moveDir = Vector3.zero; m_currentVel = Vector3.zero; }
     public virtual bool HaveStamina(float amount = 0f) => true;
     public virtual void UseStamina(float stamina) { }
-    public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null) { }
+    public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null, bool insertFront = false) { }
     public void Damage(HitData hit) => RPC_Damage(0L, hit);
     public void RPC_Damage(long sender, HitData hit) { if (IsDead() || hit == null) return; ApplyDamage(hit, true, true); }
     public void ApplyDamage(HitData hit, bool showDamageText, bool triggerEffects)
@@ -93,7 +93,7 @@ public class Character : MonoBehaviour, Hoverable
     protected virtual void FixedUpdate() => CustomFixedUpdate(Time.fixedDeltaTime);
     private void UpdateMotion() { }
     private void UpdatePushback(float dt) { }
-    public void UpdateWalking(float dt) { m_currentVel = m_moveDir * (m_run ? m_runSpeed : m_crouch ? m_crouchSpeed : m_walkSpeed); if (m_moveDir != Vector3.zero) transform.position += m_currentVel * dt; }
+    public void UpdateWalking(float dt) { m_currentVel = m_moveDir * (m_run ? m_runSpeed : m_crouch ? m_crouchSpeed : m_walkSpeed); m_currentVel.y = Mathf.Min(m_currentVel.y, 3f); if (m_moveDir != Vector3.zero) transform.position += m_currentVel * dt; }
     public void UpdateGroundContact(float dt) { float fall = Mathf.Max(0f, m_maxAirAltitude - transform.position.y); m_maxAirAltitude = transform.position.y; }
     public void OnCollisionStay(Collision collision) { }
     public bool CheckRun(Vector3 moveDir, float dt) => m_run && HaveStamina();
@@ -252,7 +252,7 @@ public class Player : Humanoid
         return true;
     }
     public bool IsRecipeKnown(string name) => m_knownRecipes.Contains(name);
-    public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null) { if (MessageHud.instance) MessageHud.instance.ShowMessage(type, msg, amount, icon); }
+    public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null, bool insertFront = false) { if (MessageHud.instance) MessageHud.instance.ShowMessage(type, msg, amount, icon, insertFront); }
     public bool TakeInput() => !IsDead();
     public void SetControls(Vector3 movedir, bool attack, bool attackHold, bool secondaryAttack, bool secondaryAttackHold, bool block, bool blockHold, bool jump, bool crouch, bool run, bool autoRun, bool dodge = false)
     {

@@ -166,10 +166,17 @@ namespace GameHost
             var go = Prefab(name, typeof(WearNTear), typeof(BoxCollider));
             go.AddComponent<Piece>().m_name = label;
             if (chest) { var c = go.AddComponent<Container>(); c.m_name = label; c.m_width = 5; c.m_height = 2; }
-            var model = new GameObject("New");
+            var model = new GameObject(name == "portal_wood" ? "small_portal" : "New");
             model.transform.SetParent(go.transform, false);
             model.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = name };
             model.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Custom/Piece")) { name = name + "_mat" };
+            if (name == "portal_wood")
+            {
+                var mist = new GameObject("blue flames");
+                mist.transform.SetParent(go.transform, false);
+                mist.AddComponent<ParticleSystem>();
+                mist.AddComponent<ParticleSystemRenderer>().sharedMaterial = new Material(Shader.Find("Particles/Standard")) { name = "portal_sparcs" };
+            }
             return go;
         }
 
