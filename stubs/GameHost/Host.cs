@@ -117,6 +117,19 @@ namespace GameHost
             LocalPlayer.OnSpawned(false);
         }
 
+        /// <summary>A second player in this process: a connected peer (host name "Steam_ID") with a character in the world.</summary>
+        public sealed class RemotePlayer { public long Peer; public Player Player; public ZNetPeer NetPeer; public ZRpc Client; }
+
+        public RemotePlayer AddRemotePlayer(string name, long id, Vector3 position = default)
+        {
+            var player = Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), position == default ? new Vector3(2f, 32f, 0f) : position, Quaternion.identity).GetComponent<Player>();
+            player.SetPlayerID(id, name);
+            var client = ZNet.instance.AddLoopbackPeer(id, "Steam_" + id, name, out var peer);
+            peer.m_characterID = player.GetZDOID();
+            peer.m_refPos = player.transform.position;
+            return new RemotePlayer { Peer = peer.m_uid, Player = player, NetPeer = peer, Client = client };
+        }
+
         static GameObject Inactive(string name) { var go = new GameObject(name); go.SetActive(false); return go; }
 
         GameObject Prefab(string name, params Type[] components)
@@ -168,7 +181,10 @@ namespace GameHost
             if (chest) { var c = go.AddComponent<Container>(); c.m_name = label; c.m_width = 5; c.m_height = 2; }
             var model = new GameObject(name == "portal_wood" ? "small_portal" : "New");
             model.transform.SetParent(go.transform, false);
-            model.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = name };
+            // A one-metre box, so the piece has a visible mesh as the game's pieces do.
+            var box = new Vector3[8];
+            for (int i = 0; i < 8; i++) box[i] = new Vector3((i & 1) - 0.5f, (i >> 1) & 1, ((i >> 2) & 1) - 0.5f);
+            model.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = name, vertices = box, bounds = new Bounds(new Vector3(0f, 0.5f, 0f), Vector3.one) };
             model.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Custom/Piece")) { name = name + "_mat" };
             if (name == "portal_wood")
             {
