@@ -260,12 +260,12 @@ namespace VariantWeaver
       // The guard stops two turn-ins for the same quest from being in flight at once.
       if(advance&&!questTurnIns.Add(guard)){Engine.Complete(run.id,run.peer,false);return true;}
       string token=run.waiting;var stage=quest.stage;
-      QueryQuestItems(run.peer,QuestObjectives.Items(quest,false),success=>{
+      RequestQuestInventory(run.peer,"QuestItems","",0,Transport.Json(new QuestItemDelivery{check=QuestObjectives.Items(quest,false),take=advance?QuestObjectives.Items(quest,true):new List<ItemAmount>()},false),success=>{
         if(advance)questTurnIns.Remove(guard);
         quest=World.questProgress.Find(value=>value.player==run.player&&value.key==node.key);
         // Quest progress is read again after the asynchronous reply. The turn-in is only applied
         // if the quest is still active on the same stage.
-        if(success&&quest?.state=="active"&&quest.stage==stage&&QuestObjectives.Complete(quest)){
+        if(success&&quest?.state=="active"&&quest.stage==stage&&QuestObjectives.Ready(quest,(kind,reference)=>true)){
           if(advance){
             // Records the stage's item objectives and moves to the next stage that exists.
             QuestObjectives.Advance(quest);
@@ -273,7 +273,7 @@ namespace VariantWeaver
           }
           // The run is only completed if it is still waiting on the same step that started the
           // query.
-          if(!run.done&&run.waiting==token)Engine.Complete(run.id,run.peer,node.kind=="HasQuestObjectives",-1);
+          if(!run.done&&run.waiting==token)Engine.Complete(run.id,run.peer,true,-1);
         }else if(!run.done&&run.waiting==token)Engine.Complete(run.id,run.peer,false,-1);
       });
       return true;

@@ -175,7 +175,7 @@ namespace VariantWeaver
                         if (account == "") account = TradePerson(packet.peer).identity;
                         if (!trades.State.accounts.Any(candidate => candidate.owner == account)) throw new InvalidOperationException("Choose an existing wallet account.");
                         string target = account;
-                        ChangeTrade(() => trades.Adjust(target, packet.number));
+                        ChangeTrade(() => trades.Adjust(target, TradeMoney.Parse(packet.text, trades.State.decimals)));
                         Record(actor.identity, "Wallet adjustment", target + " · " + packet.text);
                         foreach (Person listener in People().Where(person => person.identity == target).ToArray()) ShowEconomy(listener.peer);
                         EconomyNotice(peer, "Wallet updated.");

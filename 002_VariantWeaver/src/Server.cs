@@ -492,10 +492,10 @@ public sealed partial class Server : IGraphHost, IGraphCooldownBypass
             inspection.expires < Now || inspection.snapshot == null || inspection.requester != peer ||
             inspection.requesterIdentity != Identity(peer) || !CurrentSkillInspection(packet.peer, inspection))
             throw new InvalidOperationException("The skills inspection expired. Refresh before making a change.");
-        // Only one change per target may be in flight within its 600 second window, because each
+        // Only one change per target may be in flight until its reply or timeout, because each
         // action records previousLevel from the same snapshot and a second change would build on
         // stale values.
-        if (skillChanges.Values.Any(request => request.inspection.target == packet.peer && request.forgetAfter > Now))
+        if (skillChanges.Values.Any(request => request.inspection.target == packet.peer && request.pending))
             throw new InvalidOperationException("This player has a skill change still finishing.");
         // Both tables are capped so a flood of tokens cannot grow memory without bound; at the cap
         // every new change fails until entries are forgotten.

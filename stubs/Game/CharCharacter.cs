@@ -124,7 +124,9 @@ public class Humanoid : Character
     public bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
     {
         if (item == null) return false;
-        if (item.IsWeapon()) { if (m_rightItem != null) m_rightItem.m_equipped = false; m_rightItem = item; }
+        // As in the game, a bow (crossbows too) is held in the left hand and frees both hands first.
+        if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Bow) { if (m_rightItem != null) m_rightItem.m_equipped = false; if (m_leftItem != null) m_leftItem.m_equipped = false; m_rightItem = null; m_leftItem = item; }
+        else if (item.IsWeapon()) { if (m_rightItem != null) m_rightItem.m_equipped = false; m_rightItem = item; }
         else switch (item.m_shared.m_itemType)
         {
             case ItemDrop.ItemData.ItemType.Shield: m_leftItem = item; break;
@@ -138,7 +140,15 @@ public class Humanoid : Character
             default: return false;
         }
         item.m_equipped = true;
+        SyncHandItems();
         return true;
+    }
+    // As the game's VisEquipment does for the owner, the hand items go on the character's ZDO by prefab name hash.
+    private void SyncHandItems()
+    {
+        if (m_nview == null || !m_nview.IsValid()) return;
+        m_nview.GetZDO().Set(ZDOVars.s_rightItem, m_rightItem?.m_dropPrefab ? m_rightItem.m_dropPrefab.name.GetStableHashCode() : 0);
+        m_nview.GetZDO().Set(ZDOVars.s_leftItem, m_leftItem?.m_dropPrefab ? m_leftItem.m_dropPrefab.name.GetStableHashCode() : 0);
     }
     public void UnequipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
     {
@@ -153,6 +163,7 @@ public class Humanoid : Character
         if (m_trinketItem == item) m_trinketItem = null;
         if (m_ammoItem == item) m_ammoItem = null;
         item.m_equipped = false;
+        SyncHandItems();
     }
     public ItemDrop.ItemData RightItem => m_rightItem;
     public ItemDrop.ItemData LeftItem => m_leftItem;
@@ -217,7 +228,12 @@ public class Player : Humanoid
     public override bool IsPlayer() => true;
     public string GetPlayerName() => m_playerName;
     public long GetPlayerID() => m_playerID;
-    public void SetPlayerID(long playerID, string name) { m_playerID = playerID; m_playerName = name ?? ""; }
+    public void SetPlayerID(long playerID, string name)
+    {
+        m_playerID = playerID; m_playerName = name ?? "";
+        // As the game does, the id and name also go on the character's ZDO, where the server reads them.
+        if (m_nview != null && m_nview.IsValid()) { m_nview.GetZDO().Set(ZDOVars.s_playerID, playerID); m_nview.GetZDO().Set(ZDOVars.s_playerName, m_playerName); }
+    }
     public void SetLocalPlayer() => m_localPlayer = this;
     public override string GetHoverName() => m_playerName;
     public override string GetHoverText() => m_playerName;
@@ -243,6 +259,13 @@ public class Player : Humanoid
     public bool InDebugFlyMode() => m_debugFly;
     public override bool IsDebugFlying() => m_debugFly;
     public override bool IsTeleporting() => m_teleporting;
+    // As in the game: carried weight over the base carry limit of 300.
+    public override bool IsEncumbered()
+    {
+        float weight = 0f;
+        if (m_inventory != null) foreach (var item in m_inventory.GetAllItems()) weight += item.m_shared.m_weight * item.m_stack;
+        return weight > 300f;
+    }
     public bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport)
     {
         if (IsTeleporting()) return false;
@@ -266,7 +289,12 @@ public class Player : Humanoid
     public void RPC_OnTargeted(long sender, bool sensed, bool alerted) { }
     public override void OnDeath() { }
     protected virtual void LateUpdate() { }
-    private void PlacePiece(Piece piece, Vector3 pos, Quaternion rot, bool doAttack) { }
+    // Placement is refused inside another's ward or a no-build location; a placed piece records its creator.
+    private void PlacePiece(Piece piece, Vector3 pos, Quaternion rot, bool doAttack)
+    {
+        if (!piece || !PrivateArea.CheckAccess(pos) || Location.IsInsideNoBuildLocation(pos)) return;
+        Instantiate(piece.gameObject, pos, rot).GetComponent<ZNetView>()?.GetZDO()?.Set(ZDOVars.s_creator, GetPlayerID());
+    }
     private bool RemovePiece() => false;
     private void Repair(ItemDrop.ItemData toolItem, Piece repairPiece) { }
     private void UpdatePlacementGhost(bool flashGuardStone) { }

@@ -59,8 +59,9 @@ public class ZNet : MonoBehaviour
     public void Awake()
     {
         m_instance = this;
-        if (ZDOMan.instance == null) new ZDOMan();
-        if (ZRoutedRpc.instance == null) new ZRoutedRpc();
+        // Each session has its own objects and routed RPCs, as the game's ZNet creates them.
+        new ZDOMan();
+        new ZRoutedRpc();
     }
 
     private void OnDestroy() { if (m_instance == this) m_instance = null; }

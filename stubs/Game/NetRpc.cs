@@ -1,9 +1,12 @@
 // Stand-in for the game's RPC layer (ISocket, ZRpc, ZRoutedRpc; the real game can't be had here).
 // A call is serialized into a ZPackage (method hash + arguments) and handed to ISocket.Send; the receiving ZRpc
 // reads packages from its socket in Update() (or gets one through Deliver) and calls the handler registered there.
-// ZLoopbackSocket.CreatePair gives two connected in-process ends; a TCP socket can implement ISocket the same way.
+// ZLoopbackSocket.CreatePair gives two connected in-process ends; ZTcpSocket carries packages between processes.
 using System;
+using System.Buffers.Binary;
 using System.Collections.Generic;
+using System.IO;
+using System.Net.Sockets;
 using System.Reflection;
 
 public interface ISocket
@@ -38,6 +41,73 @@ public class ZLoopbackSocket : ISocket
     public void Close() { m_closed = true; if (m_other != null) m_other.m_closed = true; }
     public void Send(ZPackage pkg) { if (!m_closed) m_other.m_inbox.Enqueue(pkg.GetArray()); }
     public ZPackage Recv() => m_inbox.Count > 0 ? new ZPackage(m_inbox.Dequeue()) : null;
+}
+
+// Over TCP: each package goes as a 4-byte length and its bytes. Recv reads only what has arrived, so it never blocks a frame.
+public class ZTcpSocket : ISocket
+{
+    public string m_hostName;
+    private readonly TcpClient m_client;
+    private readonly NetworkStream m_stream;
+    private readonly byte[] m_header = new byte[4];
+    private byte[] m_body;
+    private int m_got;
+    private bool m_closed;
+
+    public ZTcpSocket(TcpClient client, string hostName)
+    {
+        m_client = client;
+        m_client.NoDelay = true;
+        m_stream = client.GetStream();
+        m_hostName = hostName;
+    }
+
+    public bool IsConnected() => !m_closed;
+    public string GetHostName() => m_hostName;
+    public void Close() { m_closed = true; m_client.Close(); }
+
+    public void Send(ZPackage pkg)
+    {
+        if (m_closed) return;
+        byte[] data = pkg.GetArray();
+        var frame = new byte[4 + data.Length];
+        BinaryPrimitives.WriteInt32LittleEndian(frame, data.Length);
+        data.CopyTo(frame, 4);
+        try { m_stream.Write(frame, 0, frame.Length); }
+        catch (Exception e) when (e is IOException || e is ObjectDisposedException || e is SocketException) { Close(); }
+    }
+
+    public ZPackage Recv()
+    {
+        try
+        {
+            while (!m_closed)
+            {
+                if (m_body != null && m_got == m_body.Length)
+                {
+                    var pkg = new ZPackage(m_body);
+                    m_body = null; m_got = 0;
+                    return pkg;
+                }
+                if (m_client.Available == 0)
+                {
+                    if (m_client.Client.Poll(0, SelectMode.SelectRead) && m_client.Available == 0) Close();
+                    return null;
+                }
+                if (m_body == null)
+                {
+                    m_got += m_stream.Read(m_header, m_got, 4 - m_got);
+                    if (m_got < 4) continue;
+                    int length = BinaryPrimitives.ReadInt32LittleEndian(m_header);
+                    if (length < 0 || length > 64 << 20) { Close(); return null; }
+                    m_body = new byte[length]; m_got = 0;
+                }
+                else m_got += m_stream.Read(m_body, m_got, m_body.Length - m_got);
+            }
+        }
+        catch (Exception e) when (e is IOException || e is ObjectDisposedException || e is SocketException) { Close(); }
+        return null;
+    }
 }
 
 public class ZRpc

@@ -138,6 +138,15 @@ public class ZSyncTransform : MonoBehaviour
     public bool m_syncScale;
     public bool m_syncBodyVelocity;
     public bool m_characterParentSync;
+    // As in the game, the owner writes its transform to the object's ZDO each frame, where others read it.
+    private void LateUpdate()
+    {
+        var view = GetComponent<ZNetView>();
+        if (view == null || !view.IsOwner()) return;
+        var zdo = view.GetZDO();
+        if (m_syncPosition && zdo.GetPosition() != transform.position) zdo.SetPosition(transform.position);
+        if (m_syncRotation && zdo.GetRotation() != transform.rotation) zdo.SetRotation(transform.rotation);
+    }
 }
 
 public class ZSyncAnimation : MonoBehaviour

@@ -1,9 +1,13 @@
 // GameHost: plays the host's part (the game on a listen server, with BepInEx) for the plug-in, in text mode.
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Globalization;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Logging;
@@ -24,6 +28,16 @@ namespace GameHost
         public string WorkDir { get; private set; }
         public string PlayerName { get; set; } = "Host";
         public long PlayerId { get; set; } = 1001;
+        /// <summary>Set before Load to join the server at 127.0.0.1:ConnectPort as a client instead of being the server.</summary>
+        public int ConnectPort { get; set; }
+        /// <summary>The port Listen opened on 127.0.0.1 (0 when not listening).</summary>
+        public int ListenPort { get; private set; }
+        /// <summary>Frames keep real time (at most 30 a second), so a networked peer process keeps up.</summary>
+        public bool Paced { get; set; }
+        readonly Stopwatch clock = Stopwatch.StartNew();
+        double nextFrameAt;
+        TcpListener listener;
+        readonly List<ZTcpSocket> joiningClients = new List<ZTcpSocket>();
         public Plugin Plugin { get; private set; }
         public Player LocalPlayer { get; private set; }
         /// <summary>Every line the plug-in logged, as "[Level:Source] text".</summary>
@@ -75,6 +89,10 @@ namespace GameHost
             main.AddComponent<ZoneSystem>();
             main.AddComponent<EnvMan>();
             main.AddComponent<MessageHud>();
+            main.AddComponent<Chat>();
+            main.AddComponent<Minimap>();
+            main.AddComponent<Console>();
+            new GameObject("Main Camera").AddComponent<GameCamera>();
             CreateNetwork(main);
             var db = Inactive("_ObjectDB").AddComponent<ObjectDB>();
             db.m_items.AddRange(new[]
@@ -85,10 +103,15 @@ namespace GameHost
                 Item("CrossbowArbalest", "$item_crossbow_arbalest", ItemDrop.ItemData.ItemType.Bow, 1, 3f),
                 Item("CryptKey", "$item_cryptkey", ItemDrop.ItemData.ItemType.Misc, 1, 0.1f),
                 Item("Club", "$item_club", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1, 2f),
+                // The look a new NPC starts with (hair and rags), as the game's ObjectDB holds them.
+                Item("Hair1", "$customization_hair1", ItemDrop.ItemData.ItemType.Customization, 1, 0f),
+                Item("ArmorRagsChest", "$item_chest_rags", ItemDrop.ItemData.ItemType.Chest, 1, 5f),
+                Item("ArmorRagsLegs", "$item_legs_rags", ItemDrop.ItemData.ItemType.Legs, 1, 5f),
             });
             db.gameObject.SetActive(true);
             var scene = Inactive("_NetScene").AddComponent<ZNetScene>();
             scene.m_prefabs.Add(Creature("Player", true));
+            scene.m_prefabs.Add(scene.m_prefabs[0].GetComponent<Player>().m_tombstone = Tombstone());
             scene.m_prefabs.Add(Creature("Troll", false));
             scene.m_prefabs.Add(Piece("piece_chest_wood", "$piece_chestwood", true));
             scene.m_prefabs.Add(Piece("portal_wood", "$piece_portal", false));
@@ -96,13 +119,19 @@ namespace GameHost
             scene.m_prefabs.AddRange(db.m_items);
             scene.gameObject.SetActive(true);
             SpawnLocalPlayer();
+            if (ConnectPort != 0)
+            {
+                ZNet.instance.GetServerRPC()?.Invoke("CharacterID", LocalPlayer.GetZDOID());
+                output("GameHost: joined the server at 127.0.0.1:" + ConnectPort + " as " + PlayerName + " (id " + PlayerId + ")");
+            }
         }
 
-        /// <summary>The session: this process is the server of a listen server; the local player is peer 0.</summary>
+        /// <summary>The session: this process is the server of a listen server (the local player is peer 0), or with ConnectPort a client joined to one.</summary>
         void CreateNetwork(GameObject main)
         {
             var net = main.AddComponent<ZNet>();
-            net.m_isServer = true;
+            net.m_isServer = ConnectPort == 0;
+            if (ConnectPort != 0) Connect(net);
             net.m_worldName = "GameHostWorld";
             net.m_worldUID = 424242L;
         }
@@ -130,6 +159,60 @@ namespace GameHost
             return new RemotePlayer { Peer = peer.m_uid, Player = player, NetPeer = peer, Client = client };
         }
 
+        /// <summary>Server: accepts clients on 127.0.0.1:port (0 picks a free port, see ListenPort); Frame lets them join as peers.</summary>
+        public void Listen(int port)
+        {
+            listener = new TcpListener(IPAddress.Loopback, port);
+            listener.Start();
+            ListenPort = ((IPEndPoint)listener.LocalEndpoint).Port;
+        }
+
+        /// <summary>Client: connects, introduces itself (session id, name, player id) and waits at most 10 s for the server's
+        /// session id, as the game joins before it spawns the player.</summary>
+        void Connect(ZNet net)
+        {
+            var tcp = new TcpClient();
+            tcp.Connect(IPAddress.Loopback, ConnectPort);
+            var socket = new ZTcpSocket(tcp, "127.0.0.1:" + ConnectPort);
+            var hello = new ZPackage();
+            hello.Write(ZNet.GetUID()); hello.Write(PlayerName); hello.Write(PlayerId);
+            socket.Send(hello);
+            var waited = Stopwatch.StartNew();
+            ZPackage welcome;
+            while ((welcome = socket.Recv()) == null)
+            {
+                if (!socket.IsConnected() || waited.Elapsed.TotalSeconds > 10) { socket.Close(); throw new IOException("The server at 127.0.0.1:" + ConnectPort + " did not let " + PlayerName + " join."); }
+                Thread.Sleep(10);
+            }
+            net.ConnectToServer(socket, welcome.ReadLong());
+        }
+
+        /// <summary>Server: a client's first package names it; it joins as peer "Steam_ID" and is answered with the server's session id.
+        /// Client: the reference position follows the local player.</summary>
+        void PumpNetwork()
+        {
+            while (listener != null && listener.Pending()) joiningClients.Add(new ZTcpSocket(listener.AcceptTcpClient(), ""));
+            foreach (var socket in joiningClients.ToArray())
+            {
+                var hello = socket.Recv();
+                if (hello == null && socket.IsConnected()) continue;
+                joiningClients.Remove(socket);
+                if (hello == null) continue;
+                long uid; string name; long id;
+                try { uid = hello.ReadLong(); name = hello.ReadString(); id = hello.ReadLong(); }
+                catch (EndOfStreamException) { socket.Close(); continue; }
+                socket.m_hostName = "Steam_" + id;
+                var peer = ZNet.instance.AddPeer(socket, uid, name, ZDOID.None);
+                if (peer == null) continue;
+                peer.m_playerID = id;
+                var welcome = new ZPackage();
+                welcome.Write(ZNet.GetUID());
+                socket.Send(welcome);
+                output("GameHost: " + name + " (" + socket.m_hostName + ") joined as peer " + uid);
+            }
+            if (ConnectPort != 0 && LocalPlayer && ZNet.instance) ZNet.instance.SetReferencePosition(LocalPlayer.transform.position);
+        }
+
         static GameObject Inactive(string name) { var go = new GameObject(name); go.SetActive(false); return go; }
 
         GameObject Prefab(string name, params Type[] components)
@@ -152,6 +235,15 @@ namespace GameHost
             return go;
         }
 
+        /// <summary>The grave a dead player leaves (Player.m_tombstone): a container holding the dead player's items.</summary>
+        GameObject Tombstone()
+        {
+            var go = Prefab("Player_tombstone", typeof(BoxCollider), typeof(Rigidbody));
+            var c = go.AddComponent<Container>(); c.m_name = "$piece_tombstone"; c.m_width = 8; c.m_height = 4;
+            go.AddComponent<TombStone>();
+            return go;
+        }
+
         GameObject Creature(string name, bool player)
         {
             var go = Prefab(name, typeof(ZSyncTransform), typeof(ZSyncAnimation), typeof(Rigidbody), typeof(CapsuleCollider), typeof(VisEquipment), typeof(FootStep));
@@ -171,7 +263,16 @@ namespace GameHost
             var visual = new GameObject("Visual");
             visual.transform.SetParent(go.transform, false);
             visual.AddComponent<CharacterAnimEvent>();
+            if (!player) visual.AddComponent<SkinnedMeshRenderer>().sharedMesh = Box(name);
             return go;
+        }
+
+        /// <summary>A one-metre box standing on the origin, so pieces and creatures have a visible mesh as the game's do.</summary>
+        static Mesh Box(string name)
+        {
+            var corners = new Vector3[8];
+            for (int i = 0; i < 8; i++) corners[i] = new Vector3((i & 1) - 0.5f, (i >> 1) & 1, ((i >> 2) & 1) - 0.5f);
+            return new Mesh { name = name, vertices = corners, bounds = new Bounds(new Vector3(0f, 0.5f, 0f), Vector3.one) };
         }
 
         GameObject Piece(string name, string label, bool chest)
@@ -181,10 +282,7 @@ namespace GameHost
             if (chest) { var c = go.AddComponent<Container>(); c.m_name = label; c.m_width = 5; c.m_height = 2; }
             var model = new GameObject(name == "portal_wood" ? "small_portal" : "New");
             model.transform.SetParent(go.transform, false);
-            // A one-metre box, so the piece has a visible mesh as the game's pieces do.
-            var box = new Vector3[8];
-            for (int i = 0; i < 8; i++) box[i] = new Vector3((i & 1) - 0.5f, (i >> 1) & 1, ((i >> 2) & 1) - 0.5f);
-            model.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = name, vertices = box, bounds = new Bounds(new Vector3(0f, 0.5f, 0f), Vector3.one) };
+            model.AddComponent<MeshFilter>().sharedMesh = Box(name);
             model.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Custom/Piece")) { name = name + "_mat" };
             if (name == "portal_wood")
             {
@@ -199,7 +297,14 @@ namespace GameHost
         /// <summary>One frame: Time advances, Update/LateUpdate/coroutines, then OnGUI (Layout, the key's KeyDown if any, Repaint).</summary>
         public void Frame(KeyCode key = KeyCode.None)
         {
+            if (Paced)
+            {
+                double wait = nextFrameAt - clock.Elapsed.TotalSeconds;
+                if (wait > 0) Thread.Sleep(TimeSpan.FromSeconds(wait));
+                nextFrameAt = Math.Max(nextFrameAt, clock.Elapsed.TotalSeconds) + FrameSeconds;
+            }
             if (key != KeyCode.None) Input.Press(key);
+            PumpNetwork();
             EngineHost.Frame(FrameSeconds);
             GuiRecorder.BeginFrame(EventType.Layout);
             EngineHost.Send("OnGUI");
@@ -250,6 +355,9 @@ namespace GameHost
         /// <summary>Destroys every object (the plug-in's OnDestroy saves and removes its patches) and restores the console.</summary>
         public void Dispose()
         {
+            listener?.Stop();
+            foreach (var socket in joiningClients) socket.Close();
+            if (ZNet.instance) foreach (var peer in ZNet.instance.GetPeers()) peer.m_socket?.Close();
             foreach (var go in GameObject.All()) if (go && go.transform.parent == null) Object.Destroy(go);
             BepInEx.Logging.Logger.LogWritten -= OnLog;
             if (originalError != null) { System.Console.Error.Flush(); System.Console.SetError(originalError); originalError = null; }

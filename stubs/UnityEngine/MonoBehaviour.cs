@@ -184,7 +184,7 @@ namespace UnityEngine
     /*
      * Host hooks (for stubs/GameHost and tests). One frame, in the order the engine uses:
      *   Input.Press(KeyCode.F8);              // optional: key down during the next frame
-     *   EngineHost.Frame(1f / 60f);           // Time advances, Input frame begins, Start (once) + Update on every live active
+     *   EngineHost.Frame(1f / 60f);           // Time advances, Input frame begins, Start (once), FixedUpdate + Update on every live active
      *                                         // behaviour, Invoke timers, coroutines, LateUpdate, delayed Destroy(obj, t)
      *   EngineHost.Send("OnGUI");             // (after the IMGUI recorder's BeginFrame) any message, to every live active and enabled behaviour
      * EngineHost.Behaviours() lists the live MonoBehaviours ([DefaultExecutionOrder], then creation order); EngineHost.Send(behaviour, "Name", args) calls one message
@@ -222,6 +222,7 @@ namespace UnityEngine
             Input.BeginFrame();
             foreach (var b in Behaviours())
                 if (b && b.isActiveAndEnabled && !b.m_started) { b.m_started = true; Send(b, "Start"); }
+            Send("FixedUpdate");
             Send("Update");
             foreach (var b in Behaviours()) if (b && b.isActiveAndEnabled) b.RunInvokes();
             foreach (var b in Behaviours())

@@ -207,6 +207,8 @@ namespace UnityEngine
                 m_transform = rt;
                 return rt;
             }
+            // As in the engine, a TextMesh requires (and brings) a MeshRenderer.
+            if (typeof(TextMesh).IsAssignableFrom(componentType) && GetComponent<MeshRenderer>() == null) AddComponent(typeof(MeshRenderer));
             var c = (Component)Activator.CreateInstance(componentType, true);
             c.m_go = this;
             m_components.Add(c);
