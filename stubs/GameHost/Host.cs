@@ -342,9 +342,10 @@ namespace GameHost
             switch (cmd)
             {
                 case "frames": Frames(arg.Length == 0 ? 1 : int.Parse(arg, CultureInfo.InvariantCulture)); break;
-                case "key": Frame(Enum.Parse<KeyCode>(arg, true)); break;
-                case "click": GuiRecorder.Click(arg); Frame(); break;
-                case "type": GuiRecorder.Type(arg); Frame(); break;
+                // A player acts at human speed, never faster than the server's 75 ms limit on a player's actions.
+                case "key": Thread.Sleep(80); Frame(Enum.Parse<KeyCode>(arg, true)); break;
+                case "click": Thread.Sleep(80); GuiRecorder.Click(arg); Frame(); break;
+                case "type": Thread.Sleep(80); GuiRecorder.Type(arg); Frame(); break;
                 case "screen": foreach (var s in Screen()) output(s); break;
                 case "quit": return false;
                 default: output("Unknown command: " + line + " (frames N, key KEY, click TEXT, type TEXT, screen, quit)"); break;
@@ -362,6 +363,7 @@ namespace GameHost
             BepInEx.Logging.Logger.LogWritten -= OnLog;
             if (originalError != null) { System.Console.Error.Flush(); System.Console.SetError(originalError); originalError = null; }
             Chainloader.PluginInfos.Clear();
+            GuiRecorder.ClearPending();
         }
 
         sealed class LineWriter : TextWriter

@@ -47,7 +47,7 @@ namespace VariantWeaver.Tests
         /// <summary>The menu's editor send, which stamps the revision of the view it edits.</summary>
         static void Edit(Host host, Packet packet) { Thread.Sleep(80); host.Plugin.UI.Send(packet); host.Frames(1); }
         /// <summary>A second of game time: four server ticks, and room for the travel coroutines.</summary>
-        static void Settle(Host host) => host.Frames(30);
+        static void Settle(Host host) { Thread.Sleep(80); host.Frames(30); }
         static WorldData World(Host host) => host.Plugin.Server.World;
         static void Give(Player player, string prefab, int amount) => player.GetInventory().AddItem(prefab, amount, 1, 0, 0L, "", new Vector2i(-1, -1), false, false, true);
         static int Count(Player player, string prefab) => player.GetInventory().GetAllItems().Where(i => i.m_dropPrefab && i.m_dropPrefab.name == prefab).Sum(i => i.m_stack);
