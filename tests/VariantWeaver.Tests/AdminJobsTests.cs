@@ -39,14 +39,7 @@ namespace VariantWeaver.Tests
         {
             var r = new Remote { P = host.AddRemotePlayer(name, id) };
             if (admin) ZNet.instance.m_adminList.Add("Steam_" + id);
-            var parts = new List<string>();
-            r.P.Client.Register<string>("VariantWeaver.Protocol1", (_, raw) =>
-            {
-                var chunk = JObject.Parse(raw);
-                if ((int)chunk["index"] == 0) parts.Clear();
-                parts.Add((string)chunk["data"]);
-                if (parts.Count == (int)chunk["count"]) r.Inbox.Add(Transport.Parse<Packet>(ContentTransfer.Decode(string.Concat(parts), 50_331_648)));
-            });
+            RemoteInbox.Listen(r.P, r.Inbox.Add);
             host.Plugin.Server.Receive(r.Peer, new Packet { op = "hello", number = 9 });
             Pump(host, r);
             return r;

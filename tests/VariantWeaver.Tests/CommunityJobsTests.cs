@@ -44,16 +44,7 @@ namespace VariantWeaver.Tests
         static Remote Join(Host host, Vector3 at = default)
         {
             var remote = new Remote { Host = host, P = host.AddRemotePlayer("Bob", 2002, at) };
-            var parts = new Dictionary<string, string[]>();
-            remote.P.Client.Register<string>("VariantWeaver.Protocol1", (_, raw) =>
-            {
-                var chunk = JObject.Parse(raw);
-                string key = (string)chunk["id"];
-                if (!parts.TryGetValue(key, out var list)) parts[key] = list = new string[(int)chunk["count"]];
-                list[(int)chunk["index"]] = (string)chunk["data"];
-                if (list.All(x => x != null))
-                    remote.Inbox.Add(Transport.Parse<Packet>(ContentTransfer.Decode(string.Concat(list), 50_331_648)));
-            });
+            RemoteInbox.Listen(remote.P, remote.Inbox.Add);
             host.Plugin.Server.Receive(remote.Peer, new Packet { op = "hello", number = Transport.ProtocolVersion });
             host.Frames(2);
             return remote;

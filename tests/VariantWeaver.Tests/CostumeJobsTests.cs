@@ -39,25 +39,14 @@ namespace VariantWeaver.Tests
             public GameHost.Host.RemotePlayer P;
             public string Identity;
             public readonly List<Packet> Inbox = new List<Packet>();
-            readonly Dictionary<string, string[]> parts = new Dictionary<string, string[]>();
             public long Peer => P.Peer;
-            public void Take(string raw)
-            {
-                var chunk = JsonDocument.Parse(raw).RootElement;
-                string id = chunk.GetProperty("id").GetString();
-                if (!parts.TryGetValue(id, out var list)) parts[id] = list = new string[chunk.GetProperty("count").GetInt32()];
-                list[chunk.GetProperty("index").GetInt32()] = chunk.GetProperty("data").GetString();
-                if (list.Any(x => x == null)) return;
-                parts.Remove(id);
-                Inbox.Add(Transport.Parse<Packet>(ContentTransfer.Decode(string.Concat(list), 50_331_648)));
-            }
             public Packet Last(string op) { P.Client.Update(); return Inbox.LastOrDefault(x => x.op == op); }
         }
 
         static Remote Join(GameHost.Host host, string name = "Bob", long id = 2002)
         {
             var remote = new Remote { P = host.AddRemotePlayer(name, id), Identity = "Steam_" + id };
-            remote.P.Client.Register<string>("VariantWeaver.Protocol1", (_, raw) => remote.Take(raw));
+            RemoteInbox.Listen(remote.P, remote.Inbox.Add);
             By(host, remote, new Packet { op = "hello", number = Transport.ProtocolVersion }, 0);
             return remote;
         }

@@ -54,14 +54,7 @@ namespace VariantWeaver.Tests
         {
             var r = new Remote { P = host.AddRemotePlayer(name, id) };
             if (admin) ZNet.instance.m_adminList.Add("Steam_" + id);
-            var parts = new Dictionary<string, string[]>();
-            r.P.Client.Register<string>("VariantWeaver.Protocol1", (rpc, raw) =>
-            {
-                var c = JObject.Parse(raw); string cid = (string)c["id"];
-                if (!parts.TryGetValue(cid, out var a)) parts[cid] = a = new string[(int)c["count"]];
-                a[(int)c["index"]] = (string)c["data"];
-                if (a.All(x => x != null)) r.Inbox.Add(Transport.Parse<Packet>(ContentTransfer.Decode(string.Concat(a), 50_331_648)));
-            });
+            RemoteInbox.Listen(r.P, r.Inbox.Add);
             host.Frames(1);
             Receive(host, r.P, new Packet { op = "hello", number = 9 });
             Until(host, () => r.Inbox.Any(m => m.op == "snapshot"), r);

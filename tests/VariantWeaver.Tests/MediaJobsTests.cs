@@ -86,14 +86,7 @@ namespace VariantWeaver.Tests
         static Remote Join(GameHost.Host host)
         {
             var r = new Remote { P = host.AddRemotePlayer("Bob", 2002) };
-            var parts = new List<string>();
-            r.P.Client.Register<string>("VariantWeaver.Protocol1", (_, raw) =>
-            {
-                var chunk = Newtonsoft.Json.Linq.JObject.Parse(raw);
-                if ((int)chunk["index"] == 0) parts.Clear();
-                parts.Add((string)chunk["data"]);
-                if (parts.Count == (int)chunk["count"]) r.Inbox.Add(Transport.Parse<Packet>(ContentTransfer.Decode(string.Concat(parts), 50_331_648)));
-            });
+            RemoteInbox.Listen(r.P, r.Inbox.Add);
             Ask(host, r, new Packet { op = "hello", number = 9 });
             return r;
         }

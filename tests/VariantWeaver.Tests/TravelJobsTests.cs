@@ -28,15 +28,7 @@ namespace VariantWeaver.Tests
         static Remote Join(Host host, string name = "Bob", long id = 2002, Vector3 at = default)
         {
             var remote = new Remote { P = host.AddRemotePlayer(name, id, at) };
-            var parts = new Dictionary<string, string[]>();
-            remote.P.Client.Register<string>("VariantWeaver.Protocol1", (_, raw) =>
-            {
-                var chunk = JObject.Parse(raw);
-                string key = (string)chunk["id"];
-                if (!parts.TryGetValue(key, out var list)) parts[key] = list = new string[(int)chunk["count"]];
-                list[(int)chunk["index"]] = (string)chunk["data"];
-                if (list.All(x => x != null)) remote.Inbox.Add(Transport.Parse<Packet>(ContentTransfer.Decode(string.Concat(list), 50_331_648)));
-            });
+            RemoteInbox.Listen(remote.P, remote.Inbox.Add);
             From(host, remote, new Packet { op = "hello", number = Transport.ProtocolVersion });
             return remote;
         }

@@ -78,21 +78,14 @@ namespace VariantWeaver.Tests
             return chest;
         }
 
-        sealed class ChunkIn { public int index, count; public string id = "", data = ""; }
 
         // A remote player who joined and said hello; returns what its client receives, reassembled from Transport's chunks.
         static (Remote, List<Packet>) Join(GameHost.Host host, string name, long id, bool admin = false, Vector3 at = default)
         {
             var player = host.AddRemotePlayer(name, id, at);
             if (admin) ZNet.instance.m_adminList.Add("Steam_" + id);
-            var got = new List<Packet>(); var parts = new Dictionary<string, string[]>();
-            player.Client.Register<string>("VariantWeaver.Protocol1", (_, raw) =>
-            {
-                var c = Transport.Parse<ChunkIn>(raw);
-                if (!parts.TryGetValue(c.id, out var all)) parts[c.id] = all = new string[c.count];
-                all[c.index] = c.data;
-                if (all.All(x => x != null)) got.Add(Transport.Parse<Packet>(ContentTransfer.Decode(string.Concat(all), 50_331_648)));
-            });
+            var got = new List<Packet>();
+            RemoteInbox.Listen(player, got.Add);
             host.Plugin.Server.Receive(player.Peer, new Packet { op = "hello", number = 9 });
             Pump(host, player);
             return (player, got);
