@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
-using Newtonsoft.Json.Linq;
 using UnityEngine;
 using VariantWeaver.Core;
 using Xunit;

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 using GameHost;
-using Newtonsoft.Json.Linq;
 using UnityEngine;
 using VariantWeaver.Core;
 using Xunit;
