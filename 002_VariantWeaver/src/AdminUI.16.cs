@@ -43,6 +43,7 @@ public sealed partial class AdminUI
 			return;
 		}
 		DrawGraphSetup();
+		if (graph == null) return;
 		DrawNodeShortcuts();
 		DrawGraphSelectionTools();
 		var canvasHeight = GraphCanvasHeight();

@@ -98,8 +98,11 @@ namespace VariantWeaver.Tests
             Request(host, new Packet { op = "graphLayout", id = g.id, json = Transport.Json(layout, false) });
             Assert.All(World(host).drafts.Concat(World(host).graphs).Where(x => x.id == g.id), x => Assert.Equal(420f, x.Find(g.entry).x));
 
+            // Deleted from the menu with the inspector shown.
             var template = World(host).drafts.First(d => d.name == "Daily gift");
-            Send(host, new Packet { op = "deleteGraph", id = template.id });
+            foreach (var step in new[] { "key F8", "click WeaverEditor", "click Daily gift", "click Show inspector", "click ▸  Setup and links", "click Delete graph", "click Confirm: Delete graph" }) host.Run(step);
+            host.Frames(2);
+            Assert.Contains(host.Screen(), l => l.StartsWith("Choose a graph or create one."));
             Assert.DoesNotContain(World(host).drafts, d => d.id == template.id);
             Assert.DoesNotContain(host.Plugin.View.world.drafts, d => d.id == template.id);
             Assert.Empty(host.Errors);
