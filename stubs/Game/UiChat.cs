@@ -10,6 +10,9 @@ public class Chat : Terminal
 
     private void Awake() { instance = this; m_input = gameObject.AddComponent<GuiInputField>(); }
 
+    // The typed line is sent on Return.
+    private void Update() { if (m_input.text.Length > 0 && Input.GetKeyDown(KeyCode.Return)) InputText(); }
+
     // Sends the typed line to everyone; here it is printed.
     private void InputText() { System.Console.WriteLine("[Chat] " + m_input.text); m_input.text = ""; }
 }

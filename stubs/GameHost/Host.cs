@@ -87,7 +87,9 @@ namespace GameHost
             PlayerProfile.s_directory = Path.Combine(WorkDir, "characters");
             main.AddComponent<Game>().m_playerProfile = new PlayerProfile(PlayerName);
             main.AddComponent<ZoneSystem>();
-            main.AddComponent<EnvMan>();
+            // A few of the game's named environments (the weather the World page offers).
+            var envMan = main.AddComponent<EnvMan>();
+            foreach (var env in new[] { "Clear", "Misty", "Rain", "ThunderStorm", "Snow" }) envMan.m_environments.Add(new EnvSetup { m_name = env });
             main.AddComponent<MessageHud>();
             main.AddComponent<Chat>();
             main.AddComponent<Minimap>();
@@ -331,7 +333,7 @@ namespace GameHost
             return lines;
         }
 
-        /// <summary>Runs one command line; returns false on quit. key/click/type run one frame after queuing their input.</summary>
+        /// <summary>Runs one command line; returns false on quit. key/click/type/chat run one frame after queuing their input.</summary>
         public bool Run(string line)
         {
             line = line?.Trim() ?? "";
@@ -344,14 +346,20 @@ namespace GameHost
                 case "frames": Frames(arg.Length == 0 ? 1 : int.Parse(arg, CultureInfo.InvariantCulture)); break;
                 // A player acts at human speed, never faster than the server's 75 ms limit on a player's actions.
                 case "key": Thread.Sleep(80); Frame(Enum.Parse<KeyCode>(arg, true)); break;
-                case "click": Thread.Sleep(80); GuiRecorder.Click(arg); Frame(); break;
-                case "type": Thread.Sleep(80); GuiRecorder.Type(arg); Frame(); break;
+                case "click": Thread.Sleep(80); GuiRecorder.Click(Text(arg), Near(arg)); Frame(); break;
+                case "type": Thread.Sleep(80); GuiRecorder.Type(Text(arg), Near(arg)); Frame(); break;
+                // The line goes into the game's chat input and is sent with Return, as the player types it.
+                case "chat": Thread.Sleep(80); Chat.instance.m_input.text = arg; Frame(KeyCode.Return); break;
                 case "screen": foreach (var s in Screen()) output(s); break;
                 case "quit": return false;
-                default: output("Unknown command: " + line + " (frames N, key KEY, click TEXT, type TEXT, screen, quit)"); break;
+                default: output("Unknown command: " + line + " (frames N, key KEY, click TEXT [@ LABEL], type TEXT [@ LABEL], chat LINE, screen, quit)"); break;
             }
             return true;
         }
+
+        // "TEXT @ LABEL": the control drawn after the label LABEL.
+        static string Text(string arg) { int at = arg.LastIndexOf(" @ ", StringComparison.Ordinal); return at < 0 ? arg : arg.Substring(0, at); }
+        static string Near(string arg) { int at = arg.LastIndexOf(" @ ", StringComparison.Ordinal); return at < 0 ? null : arg.Substring(at + 3).Trim(); }
 
         /// <summary>Destroys every object (the plug-in's OnDestroy saves and removes its patches) and restores the console.</summary>
         public void Dispose()

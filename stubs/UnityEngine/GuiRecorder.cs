@@ -15,8 +15,9 @@
 //       The active uGUI/TMPro texts and buttons ("[label]") under active canvases (retained UI, not part of Lines).
 //   Click(string text, string near = null)
 //       The next enabled button / toggle drawn whose text or tooltip equals `text` (case-insensitive, ignoring tags and
-//       surrounding spaces; " / " stands for a line break) answers as clicked once (a toggle flips). With `near`, only a
-//       control drawn after a line containing `near` in the same pass counts. Also presses a matching uGUI Button.
+//       surrounding spaces; " / " stands for a line break) answers as clicked once (a toggle flips). A button with no text
+//       or tooltip is drawn and clicked as "#N", the Nth such button of the pass. With `near`, only a control drawn after
+//       a line containing `near` in the same pass counts. Also presses a matching uGUI Button.
 //   Type(string text, string near = null)
 //       The next enabled text field drawn takes `text` (and has keyboard focus for that pass). With `near`, only a field
 //       drawn after a line containing `near`, or whose GUI.SetNextControlName name equals `near`. A slider takes it
@@ -44,6 +45,7 @@ namespace UnityEngine
         static readonly StringBuilder row = new StringBuilder();
         static readonly List<bool> groups = new List<bool>();
         static bool typedFocus;
+        static int unnamed;
         static readonly Regex tags = new Regex("</?(b|i|color|size|material|quad)(=[^>]*)?>", RegexOptions.IgnoreCase);
 
         public static IReadOnlyList<string> Lines { get { Flush(); return lines; } }
@@ -54,7 +56,7 @@ namespace UnityEngine
 
         public static void BeginFrame(EventType type = EventType.Repaint)
         {
-            lines.Clear(); row.Clear(); groups.Clear();
+            lines.Clear(); row.Clear(); groups.Clear(); unnamed = 0;
             foreach (var r in pending) r.armed = false;
             if (typedFocus) { typedFocus = false; GUIUtility.keyboardControl = 0; }
             Event.current = new Event { type = type };
@@ -138,8 +140,10 @@ namespace UnityEngine
 
         internal static bool Button(GUIContent c)
         {
+            string shown = Show(c);
+            if (shown.Trim().Length == 0) c = new GUIContent(shown = "#" + ++unnamed);
             bool hit = TakeClick(c);
-            Add("[" + Show(c) + "]" + Disabled);
+            Add("[" + shown + "]" + Disabled);
             return hit;
         }
 

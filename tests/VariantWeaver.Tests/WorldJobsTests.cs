@@ -269,7 +269,6 @@ namespace VariantWeaver.Tests
             host.Run("key F8"); host.Run("click World"); Thread.Sleep(80); host.Run("click Noon");
             var day = EnvMan.instance.m_dayLengthSec;
             Assert.Equal(0.5, ZNet.instance.GetTimeSeconds() % day / day, 3);
-            EnvMan.instance.m_environments.Add(new EnvSetup { m_name = "Misty" });
             Request(host, new Packet { op = "world", a = "weather", text = "Misty" });
             Assert.Equal("Misty", EnvMan.instance.m_forceEnv);
             Assert.Equal("Weather: Misty", host.Plugin.Status);
