@@ -104,7 +104,11 @@ public bool HandleSocialCommand(string text){
   case "/delhome":if(rest=="")OpenSocialMenu("Homes");else SendSocial(new Packet{a="homeRemove",text=rest});return true;
   case "/checkpoint":OpenSocialMenu("Checkpoint");return true;
   case "/ranks":OpenSocialMenu("Ranks");return true;
-  case "/trade":OpenSocialMenu("Trade");return true;case "/wallet":OpenSocialMenu("Wallet");return true;default:return false;
+  case "/trade":OpenSocialMenu("Trade");return true;case "/wallet":OpenSocialMenu("Wallet");return true;
+  // With no name the travel page opens, as /home does for Homes.
+  case "/warp":WarpAccess.TryCommand(text,out var destination);if(destination=="")OpenPlayerMenu(false);else p.Net.Request(new Packet{op="warp",a="name",text=destination});return true;
+  case "/return":p.Net.Request(new Packet{op="weaverReturn"});return true;
+  case "/tp":p.Net.Request(new Packet{op="teleportPlayer",a="name",text=rest});return true;default:return false;
  }
 }
 static string SocialPageDescription(string page){switch(page){case"Clans":return"Your clan, invitations and guild membership.";case"Homes":return"Save a home and return when you need it.";case"Checkpoint":return"Your saved checkpoint and return after death.";case"Ranks":return"Earned ranks and progress towards the next one.";case"Trade":return"Exchange items or wallet funds with another player.";case"Wallet":return"Your balance, deposits and withdrawals.";case"Events":return"Join a server event and see when the next round starts.";default:return"Choose a community section.";}}

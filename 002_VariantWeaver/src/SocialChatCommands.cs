@@ -3,8 +3,8 @@ using HarmonyLib;
 namespace VariantWeaver
 {
     /// <summary>
-    /// Chat lines that name a community command (/home, /sethome, /delhome, /clan, /checkpoint, /ranks, /trade, /wallet) go to
-    /// AdminUI.HandleSocialCommand instead of the chat.
+    /// Chat lines that name a community or travel command (/home, /sethome, /delhome, /clan, /checkpoint, /ranks, /trade, /wallet,
+    /// /warp, /return, /tp) go to AdminUI.HandleSocialCommand instead of the chat.
     /// </summary>
     [HarmonyPatch(typeof(Chat), "InputText")]
     static class SocialChatCommands

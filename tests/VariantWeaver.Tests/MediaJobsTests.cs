@@ -270,12 +270,12 @@ namespace VariantWeaver.Tests
         }
 
         [Fact]
-        public void Job81_ChatCommandsSaveVisitAndRemoveHomesAndOpenCommunityPages()
+        public void Job81_ChatCommandsSaveVisitAndRemoveHomesTravelReturnAndOpenCommunityPages()
         {
             using var host = StartAdmin();
             host.Plugin.HomesRequireOwnedWard.Value = false;
             // A chat line as the player types it; social requests are spaced past the server's 0.2 s throttle.
-            void Chat(string text) { Thread.Sleep(250); global::Chat.instance.m_input.text = text; HarmonyLib.AccessTools.Method(typeof(global::Chat), "InputText").Invoke(global::Chat.instance, null); host.Frames(1); }
+            void Chat(string text) { Thread.Sleep(250); host.Run("chat " + text); }
             Chat("/sethome Camp");
             Until(host, () => World(host).homes.Any(x => x.name == "Camp"));
             host.LocalPlayer.transform.position = new Vector3(60f, 32f, 60f);
@@ -283,6 +283,13 @@ namespace VariantWeaver.Tests
             Until(host, () => host.LocalPlayer.transform.position.x < 1f, 300);
             Chat("/delhome Camp");
             Until(host, () => World(host).homes.Count == 0);
+            Thread.Sleep(80);
+            host.Plugin.Net.Request(new Packet { op = "saveWarp", value = World(host).revision, json = Transport.Json(new Warp { name = "Ford", isPublic = true, position = new Vec(40, 32, 0), cooldown = 0 }, false) });
+            Chat("/warp ford");
+            Until(host, () => host.LocalPlayer.transform.position.x > 39f, 300);
+            host.Frames(30);
+            Chat("/return");
+            Until(host, () => host.LocalPlayer.transform.position.x < 1f, 300);
             Chat("/wallet");
             Until(host, () => host.Screen().Contains("Your balance, deposits and withdrawals."));
             Chat("/clan");
