@@ -212,6 +212,9 @@ public class Player : Humanoid
     protected IDoodadController m_doodadController;
     protected GameObject m_visual;
     protected HashSet<string> m_knownRecipes;
+    public float m_maxInteractDistance = 5f;
+    protected GameObject m_hovering;
+    protected float m_lookPitch;
 
     public static List<Player> GetAllPlayers() => s_players;
     protected override void Awake()
@@ -277,13 +280,41 @@ public class Player : Humanoid
     public bool IsRecipeKnown(string name) => m_knownRecipes.Contains(name);
     public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null, bool insertFront = false) { if (MessageHud.instance) MessageHud.instance.ShowMessage(type, msg, amount, icon, insertFront); }
     public bool TakeInput() => !IsDead();
+    // movedir is the input's own direction (x right, z forward), turned here by where the player faces.
     public void SetControls(Vector3 movedir, bool attack, bool attackHold, bool secondaryAttack, bool secondaryAttackHold, bool block, bool blockHold, bool jump, bool crouch, bool run, bool autoRun, bool dodge = false)
     {
-        SetMoveDir(movedir); SetRun(run); SetCrouch(crouch);
+        SetMoveDir(Quaternion.Euler(0f, transform.eulerAngles.y, 0f) * movedir); SetRun(run); SetCrouch(crouch);
         if (jump) Jump();
         if (attack || attackHold) StartAttack(null, false);
         else if (secondaryAttack || secondaryAttackHold) StartAttack(null, true);
     }
+    // The mouse turns the body (yaw) and tilts the look (pitch, positive looks down).
+    public void SetMouseLook(Vector2 mouseLook)
+    {
+        float yaw = transform.eulerAngles.y + mouseLook.x;
+        m_lookPitch = Mathf.Clamp(m_lookPitch - mouseLook.y, -89f, 89f);
+        transform.rotation = Quaternion.Euler(0f, yaw, 0f);
+        SetLookDir(Quaternion.Euler(m_lookPitch, yaw, 0f) * Vector3.forward);
+    }
+    // The local player hovers the nearest thing the camera aims at within reach, Use interacts with it, and the hotbar
+    // keys use the items in the inventory's first row.
+    private void Update()
+    {
+        if (this != m_localPlayer) return;
+        m_hovering = null;
+        var camera = Utils.GetMainCamera();
+        if (camera)
+            foreach (var hit in Physics.RaycastAll(new Ray(camera.transform.position, camera.transform.forward), 50f))
+            {
+                if (hit.collider.GetComponentInParent<Player>() == this) continue;
+                if (Vector3.Distance(GetEyePoint(), hit.point) <= m_maxInteractDistance) m_hovering = hit.collider.gameObject;
+                break;
+            }
+        if (m_hovering && TakeInput() && ZInput.GetButtonDown("Use")) Interact(m_hovering, false, false);
+        for (int i = 1; i <= 8; i++) if (TakeInput() && ZInput.GetButtonDown("Hotbar" + i)) UseHotbarItem(i);
+    }
+    public void UseHotbarItem(int index) { var item = m_inventory.GetItemAt(index - 1, 0); if (item != null) UseItem(null, item, false); }
+    public bool Interact(GameObject go, bool hold, bool alt) { var target = go.GetComponentInParent<Interactable>(); return target != null && target.Interact(this, hold, alt); }
     public void OnSpawned(bool spawnValkyrie) { }
     public void OnTargeted(bool sensed, bool alerted) { }
     public void RPC_OnTargeted(long sender, bool sensed, bool alerted) { }
@@ -306,4 +337,14 @@ public class PlayerController : MonoBehaviour
     protected Player m_character;
     protected virtual void Awake() => m_character = GetComponent<Player>();
     public bool TakeInput(bool look = false) => m_character != null && !m_character.IsDead();
+
+    // The local player's mouse looks (TakeInput(true)); its keys move (WASD) and attack (left / right mouse) while the player takes input.
+    private void FixedUpdate()
+    {
+        if (m_character != Player.m_localPlayer) return;
+        if (TakeInput(true)) m_character.SetMouseLook(ZInput.GetMouseDelta());
+        bool input = m_character.TakeInput();
+        var move = !input ? Vector3.zero : new Vector3((ZInput.GetButton("Right") ? 1f : 0f) - (ZInput.GetButton("Left") ? 1f : 0f), 0f, (ZInput.GetButton("Forward") ? 1f : 0f) - (ZInput.GetButton("Backward") ? 1f : 0f));
+        m_character.SetControls(move, input && ZInput.GetButtonDown("Attack"), false, input && ZInput.GetButtonDown("SecondaryAttack"), false, false, false, false, false, false, false);
+    }
 }

@@ -47,7 +47,7 @@ public class GameCamera : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)] private void GetCameraPosition(float dt, out Vector3 pos, out Quaternion rot)
     {
         var player = Player.m_localPlayer;
-        rot = player.transform.rotation;
+        rot = player.GetLookDir() == Vector3.zero ? player.transform.rotation : Quaternion.LookRotation(player.GetLookDir());
         var eye = player.transform.position + GetCameraBaseOffset(player);
         var end = eye - rot * Vector3.forward * m_distance;
         CollideRay2(eye, ref end);

@@ -11,6 +11,9 @@ public static class ZInput
         { "Jump", KeyCode.Space }, { "Crouch", KeyCode.LeftControl }, { "Hide", KeyCode.R }, { "Use", KeyCode.E },
         { "Forward", KeyCode.W }, { "Backward", KeyCode.S }, { "Left", KeyCode.A }, { "Right", KeyCode.D },
         { "Map", KeyCode.M }, { "Inventory", KeyCode.Tab },
+        { "Attack", KeyCode.Mouse0 }, { "SecondaryAttack", KeyCode.Mouse1 }, { "Hotbar1", KeyCode.Alpha1 }, { "Hotbar2", KeyCode.Alpha2 },
+        { "Hotbar3", KeyCode.Alpha3 }, { "Hotbar4", KeyCode.Alpha4 }, { "Hotbar5", KeyCode.Alpha5 }, { "Hotbar6", KeyCode.Alpha6 },
+        { "Hotbar7", KeyCode.Alpha7 }, { "Hotbar8", KeyCode.Alpha8 },
     };
     private static int s_resetFrame = -1;
 

@@ -94,7 +94,11 @@ namespace GameHost
             main.AddComponent<Chat>();
             main.AddComponent<Minimap>();
             main.AddComponent<Console>();
-            new GameObject("Main Camera").AddComponent<GameCamera>();
+            new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<GameCamera>();
+            // The world's flat ground, its top at the ground height the world uses (ZoneSystem).
+            var ground = new GameObject("Terrain") { layer = LayerMask.NameToLayer("terrain") };
+            ground.transform.position = new Vector3(0f, 32f, 0f);
+            var groundCollider = ground.AddComponent<BoxCollider>(); groundCollider.center = new Vector3(0f, -0.5f, 0f); groundCollider.size = new Vector3(100000f, 1f, 100000f);
             CreateNetwork(main);
             var db = Inactive("_ObjectDB").AddComponent<ObjectDB>();
             db.m_items.AddRange(new[]
@@ -229,6 +233,7 @@ namespace GameHost
         GameObject Item(string name, string label, ItemDrop.ItemData.ItemType type, int stack, float weight)
         {
             var go = Prefab(name, typeof(ZSyncTransform), typeof(Rigidbody), typeof(BoxCollider));
+            go.layer = LayerMask.NameToLayer("item");
             var drop = go.AddComponent<ItemDrop>();
             var shared = drop.m_itemData.m_shared;
             shared.m_name = label; shared.m_description = label + "_description"; shared.m_itemType = type;
@@ -249,6 +254,8 @@ namespace GameHost
         GameObject Creature(string name, bool player)
         {
             var go = Prefab(name, typeof(ZSyncTransform), typeof(ZSyncAnimation), typeof(Rigidbody), typeof(CapsuleCollider), typeof(VisEquipment), typeof(FootStep));
+            go.layer = LayerMask.NameToLayer(player ? "player" : "character");
+            go.GetComponent<CapsuleCollider>().center = Vector3.up;
             if (player)
             {
                 go.AddComponent<Player>().m_name = "Human";
@@ -280,6 +287,8 @@ namespace GameHost
         GameObject Piece(string name, string label, bool chest)
         {
             var go = Prefab(name, typeof(WearNTear), typeof(BoxCollider));
+            go.layer = LayerMask.NameToLayer("piece");
+            go.GetComponent<BoxCollider>().center = new Vector3(0f, 0.5f, 0f);
             go.AddComponent<Piece>().m_name = label;
             if (chest) { var c = go.AddComponent<Container>(); c.m_name = label; c.m_width = 5; c.m_height = 2; }
             var model = new GameObject(name == "portal_wood" ? "small_portal" : "New");
@@ -343,18 +352,50 @@ namespace GameHost
             string arg = space < 0 ? "" : line.Substring(space + 1).Trim();
             switch (cmd)
             {
-                case "frames": Frames(arg.Length == 0 ? 1 : int.Parse(arg, CultureInfo.InvariantCulture)); break;
+                // A script's frames keep real time, as the plug-in's own throttles do.
+                case "frames": { bool paced = Paced; Paced = true; Frames(arg.Length == 0 ? 1 : int.Parse(arg, CultureInfo.InvariantCulture)); Paced = paced; break; }
                 // A player acts at human speed, never faster than the server's 75 ms limit on a player's actions.
                 case "key": Thread.Sleep(80); Frame(Enum.Parse<KeyCode>(arg, true)); break;
                 case "click": Thread.Sleep(80); GuiRecorder.Click(Text(arg), Near(arg)); Frame(); break;
                 case "type": Thread.Sleep(80); GuiRecorder.Type(Text(arg), Near(arg)); Frame(); break;
                 // The line goes into the game's chat input and is sent with Return, as the player types it.
                 case "chat": Thread.Sleep(80); Chat.instance.m_input.text = arg; Frame(KeyCode.Return); break;
+                case "look": { var a = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries); Look(Number(a[0]), Number(a[1])); Frame(); Look(0f, 0f, false); break; }
+                case "walk": { var a = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries); Walk(Number(a[0]), Number(a[1])); break; }
                 case "screen": foreach (var s in Screen()) output(s); break;
                 case "quit": return false;
-                default: output("Unknown command: " + line + " (frames N, key KEY, click TEXT [@ LABEL], type TEXT [@ LABEL], chat LINE, screen, quit)"); break;
+                default: output("Unknown command: " + line + " (frames N, key KEY, click TEXT [@ LABEL], type TEXT [@ LABEL], chat LINE, look YAW PITCH, walk X Z, screen, quit)"); break;
             }
             return true;
+        }
+
+        static float Number(string text) => float.Parse(text, CultureInfo.InvariantCulture);
+
+        /// <summary>The mouse moves (for the next frame) by what turns the local player to this yaw and pitch (degrees, pitch
+        /// positive looks down); with turn false it rests.</summary>
+        void Look(float yaw, float pitch, bool turn = true)
+        {
+            Input.SetAxis("Mouse X", turn ? Mathf.DeltaAngle(LocalPlayer.transform.eulerAngles.y, yaw) : 0f);
+            Input.SetAxis("Mouse Y", turn ? LookPitch() - pitch : 0f);
+        }
+
+        float LookPitch() => -Mathf.Asin(Mathf.Clamp(LocalPlayer.GetLookDir().y, -1f, 1f)) * Mathf.Rad2Deg;
+
+        /// <summary>Walks the local player to (x, z) with W held, turning toward it every frame, for at most a minute of frames.</summary>
+        void Walk(float x, float z)
+        {
+            float pitch = LookPitch();
+            Input.SetHeld(KeyCode.W, true);
+            for (int i = 0; i < 1800; i++)
+            {
+                var to = new Vector3(x, 0f, z) - new Vector3(LocalPlayer.transform.position.x, 0f, LocalPlayer.transform.position.z);
+                if (to.magnitude < 0.2f) break;
+                Look(Quaternion.LookRotation(to).eulerAngles.y, pitch);
+                Frame();
+            }
+            Input.SetHeld(KeyCode.W, false);
+            Look(0f, 0f, false);
+            Frame();
         }
 
         // "TEXT @ LABEL": the control drawn after the label LABEL.

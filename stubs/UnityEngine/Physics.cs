@@ -1,4 +1,5 @@
-// Stand-in for UnityEngine's colliders, rigidbodies and Physics queries (the real engine can't be had here; physics is a no-op, queries hit nothing).
+// Stand-in for UnityEngine's colliders, rigidbodies and Physics queries (the real engine can't be had here; physics is a no-op,
+// rays hit colliders by their bounds, other queries hit nothing).
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -32,6 +33,7 @@ namespace UnityEngine
         public float radius { get; set; } = 0.5f;
         public float height { get; set; } = 2f;
         public int direction { get; set; } = 1;
+        public override Bounds bounds => new Bounds(transform.TransformPoint(center), Vector3.Scale(new Vector3(2f * radius, Mathf.Max(height, 2f * radius), 2f * radius), transform.lossyScale));
     }
     public class MeshCollider : Collider
     {
@@ -102,17 +104,28 @@ namespace UnityEngine
     {
         public static Vector3 gravity { get; set; } = new Vector3(0, -9.81f, 0);
         public static void SyncTransforms() { }
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) { hitInfo = default; return false; }
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask) { hitInfo = default; return false; }
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance) { hitInfo = default; return false; }
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) { hitInfo = default; return false; }
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance, int layerMask) { hitInfo = default; return false; }
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance) { hitInfo = default; return false; }
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => new RaycastHit[0];
-        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => new RaycastHit[0];
-        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance, int layerMask) => new RaycastHit[0];
-        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance) => new RaycastHit[0];
-        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => 0;
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => Raycast(new Ray(origin, direction), out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask) => Raycast(new Ray(origin, direction), out hitInfo, maxDistance, layerMask);
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance) => Raycast(new Ray(origin, direction), out hitInfo, maxDistance);
+        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
+        {
+            var hits = Hits(ray, maxDistance, layerMask, queryTriggerInteraction);
+            hitInfo = hits.Count > 0 ? hits[0] : default;
+            return hits.Count > 0;
+        }
+        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance, int layerMask) => Raycast(ray, out hitInfo, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
+        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance) => Raycast(ray, out hitInfo, maxDistance, -1, QueryTriggerInteraction.UseGlobal);
+        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => Hits(new Ray(origin, direction), maxDistance, layerMask, queryTriggerInteraction).ToArray();
+        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => Hits(ray, maxDistance, layerMask, queryTriggerInteraction).ToArray();
+        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance, int layerMask) => Hits(ray, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal).ToArray();
+        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance) => Hits(ray, maxDistance, -1, QueryTriggerInteraction.UseGlobal).ToArray();
+        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
+        {
+            var hits = Hits(ray, maxDistance, layerMask, queryTriggerInteraction);
+            int n = Mathf.Min(hits.Count, results.Length);
+            hits.CopyTo(0, results, 0, n);
+            return n;
+        }
         public static bool Linecast(Vector3 start, Vector3 end, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => false;
         public static bool Linecast(Vector3 start, Vector3 end, int layerMask) => false;
         public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask, QueryTriggerInteraction queryTriggerInteraction) { hitInfo = default; return false; }
@@ -125,5 +138,22 @@ namespace UnityEngine
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask) => new Collider[0];
         public static Collider[] OverlapSphere(Vector3 position, float radius) => new Collider[0];
         public static int OverlapCapsuleNonAlloc(Vector3 point0, Vector3 point1, float radius, Collider[] results, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => 0;
+
+        // The enabled colliders of active objects on the mask's layers that the ray enters within maxDistance, nearest first;
+        // a collider the ray starts inside is not hit, as in Unity. Triggers are skipped only with Ignore. The normal faces the ray.
+        static List<RaycastHit> Hits(Ray ray, float maxDistance, int layerMask, QueryTriggerInteraction query)
+        {
+            var hits = new List<RaycastHit>();
+            foreach (var go in GameObject.All())
+            {
+                if (!go.activeInHierarchy || (layerMask & (1 << go.layer)) == 0) continue;
+                foreach (var collider in go.GetComponents<Collider>())
+                    if (collider.enabled && !(collider.isTrigger && query == QueryTriggerInteraction.Ignore) && !collider.bounds.Contains(ray.origin)
+                        && collider.bounds.IntersectRay(ray, out float distance) && distance <= maxDistance)
+                        hits.Add(new RaycastHit(ray.GetPoint(distance), -ray.direction, distance, collider));
+            }
+            hits.Sort((a, b) => a.distance.CompareTo(b.distance));
+            return hits;
+        }
     }
 }
