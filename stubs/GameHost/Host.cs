@@ -352,8 +352,8 @@ namespace GameHost
             string arg = space < 0 ? "" : line.Substring(space + 1).Trim();
             switch (cmd)
             {
-                // A script's frames keep real time, as the plug-in's own throttles do.
-                case "frames": { bool paced = Paced; Paced = true; Frames(arg.Length == 0 ? 1 : int.Parse(arg, CultureInfo.InvariantCulture)); Paced = paced; break; }
+                // A script's frames and walks keep real time, as the plug-in's own throttles and zone ticks do.
+                case "frames": RealTime(() => Frames(arg.Length == 0 ? 1 : int.Parse(arg, CultureInfo.InvariantCulture))); break;
                 // A player acts at human speed, never faster than the server's 75 ms limit on a player's actions.
                 case "key": Thread.Sleep(80); Frame(Enum.Parse<KeyCode>(arg, true)); break;
                 case "click": Thread.Sleep(80); GuiRecorder.Click(Text(arg), Near(arg)); Frame(); break;
@@ -361,7 +361,7 @@ namespace GameHost
                 // The line goes into the game's chat input and is sent with Return, as the player types it.
                 case "chat": Thread.Sleep(80); Chat.instance.m_input.text = arg; Frame(KeyCode.Return); break;
                 case "look": { var a = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries); Look(Number(a[0]), Number(a[1])); Frame(); Look(0f, 0f, false); break; }
-                case "walk": { var a = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries); Walk(Number(a[0]), Number(a[1])); break; }
+                case "walk": { var a = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries); RealTime(() => Walk(Number(a[0]), Number(a[1]))); break; }
                 case "screen": foreach (var s in Screen()) output(s); break;
                 case "quit": return false;
                 default: output("Unknown command: " + line + " (frames N, key KEY, click TEXT [@ LABEL], type TEXT [@ LABEL], chat LINE, look YAW PITCH, walk X Z, screen, quit)"); break;
@@ -370,6 +370,8 @@ namespace GameHost
         }
 
         static float Number(string text) => float.Parse(text, CultureInfo.InvariantCulture);
+
+        void RealTime(Action action) { bool paced = Paced; Paced = true; try { action(); } finally { Paced = paced; } }
 
         /// <summary>The mouse moves (for the next frame) by what turns the local player to this yaw and pitch (degrees, pitch
         /// positive looks down); with turn false it rests.</summary>
