@@ -57,7 +57,7 @@ namespace GameHost
         {
             if (echo && line.Trim().Length > 0) System.Console.WriteLine("> " + line.Trim());
             try { return host.Run(line); }
-            catch (Exception e) when (e is FormatException || e is ArgumentException || e is OverflowException) { System.Console.WriteLine("Bad command: " + line + " (" + e.Message + ")"); return true; }
+            catch (Exception e) when (e is FormatException || e is ArgumentException || e is OverflowException || e is IndexOutOfRangeException) { System.Console.WriteLine("Bad command: " + line + " (" + e.Message + ")"); return true; }
         }
 
         /// <summary>Frames run at 30 a second so the other process keeps up; commands are read on another thread and run between frames.
