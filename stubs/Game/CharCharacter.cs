@@ -310,8 +310,9 @@ public class Player : Humanoid
                 if (Vector3.Distance(GetEyePoint(), hit.point) <= m_maxInteractDistance) m_hovering = hit.collider.gameObject;
                 break;
             }
-        if (m_hovering && TakeInput() && ZInput.GetButtonDown("Use")) Interact(m_hovering, false, false);
-        for (int i = 1; i <= 8; i++) if (TakeInput() && ZInput.GetButtonDown("Hotbar" + i)) UseHotbarItem(i);
+        if (!TakeInput()) return;
+        if (m_hovering && ZInput.GetButtonDown("Use")) Interact(m_hovering, false, false);
+        for (int i = 1; i <= 8; i++) if (ZInput.GetButtonDown("Hotbar" + i)) UseHotbarItem(i);
     }
     public void UseHotbarItem(int index) { var item = m_inventory.GetItemAt(index - 1, 0); if (item != null) UseItem(null, item, false); }
     public bool Interact(GameObject go, bool hold, bool alt) { var target = go.GetComponentInParent<Interactable>(); return target != null && target.Interact(this, hold, alt); }

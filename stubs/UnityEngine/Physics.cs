@@ -148,9 +148,12 @@ namespace UnityEngine
             {
                 if (!go.activeInHierarchy || (layerMask & (1 << go.layer)) == 0) continue;
                 foreach (var collider in go.GetComponents<Collider>())
-                    if (collider.enabled && !(collider.isTrigger && query == QueryTriggerInteraction.Ignore) && !collider.bounds.Contains(ray.origin)
-                        && collider.bounds.IntersectRay(ray, out float distance) && distance <= maxDistance)
+                {
+                    if (!collider.enabled || collider.isTrigger && query == QueryTriggerInteraction.Ignore) continue;
+                    var bounds = collider.bounds;
+                    if (!bounds.Contains(ray.origin) && bounds.IntersectRay(ray, out float distance) && distance <= maxDistance)
                         hits.Add(new RaycastHit(ray.GetPoint(distance), -ray.direction, distance, collider));
+                }
             }
             hits.Sort((a, b) => a.distance.CompareTo(b.distance));
             return hits;
