@@ -86,10 +86,9 @@ public sealed class ActionMessageOverrides {
             var matched = true;
             for (var index = 0; index < values.Length && matched; index++) {
                 var next = template.literals[index + 1];
-                // An empty following literal can only be the trailing one, so the last value takes
-                // the rest of the message. Otherwise each value stops at the first occurrence of
-                // the next literal, making the match lazy.
-                var end = next.Length == 0 ? message.Length : message.IndexOf(next, cursor, StringComparison.Ordinal);
+                // The last value takes the rest of the message up to the trailing literal. Otherwise
+                // each value stops at the first occurrence of the next literal, making the match lazy.
+                var end = index == values.Length - 1 ? message.Length - next.Length : message.IndexOf(next, cursor, StringComparison.Ordinal);
                 if (end < cursor) matched = false;
                 else { values[index] = message.Substring(cursor, end - cursor); cursor = end + next.Length; }
             }
