@@ -223,7 +223,7 @@ namespace VariantWeaver.Core
         {
           // node.text is the count paid from item node.key. node.reference is the item received,
           // in node.number units. Nothing moves unless both payment and reward space are present.
-          int want=int.Parse(node.text,System.Globalization.CultureInfo.InvariantCulture); ok=RewardsFit&&Count(node.key)>=want;
+          ok=int.TryParse(node.text,NumberStyles.Integer,CultureInfo.InvariantCulture,out int want)&&RewardsFit&&Count(node.key)>=want;
           detail=Count(node.key)+" / "+want+" "+node.key+", reward space "+(RewardsFit?"available":"full");
           if(ok){Items[node.key]=Count(node.key)-want;Items[node.reference]=Count(node.reference)+amount;}
           break;
