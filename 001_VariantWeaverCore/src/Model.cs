@@ -133,7 +133,7 @@ public static class GroupCopies{
   foreach(var member in original.members.Where(x=>x.kind=="Prop")){
    // First is assumed to succeed because Validate has already run against this world.
    var source=world.decorations.First(x=>x.id==member.id);
-   var copy=new WorldDecoration{name=CopyName(source.name),kind=source.kind,lightPresetId=source.lightPresetId,overrideLight=source.overrideLight,position=source.position,yaw=source.yaw,scale=source.scale,enabled=source.enabled,color=source.color,intensity=source.intensity,range=source.range,shadows=source.shadows,text=source.text,imageUrl=source.imageUrl,imageData=source.imageData,imageHash=source.imageHash,uploaded=source.uploaded,flag=source.flag,backboard=source.backboard,mediaId=source.mediaId,mediaExtension=source.mediaExtension,mediaBytes=source.mediaBytes};
+   var copy=new WorldDecoration{name=CopyName(source.name),kind=source.kind,lightPresetId=source.lightPresetId,lightModel=source.lightModel,overrideLight=source.overrideLight,position=source.position,yaw=source.yaw,scale=source.scale,enabled=source.enabled,color=source.color,intensity=source.intensity,range=source.range,shadows=source.shadows,text=source.text,imageUrl=source.imageUrl,imageData=source.imageData,imageHash=source.imageHash,uploaded=source.uploaded,flag=source.flag,backboard=source.backboard,mediaId=source.mediaId,mediaExtension=source.mediaExtension,mediaBytes=source.mediaBytes};
    result.props.Add(copy);result.group.members.Add(new WorldObjectRef{id=copy.id});
   }
   // Group membership lists camera points one by one. The points are grouped per cue so that each
