@@ -150,7 +150,7 @@ namespace VariantWeaver.Core
         {
             // Hints are added after any validation errors in the same list. With no nodes there is
             // nothing to walk, so only the validation result is returned.
-            var hints = Validate(g); if (g == null || g.nodes == null || g.nodes.Count == 0) return hints;
+            var hints = Validate(g); if (g == null || g.nodes == null || g.nodes.Count == 0 || g.nodes.Any(node => node == null)) return hints;
             // This hint appears only when a Start node exists but the entry points somewhere else.
             if (g.Find(g.entry)?.kind != "Start" && g.nodes.Any(n => n.kind == "Start")) hints.Add("Hint: the graph skips its Origin. Select Start from Origin to run from the beginning.");
             var reachable = new HashSet<string>(); var queue = new Queue<string>(); if (g.Find(g.entry) != null) queue.Enqueue(g.entry);
