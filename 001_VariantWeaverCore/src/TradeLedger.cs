@@ -278,6 +278,9 @@ public sealed class TradeLedger
         Require(session.first.items.Count > 0 || session.second.items.Count > 0 ||
             session.first.walletMinor > 0 || session.second.walletMinor > 0,
             "Add an item or payment before confirming.");
+        Require(State.parcels.Count + (session.first.items.Count > 0 ? 1 : 0) +
+            (session.second.items.Count > 0 ? 1 : 0) <= MaximumTransfers,
+            "The trade delivery archive is full.");
         firstAccount.balanceMinor = firstBalance;
         secondAccount.balanceMinor = secondBalance;
         // Each side's items go to the other party. When one side offered nothing, Parcel returns
@@ -299,6 +302,9 @@ public sealed class TradeLedger
         TradeSession session = FindSession(id) ?? throw new InvalidOperationException("Trade missing.");
         // Cancelling a closed session does nothing, so repeated cancels are harmless.
         if (!Open(session)) return;
+        Require(State.parcels.Count + (session.first.items.Count > 0 ? 1 : 0) +
+            (session.second.items.Count > 0 ? 1 : 0) <= MaximumTransfers,
+            "The trade delivery archive is full.");
         session.state = "cancelled";
         activeByOwner.Remove(session.first.identity);
         activeByOwner.Remove(session.second.identity);
