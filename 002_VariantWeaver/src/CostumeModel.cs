@@ -166,6 +166,7 @@ sealed class CostumeModel : IDisposable
         foreach(Renderer renderer in renderers) if(renderer.enabled&&ActiveBranch(renderer.transform,root))
         {
             Mesh mesh=MeshOf(renderer); Bounds local=renderer is SkinnedMeshRenderer skinned?skinned.localBounds:mesh.bounds;
+            Transform space=renderer is SkinnedMeshRenderer rooted&&rooted.rootBone?rooted.rootBone:renderer.transform;
             for(int corner=0;corner<8;corner++)
             {
                 // Bits 0, 1 and 2 pick the x, y and z sign. For example, corner 5 gives (+x, -y,
@@ -173,7 +174,7 @@ sealed class CostumeModel : IDisposable
                 Vector3 point=local.center+Vector3.Scale(local.extents,new Vector3((corner&1)==0?-1:1,(corner&2)==0?-1:1,(corner&4)==0?-1:1));
                 // Measured in the space of the copy's parent, the costume root, so the bounds
                 // ignore where the costume is placed.
-                point=root.parent.InverseTransformPoint(renderer.transform.TransformPoint(point));
+                point=root.parent.InverseTransformPoint(space.TransformPoint(point));
                 if(!found){bounds=new Bounds(point,Vector3.zero);found=true;}else bounds.Encapsulate(point);
             }
         }
