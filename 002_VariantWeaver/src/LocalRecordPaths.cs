@@ -77,7 +77,7 @@ internal static class LocalRecordPaths
     private static string ReadablePath(string path, int suffixLength = 0)
     {
         if (Path.DirectorySeparatorChar != '\\' || path.StartsWith(@"\\?\", StringComparison.Ordinal)) return path;
-        string full = Path.IsPathRooted(path) ? path : Path.GetFullPath(path);
+        string full = Path.GetFullPath(path);
         if (full.Length + suffixLength < 260) return full;
         // UNC paths need the UNC form of the prefix, with their leading backslashes replaced.
         return full.StartsWith(@"\\", StringComparison.Ordinal)
