@@ -205,7 +205,7 @@ internal static class PropHuntContact
         if (parts == null) return false;
         var inverse = PoseScaled(costume, position, rotation, playerScale).inverse;
         var local = inverse.MultiplyPoint3x4(point);
-        foreach (var bounds in parts) { bounds.Expand(0.25f / (costume.scale * playerScale)); if (bounds.Contains(local)) return true; }
+        foreach (var bounds in parts) { var expanded = bounds; expanded.Expand(0.25f * 2f / (costume.scale * playerScale)); if (expanded.Contains(local)) return true; }
         return false;
     }
     /// <summary>
