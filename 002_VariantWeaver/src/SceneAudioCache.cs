@@ -285,7 +285,7 @@ internal sealed class SceneAudioCache : IDisposable
     entry.pins = Math.Max(0, entry.pins - 1);
     entry.touched = Time.unscaledTime;
     // Only a load that is still pending is dropped. Ready and failed entries stay until trimming.
-    if (cancelPending && !entry.pinned && !entry.ready && !entry.failed) Remove(entry);
+    if (cancelPending && !entry.pinned && !entry.ready && !entry.failed && !entry.cancelled) Remove(entry);
   }
   internal void CheckLimit()
   {
