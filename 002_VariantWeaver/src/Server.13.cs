@@ -497,11 +497,12 @@ public sealed partial class Server : IGraphHost, IGraphCooldownBypass
             p.LogWarning("Prop hunt results: " + exception.Message);
             return;
         }
-        foreach (var member in round.members.Where(value => !value.left && !value.spectator))
+        foreach (var member in round.members.Where(value => !value.left))
         {
             if (rewarded.Contains(member.player))
                 QueuePropHuntHook(rules, round, member, "win",
                     rules.winnerGraph);
+            if (member.spectator) continue;
             if (!PropHuntRules.Winning(member, winningSide))
                 QueuePropHuntHook(rules, round, member, "loss", rules.loseGraph);
             QueuePropHuntHook(rules, round, member, "cleanup", rules.cleanupGraph);
