@@ -73,6 +73,7 @@ namespace VariantWeaver {
                 ExpireQuests(); var quest=World.quests.Find(item=>item.id==m.id); if(quest==null) throw new InvalidOperationException("Quest is unavailable.");
                 var npc=World.npcs.Find(item=>item.id==quest.npc)??throw new InvalidOperationException("Quest NPC is unavailable.");
                 var person=People().Find(item=>item.peer==peer)??throw new InvalidOperationException("Player is unavailable.");
+                if(quest.player!=person.identity) throw new InvalidOperationException("Quest is unavailable.");
                 // 64 is a squared distance, so the player must be within 8 units of the NPC.
                 if(person.position.DistanceSquared(NpcPosition(npc))>64) throw new InvalidOperationException("Move closer to the quest NPC.");
                 ResumeQuest(quest,person,npc); return true; }
