@@ -102,7 +102,7 @@ namespace VariantWeaver {
             CustomEventMember member=round.members.Find(value=>value.peer==peer&&value.player==Identity(peer)&&!value.left); if(member==null) return;
             // Leaving a lobby removes the entry. Leaving a running round marks it left and counts
             // as a loss.
-            if(round.state=="Lobby") round.members.Remove(member); else { member.left=true; CustomEventHook(settings,round,member,"loss",settings.loseGraph); CustomEventHook(settings,round,member,"cleanup",settings.cleanupGraph); }
+            if(round.state=="Lobby") round.members.Remove(member); else { member.left=true; if(round.Running) { CustomEventHook(settings,round,member,"loss",settings.loseGraph); CustomEventHook(settings,round,member,"cleanup",settings.cleanupGraph); } }
             SendCustomEventView(peer,settings,round);
         }
         void CustomEventHook(CustomEventDefinition settings,CustomEventRound round,CustomEventMember member,string phase,string graph) {
