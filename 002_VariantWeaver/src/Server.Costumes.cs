@@ -287,9 +287,9 @@ namespace VariantWeaver; public sealed partial class Server {
     if(!request.flag&&rewardDefinition==null) throw new InvalidOperationException("Choose a saved costume reward.");
     var unlocks=World.costumeUnlocks;var claims=World.costumeClaims;var originalAudit=World.audit.ToList();int originalRevision=World.revision;bool originalDirty=dirty;long generation=saveGeneration;
     try {
-      // request.flag revokes every unlock and claim of the account. Without it, unlocks are
-      // matched on the exact identity while claims are matched by account.
-      World.costumeUnlocks=unlocks.Where(row=>request.flag?PlayerProfiles.ResolveAccount(row.player,World.identities)!=profile.account:!(row.player==profile.identity&&row.reward==request.id)).ToList();
+      // request.flag revokes every unlock and claim of the account. Without it, unlocks and
+      // claims of the chosen reward are matched by account.
+      World.costumeUnlocks=unlocks.Where(row=>request.flag?PlayerProfiles.ResolveAccount(row.player,World.identities)!=profile.account:!(row.reward==request.id&&PlayerProfiles.ResolveAccount(row.player,World.identities)==profile.account)).ToList();
       World.costumeClaims=claims.Where(row=>request.flag?PlayerProfiles.ResolveAccount(row.player,World.identities)!=profile.account:!(row.reward==request.id&&PlayerProfiles.ResolveAccount(row.player,World.identities)==profile.account)).ToList();
       World.revision++;dirty=true;Record(Identity(peer),"Revoke player costume",profile.name+": "+(request.flag?"All costumes":rewardDefinition!.name));Save();
     } catch {
