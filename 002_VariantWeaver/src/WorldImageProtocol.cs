@@ -241,6 +241,7 @@ internal sealed class WorldImageStore
     // offset 98,304 gives 1,696 bytes.
     if (length < 24 || length > WorldImageRules.HardMaximumBytes || offset < 0 || offset >= length) throw new InvalidDataException("This saved image is unavailable.");
     var buffer = new byte[Math.Min(ChunkBytes, length - offset)];
+    file.Seek(offset, SeekOrigin.Begin);
     int filled = 0;
     while (filled < buffer.Length)
     {
