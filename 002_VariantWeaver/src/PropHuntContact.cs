@@ -50,10 +50,11 @@ internal static class PropHuntContact
             // Hidden renderers and renderers under an inactive child are skipped, since they are
             // not drawn on the costume.
             if (!renderer.enabled || !mesh || !Active(renderer.transform, prefab.transform)) continue;
-            // Skinned renderers report bounds in their own space through localBounds; plain
-            // renderers use the mesh bounds.
+            // Skinned renderers report bounds in their root bone's space through localBounds;
+            // plain renderers use the mesh bounds in their own space.
             var source = renderer is SkinnedMeshRenderer skinned ? skinned.localBounds : mesh.bounds;
-            var local = normalize * renderer.transform.localToWorldMatrix;
+            var space = renderer is SkinnedMeshRenderer rooted && rooted.rootBone ? rooted.rootBone : renderer.transform;
+            var local = normalize * space.localToWorldMatrix;
             Bounds transformed = new(local.MultiplyPoint3x4(source.center), Vector3.zero);
             // Encapsulates all eight corners so a rotated child still yields an axis-aligned box
             // that covers it; bit 0, 1 and 2 of i pick the sign on x, y and z.
