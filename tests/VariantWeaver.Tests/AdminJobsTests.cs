@@ -428,10 +428,16 @@ namespace VariantWeaver.Tests
             var file = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(host.Plugin.Config.ConfigFilePath), "VariantWeaver", "messages.json");
             var catalog = Transport.Parse<ActionMessageCatalog>(System.IO.File.ReadAllText(file));
             catalog.messages.Single(m => m.original == "Report recorded for the admins.").replacement = "Thanks, the admins will look.";
+            catalog.messages.Single(m => m.original == "Staff note saved for {value1}.").replacement = "Noted for {value1}.";
             System.IO.File.WriteAllText(file, Transport.Json(catalog, true));
             host.Frames(200);
             Ask(host, new Packet { op = "report", text = "Lag" });
             Assert.Equal("Thanks, the admins will look.", host.Plugin.Status);
+            // A value may hold the template's closing full stop, as a name like "J.R. Bob" does.
+            Join(host, name: "J.R. Bob");
+            Ask(host, new Packet { op = "adminProfileNote", id = "Steam_2002", text = "Helpful" });
+            host.Frames(4);
+            Assert.Equal("Noted for J.R. Bob.", host.Plugin.Status);
             Assert.Empty(host.Errors);
         }
 
