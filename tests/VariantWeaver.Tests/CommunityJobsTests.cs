@@ -247,6 +247,28 @@ namespace VariantWeaver.Tests
             Assert.Empty(host.Errors);
         }
 
+        // 37. A winner who leaves the results gets the win graph and no loss graph on top.
+        [Fact]
+        public void AWinnerLeavingTheEventResultsGetsNoLoss()
+        {
+            using var host = Start();
+            var bob = Join(host);
+            var loss = Publish(host, new Node { kind = "AddVariable", key = "losses", number = 1 });
+            var race = SaveEvent(host, e => e.loseGraph = loss.id);
+            race.phases[0].enterGraph = Publish(host, new Node { kind = "WinEvent", reference = race.id }).id;
+            void Admin(string op, string json = null) { Pace(host); host.Plugin.UI.Send(new Packet { op = op, id = race.id, json = json }); host.Frames(2); }
+            Admin("customEventSave", Transport.Json(race));
+            From(host, bob, new Packet { op = "customEventJoin", id = race.id });
+            Admin("customEventStart");
+            Thread.Sleep(1100); host.Frames(10); // the phase's Enter graph makes Bob the winner
+            Admin("customEventFinish");
+            From(host, bob, new Packet { op = "customEventLeave", id = race.id });
+            Thread.Sleep(1100); host.Frames(10);
+            Assert.Equal(("Results", false), (EventView(bob).state, EventView(bob).joined));
+            Assert.DoesNotContain(World(host).variables.Keys, key => key.EndsWith(":losses"));
+            Assert.Empty(host.Errors);
+        }
+
         static ItemDrop.ItemData Give(Player player, string prefab, int amount)
             => player.GetInventory().AddItem(prefab, amount, 1, 0, 0, "", new Vector2i(-1, -1), false, false, true);
         static int Count(Player player, string prefab)
