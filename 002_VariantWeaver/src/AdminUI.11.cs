@@ -203,12 +203,12 @@ namespace VariantWeaver
             // Radius and cooldown only matter while there is a greeting, so they stay hidden when
             // it is empty.
             if (npc.greeting != "") { npc.greetRadius = Number("Greet radius", npc.greetRadius, 144f); npc.greetCooldown = Number("Greet cooldown", npc.greetCooldown, 144f); }
-            GUILayout.Label("Patrol points · " + npc.patrol.Count + " / " + WireSegments, small);
+            GUILayout.Label("Patrol points · " + npc.patrol.Count + " / 32", small);
             GUILayout.Label("Walk between points, then return home. Talking pauses the patrol.", small);
             GUILayout.BeginHorizontal();
-            // The number of patrol points is capped at WireSegments. The point is the local
-            // player's current position.
-            if (GUILayout.Button("Add my position") && npc.patrol.Count < WireSegments) npc.patrol.Add(Plugin.Data(Player.m_localPlayer.transform.position));
+            // The number of patrol points is capped at 32. The point is the local player's current
+            // position.
+            if (GUILayout.Button("Add my position") && npc.patrol.Count < 32) npc.patrol.Add(Plugin.Data(Player.m_localPlayer.transform.position));
             if (GUILayout.Button("Remove last") && npc.patrol.Count > 0) npc.patrol.RemoveAt(npc.patrol.Count - 1);
             if (GUILayout.Button("Clear path")) npc.patrol.Clear();
             GUILayout.EndHorizontal();

@@ -171,9 +171,9 @@ namespace VariantWeaver
 
         private void SetupGraphStyles()
         {
-            // WireSegments also serves as the pixel size of the shared rounded texture; the 8 px
-            // radius matches the 8 px style borders so the corners nine-slice without stretching.
-            const int size = WireSegments;
+            // The shared rounded texture is 32 pixels; the 8 px radius matches the 8 px style
+            // borders so the corners nine-slice without stretching.
+            const int size = 32;
             var texture = RoundedTexture(size, 8f);
             graphShape = new GUIStyle { border = new RectOffset(8, 8, 8, 8) };
             graphShape.normal.background = texture;
@@ -240,7 +240,7 @@ namespace VariantWeaver
 
         private Texture2D TintedRoundedTexture(Color color)
         {
-            Texture2D shape = RoundedTexture(WireSegments, 8f);
+            Texture2D shape = RoundedTexture(32, 8f);
             Color[] pixels = shape.GetPixels();
             for (int i = 0; i < pixels.Length; i++)
             {

@@ -402,7 +402,7 @@ public sealed partial class AdminUI
 		var previous = a;
 		for (int i = 1; i <= WireSegments; i++)
 		{
-			var next = WirePoint(a, b, i / 32f);
+			var next = WirePoint(a, b, i / (float)WireSegments);
 			var segment = next - previous;
 			float time = segment.sqrMagnitude == 0 ? 0 : Mathf.Clamp01(Vector2.Dot(point - previous, segment) / segment.sqrMagnitude);
 			// A click counts as hitting a wire when it is within 5 pixels of the straight segments

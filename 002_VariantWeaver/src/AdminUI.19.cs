@@ -343,8 +343,7 @@ public sealed partial class AdminUI
 		GUILayout.Label("Patrol points · " + npc.patrol.Count + " / 32", small);
 		GUILayout.Label("Walk straight between points, then return home. Place points clear of walls. Talking pauses the patrol.", small);
 		GUILayout.BeginHorizontal();
-		// The count label shows 32 but additions stop at WireSegments.
-		if (GUILayout.Button("Add my position") && npc.patrol.Count < WireSegments)
+		if (GUILayout.Button("Add my position") && npc.patrol.Count < 32)
 			npc.patrol.Add(Plugin.Data(Player.m_localPlayer.transform.position));
 		if (GUILayout.Button("Remove last") && npc.patrol.Count > 0) npc.patrol.RemoveAt(npc.patrol.Count - 1);
 		if (GUILayout.Button("Clear path")) npc.patrol.Clear();

@@ -219,9 +219,9 @@ namespace VariantWeaver {
       // the same list Layout built.
       if (Event.current.type != EventType.Layout || costumeScanFrame == Time.frameCount) return;
       costumeScanFrame = Time.frameCount;
-      // At most WireSegments entries are examined per frame; a large catalog fills in over several
+      // At most 32 entries are examined per frame; a large catalog fills in over several
       // frames.
-      int limit = Math.Min(costumeScanIndex + WireSegments, costumeCatalogSource.Count);
+      int limit = Math.Min(costumeScanIndex + 32, costumeCatalogSource.Count);
       while (costumeScanIndex < limit) {
         var content = costumeCatalogSource[costumeScanIndex++];
         if (!content.prefab || CostumeModel.CheckPrefab(content.prefab) != "") continue;

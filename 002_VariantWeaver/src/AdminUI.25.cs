@@ -252,7 +252,7 @@ namespace VariantWeaver
             // The starting height grows with the number of lines and is clamped to 250–540.
             // DrawPublishReview later raises it to the chrome minimum and caps it at the screen
             // height.
-            var height = Mathf.Clamp(172 + publishReviewChanges.Count * 30 + publishReviewErrors.Count * WireSegments, 250, 540);
+            var height = Mathf.Clamp(172 + publishReviewChanges.Count * 30 + publishReviewErrors.Count * 32, 250, 540);
             publishReviewRect = new Rect((Screen.width - 620) / 2f, (Screen.height - height) / 2f, 620, height);
         }
 

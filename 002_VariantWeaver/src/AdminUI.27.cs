@@ -185,9 +185,7 @@ namespace VariantWeaver
                         // The overview deliberately uses thinner cables at every zoom.
                         for (int segment = 1; segment <= WireSegments; segment++)
                         {
-                            // The step divides by 32 rather than WireSegments, so the curve only
-                            // ends exactly at wire.to while WireSegments equals 32.
-                            Vector2 next = WirePoint(wire.from, wire.to, segment / 32f);
+                            Vector2 next = WirePoint(wire.from, wire.to, segment / (float)WireSegments);
                             // The value is a half width: 0.5 gives one-pixel cables in the
                             // overview, 1 gives two-pixel cables elsewhere.
                             EmitWireSegment(clip, last, next, OverviewNodes ? .5f : 1f);

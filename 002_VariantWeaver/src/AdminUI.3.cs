@@ -113,7 +113,7 @@ public sealed partial class AdminUI
         /// </summary>
         private void DrawPlayerPreviewFloatingControls()
         {
-            var width = Mathf.Min(760f, Screen.width - WireSegments);
+            var width = Mathf.Min(760f, Screen.width - 32);
             var textWidth = width - 32f;
             var caption = "PLAYER PREVIEW · " + playerMenuPreviewTargetLabel;
             var buttonWidth = TextButtonWidth("Exit preview", 130f);

@@ -92,7 +92,7 @@ public sealed partial class AdminUI
             checkLabelStyle = new GUIStyle(GUI.skin.label)
             {
                 alignment = TextAnchor.MiddleLeft,
-                padding = new RectOffset(WireSegments, 6, 5, 5),
+                padding = new RectOffset(32, 6, 5, 5),
                 margin = new RectOffset(0, 0, 3, 3), wordWrap = true,
                 fixedWidth = 0, fixedHeight = 0
             };

@@ -73,10 +73,9 @@ namespace VariantWeaver
             }
             void Circle(float x, float y, float radius)
             {
-                for (int i = 0; i < WireSegments; i++)
+                for (int i = 0; i < 32; i++)
                 {
-                    // Each segment spans π/16 radians, so the outline closes only when
-                    // WireSegments × π/16 reaches 2π, which is 32 segments.
+                    // Each segment spans π/16 radians, so 32 segments close the outline.
                     float first = i * Mathf.PI / 16f, second = (i + 1) * Mathf.PI / 16f;
                     Line(x + Mathf.Cos(first) * radius, y + Mathf.Sin(first) * radius, x + Mathf.Cos(second) * radius, y + Mathf.Sin(second) * radius);
                 }

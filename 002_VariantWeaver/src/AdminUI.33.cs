@@ -113,7 +113,7 @@ namespace VariantWeaver
             // Precomputes the whole card height with the same sizes and spacing used when drawing,
             // so the scroll view's content rect covers everything.
             float neededHeight = titleHeight + 66f + tradeLabel.CalcHeight(new GUIContent(card.instruction), contentWidth)
-                + objectives.Sum(o => Mathf.Max(38f, tradeSmall.CalcHeight(new GUIContent(QuestObjectives.Progress(o, card.completed, TradeBalance, TradeName)), contentWidth - 48f))) + (card.rewards.Count > 0 ? WireSegments : 0)
+                + objectives.Sum(o => Mathf.Max(38f, tradeSmall.CalcHeight(new GUIContent(QuestObjectives.Progress(o, card.completed, TradeBalance, TradeName)), contentWidth - 48f))) + (card.rewards.Count > 0 ? 32 : 0)
                 + card.rewards.Sum(r => Mathf.Max(36f, tradeSmall.CalcHeight(new GUIContent(r.amount.ToString() + " " + TradeName(r.prefab)), contentWidth - 46f)));
             questDetailsScroll = GUI.BeginScrollView(new Rect(area.x + 14f, area.y + 14f, area.width - 28f, area.height - 28f), questDetailsScroll, new Rect(0f, 0f, contentWidth, Mathf.Max(area.height - 28f, neededHeight)));
             GUI.Label(new Rect(0f, 0f, contentWidth, titleHeight), card.title, cardTitle);

@@ -124,9 +124,9 @@ namespace VariantWeaver
 
         private void DrawInspectionCard()
         {
-            // WireSegments acts as a horizontal margin, so on narrow screens the card shrinks
-            // below 480.
-            var cardWidth = Mathf.Min(480, Screen.width - WireSegments);
+            // A 32-pixel horizontal margin stays, so on narrow screens the card shrinks below
+            // 480.
+            var cardWidth = Mathf.Min(480, Screen.width - 32);
             var displayedReport = inspectReport != "" ? inspectReport : inspectHover;
             // Rebuilding the preview and measuring text is done only when the report changes, not
             // on every GUI pass.

@@ -749,8 +749,8 @@ namespace VariantWeaver
                         Content content = objective.kind == "Item" ? this.owner.p.Catalog.Entries.Find((item => item.id == objective.reference)) : null;
                         string text = (objective.label != "" ? objective.label : ((!(objective.kind == "Item")) ? ((!(objective.kind == "Npc")) ? "Clear encounter" : "Visit NPC") : (content?.name ?? objective.reference)));
                         // Labels longer than 28 characters are cut to 27 plus an ellipsis, but
-                        // only when fewer than WireSegments objectives are allowed.
-                        return (this.maximumObjectives >= WireSegments || text.Length <= 28) ? text : (text.Substring(0, 27).TrimEnd() + "…");
+                        // only when fewer than 32 objectives are allowed.
+                        return (this.maximumObjectives >= 32 || text.Length <= 28) ? text : (text.Substring(0, 27).TrimEnd() + "…");
                     }
 
                     internal bool IsObjectiveItem(Content entry)

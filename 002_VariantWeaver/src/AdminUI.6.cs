@@ -309,7 +309,7 @@ namespace VariantWeaver
                     GUI.BringWindowToFront(PickerWindowId);
                 }
                 if (tab == "Zones") DrawZoneOverlays(false);
-                if (inventoryOpen) { inventoryRect.width = Mathf.Min(960, Screen.width - WireSegments); inventoryRect.height = Mathf.Min(650f, Screen.height - 40f); inventoryRect.x = Mathf.Clamp(inventoryRect.x, 0f, Screen.width - inventoryRect.width); inventoryRect.y = Mathf.Clamp(inventoryRect.y, 0f, Screen.height - inventoryRect.height); inventoryRect = GUI.Window(934014, inventoryRect, DrawInventoryWindow, ""); GUI.BringWindowToFront(934014); }
+                if (inventoryOpen) { inventoryRect.width = Mathf.Min(960, Screen.width - 32); inventoryRect.height = Mathf.Min(650f, Screen.height - 40f); inventoryRect.x = Mathf.Clamp(inventoryRect.x, 0f, Screen.width - inventoryRect.width); inventoryRect.y = Mathf.Clamp(inventoryRect.y, 0f, Screen.height - inventoryRect.height); inventoryRect = GUI.Window(934014, inventoryRect, DrawInventoryWindow, ""); GUI.BringWindowToFront(934014); }
             }
             if (Dialogue != null) DrawConversation();
             if (ClientActions.Duty) DrawAdminDutyBadge();

@@ -281,15 +281,15 @@ namespace VariantWeaver
         public bool HasTeleportRequest => incomingTeleport != null;
 
         /// <summary>
-        /// Accepts a visit or bring request only when id and token are both exactly WireSegments
-        /// long. A repeat of the request already shown is ignored. Any other request that arrives
+        /// Accepts a visit or bring request only when id and token are both exactly 32
+        /// characters long. A repeat of the request already shown is ignored. Any other request that arrives
         /// while one is open, or while there is no live local player, is declined as
         /// InvalidRecipient without being shown.
         /// </summary>
         public void ShowTeleportRequest(Packet packet)
         {
-            if (packet == null || string.IsNullOrEmpty(packet.id) || packet.id.Length != WireSegments ||
-                string.IsNullOrEmpty(packet.token) || packet.token.Length != WireSegments ||
+            if (packet == null || string.IsNullOrEmpty(packet.id) || packet.id.Length != 32 ||
+                string.IsNullOrEmpty(packet.token) || packet.token.Length != 32 ||
                 (packet.a != "visit" && packet.a != "bring")) return;
             // The same request can arrive twice. Returning here keeps a duplicate from being
             // answered as a second, conflicting request.

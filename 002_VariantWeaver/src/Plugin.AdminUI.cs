@@ -156,7 +156,7 @@ namespace VariantWeaver
         private void DrawPlayerMenu()
         {
             RefreshPlayerMenuVisibility();
-            float width = Mathf.Min(840, Screen.width - WireSegments), height = Mathf.Min(790, Screen.height - WireSegments);
+            float width = Mathf.Min(840, Screen.width - 32), height = Mathf.Min(790, Screen.height - 32);
             // A width of zero means the window was never shown, so it is centered on first open.
             // After that it keeps the position the player dragged it to.
             if (playerWindow.width == 0) playerWindow = new Rect((Screen.width - width) / 2, (Screen.height - height) / 2, width, height);

@@ -122,7 +122,7 @@ namespace VariantWeaver
                 GUILayout.EndVertical();
                 GUILayout.EndHorizontal();
                 GUILayout.Label(quest.instruction);
-                string custom = QuestObjective(quest, WireSegments);
+                string custom = QuestObjective(quest, 32);
                 if (custom != "")
                 {
                     GUILayout.BeginHorizontal();
@@ -356,9 +356,8 @@ namespace VariantWeaver
                 boundary.width = SliderNumber("Line width (m)", boundary.width, 0.03f, 1, 0.01f);
                 boundary.opacity = SliderNumber("Opacity", boundary.opacity, 0, 1, 0.05f);
                 boundary.distance = SliderNumber("View distance (m)", boundary.distance, 10, 200, 5);
-                // The slider returns a float that is truncated to an int. The lower bound is
-                // WireSegments.
-                boundary.detail = (int)SliderNumber("Detail points", boundary.detail, WireSegments, 128, 4);
+                // The slider returns a float that is truncated to an int.
+                boundary.detail = (int)SliderNumber("Detail points", boundary.detail, 32, 128, 4);
                 GUILayout.Label("The outline has no collision or filled walls. Boundary grace and outside warnings keep their own rules.", small);
             }
             EndPanel();

@@ -113,8 +113,8 @@ namespace VariantWeaver {
                 objective.optional=MenuToggle(objective.optional,"Optional objective");
                 if(GUILayout.Button("Remove objective",GUILayout.Width(TextButtonWidth("Remove objective",160))))objectives.Remove(objective);EndPanel();
             }
-            // Once the list reaches WireSegments entries, the add buttons are not drawn.
-            if(objectives.Count>=WireSegments)return;
+            // Once the list reaches 32 entries, the add buttons are not drawn.
+            if(objectives.Count>=32)return;
             // A new objective joins the stage of the last one, or stage 1 when the list is empty.
             // Objectives added in a row therefore finish together until their stage is changed.
             ActionButtons(new[]{"Item","Npc","Encounter"}.Select(kind=>("Add "+kind,(Action)(()=>objectives.Add(new QuestObjective{kind=kind,stage=objectives.LastOrDefault()?.stage??1})))).ToArray());
