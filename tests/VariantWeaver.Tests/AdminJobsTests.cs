@@ -10,7 +10,7 @@ using Xunit;
 namespace VariantWeaver.Tests
 {
     /// <summary>
-    /// Jobs 56–74: recovery and admin tools. Where a job acts on another player, the admin is usually Bob (a remote
+    /// Recovery and admin tools. Where a job acts on another player, the admin is usually Bob (a remote
     /// server admin whose client end collects the replies) and the target is the host's own character, so the target's
     /// side runs through the plug-in's real client code (effects, inventory and skill captures, grave notices).
     /// </summary>
@@ -86,7 +86,7 @@ namespace VariantWeaver.Tests
 
         // ---- 56/57. Admin scans builds in an area, removes the previewed pieces (restore point first) and restores them.
         [Fact]
-        public void Job56_57_BuildRecoveryScanRemoveRestore()
+        public void BuildRecoveryScanRemoveRestore()
         {
             using var host = Start();
             var bob = Join(host, admin: true);
@@ -127,7 +127,7 @@ namespace VariantWeaver.Tests
 
         // ---- 58/59. Admin scans, moves and un-moves graves, edits recovery points; the owner is told and acknowledges.
         [Fact]
-        public void Job58_59_GraveRecoveryMoveUndoAndNotice()
+        public void GraveRecoveryMoveUndoAndNotice()
         {
             using var host = Start();
             var bob = Join(host, admin: true);
@@ -159,9 +159,9 @@ namespace VariantWeaver.Tests
             Assert.Empty(host.Errors);
         }
 
-        // ---- 60. Admin views a player's inventory: player a=Inventory → target's client → inventoryResult → inventory reply.
+        // ---- Admin views a player's inventory: player a=Inventory → target's client → inventoryResult → inventory reply.
         [Fact]
-        public void Job60_AdminViewsAPlayersInventory()
+        public void AdminViewsAPlayersInventory()
         {
             using var host = Start();
             var bob = Join(host, admin: true);
@@ -176,9 +176,9 @@ namespace VariantWeaver.Tests
             Assert.Empty(host.Errors);
         }
 
-        // ---- 61. Admin gives or removes items in a player's inventory.
+        // ---- Admin gives or removes items in a player's inventory.
         [Fact]
-        public void Job61_AdminGivesAndRemovesItems()
+        public void AdminGivesAndRemovesItems()
         {
             using var host = Start();
             var bob = Join(host, admin: true);
@@ -201,9 +201,9 @@ namespace VariantWeaver.Tests
             Assert.Empty(host.Errors);
         }
 
-        // ---- 62. Warn, kick, ban, heal, staff notes; a player reports.
+        // ---- Warn, kick, ban, heal, staff notes; a player reports.
         [Fact]
-        public void Job62_AdminModeratesAndPlayerReports()
+        public void AdminModeratesAndPlayerReports()
         {
             using var host = Start();
             var bob = Join(host);
@@ -228,9 +228,9 @@ namespace VariantWeaver.Tests
             Assert.Empty(host.Errors);
         }
 
-        // ---- 63. Admin spectates a player (menu: Players → Bob → Spectate player; Esc returns).
+        // ---- Admin spectates a player (menu: Players → Bob → Spectate player; Esc returns).
         [Fact]
-        public void Job63_AdminSpectatesAPlayer()
+        public void AdminSpectatesAPlayer()
         {
             using var host = Start();
             var bob = Join(host);
@@ -245,9 +245,9 @@ namespace VariantWeaver.Tests
             Assert.Empty(host.Errors);
         }
 
-        // ---- 64. Admin in ghost mode is hidden from the map and other players' HUD.
+        // ---- Admin in ghost mode is hidden from the map and other players' HUD.
         [Fact]
-        public void Job64_GhostAdminIsHiddenFromMapAndHud()
+        public void GhostAdminIsHiddenFromMapAndHud()
         {
             using var host = Start();
             var bob = Join(host);
@@ -263,9 +263,9 @@ namespace VariantWeaver.Tests
             Assert.Empty(host.Errors);
         }
 
-        // ---- 65. Admin inspects, changes and undoes a player's skills.
+        // ---- Admin inspects, changes and undoes a player's skills.
         [Fact]
-        public void Job65_AdminInspectsChangesAndUndoesSkills()
+        public void AdminInspectsChangesAndUndoesSkills()
         {
             using var host = Start();
             var bob = Join(host, admin: true);
@@ -288,9 +288,9 @@ namespace VariantWeaver.Tests
             Assert.Empty(host.Errors);
         }
 
-        // ---- 66. Admin duty and own powers; the admin build bypass works only on duty.
+        // ---- Admin duty and own powers; the admin build bypass works only on duty.
         [Fact]
-        public void Job66_AdminDutyPowersAndBuildBypass()
+        public void AdminDutyPowersAndBuildBypass()
         {
             using var host = Start();
             var me = host.LocalPlayer;
@@ -314,9 +314,9 @@ namespace VariantWeaver.Tests
             Assert.Empty(host.Errors);
         }
 
-        // ---- 67. Roles and permissions.
+        // ---- Roles and permissions.
         [Fact]
-        public void Job67_RolesAndPermissions()
+        public void RolesAndPermissions()
         {
             using var host = Start();
             var bob = Join(host);
@@ -334,9 +334,9 @@ namespace VariantWeaver.Tests
             Assert.Empty(host.Errors);
         }
 
-        // ---- 68. Welcome text, rules, announcements.
+        // ---- Welcome text, rules, announcements.
         [Fact]
-        public void Job68_WelcomeRulesAndAnnouncements()
+        public void WelcomeRulesAndAnnouncements()
         {
             using var host = Start();
             host.Plugin.UI.Send(new Packet { op = "saveCommunity", a = "Welcome, Vikings!", text = "Be kind." });
@@ -350,9 +350,9 @@ namespace VariantWeaver.Tests
             Assert.Empty(host.Errors);
         }
 
-        // ---- 69. History: undo of a recent edit, storage summary, backup and prune.
+        // ---- History: undo of a recent edit, storage summary, backup and prune.
         [Fact]
-        public void Job69_UndoStorageAndPrune()
+        public void UndoStorageAndPrune()
         {
             using var host = Start();
             var bob = Join(host, admin: true);
@@ -375,9 +375,9 @@ namespace VariantWeaver.Tests
             Assert.Empty(host.Errors);
         }
 
-        // ---- 70. Admin previews the player journal as another player.
+        // ---- Admin previews the player journal as another player.
         [Fact]
-        public void Job70_AdminPreviewsThePlayerJournal()
+        public void AdminPreviewsThePlayerJournal()
         {
             using var host = Start();
             Join(host);
@@ -393,9 +393,9 @@ namespace VariantWeaver.Tests
             Assert.Empty(host.Errors);
         }
 
-        // ---- 71. Admin hides or shows journal pages for players.
+        // ---- Admin hides or shows journal pages for players.
         [Fact]
-        public void Job71_AdminHidesAJournalPage()
+        public void AdminHidesAJournalPage()
         {
             using var host = Start();
             var bob = Join(host);
@@ -406,9 +406,9 @@ namespace VariantWeaver.Tests
             Assert.Empty(host.Errors);
         }
 
-        // ---- 72. Admin edits shared server settings remotely.
+        // ---- Admin edits shared server settings remotely.
         [Fact]
-        public void Job72_RemoteAdminEditsServerSettings()
+        public void RemoteAdminEditsServerSettings()
         {
             using var host = Start();
             var bob = Join(host, admin: true);
@@ -420,9 +420,9 @@ namespace VariantWeaver.Tests
             Assert.Empty(host.Errors);
         }
 
-        // ---- 73. The server owner's messages.json overrides are reloaded while running.
+        // ---- The server owner's messages.json overrides are reloaded while running.
         [Fact]
-        public void Job73_MessagesJsonOverridesReloadWhileRunning()
+        public void MessagesJsonOverridesReloadWhileRunning()
         {
             using var host = Start();
             var file = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(host.Plugin.Config.ConfigFilePath), "VariantWeaver", "messages.json");
@@ -441,9 +441,9 @@ namespace VariantWeaver.Tests
             Assert.Empty(host.Errors);
         }
 
-        // ---- 74. Mods catalog rescan; personal menu, editor and scene preferences.
+        // ---- Mods catalog rescan; personal menu, editor and scene preferences.
         [Fact]
-        public void Job74_ModsRescanAndPreferences()
+        public void ModsRescanAndPreferences()
         {
             using var host = Start();
             var mod = new GameObject("ModAxe");

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace VariantWeaver.Tests
 {
-    /// <summary>Jobs 32-44 (Community): clans, homes, checkpoints, ranks, custom events, trade, wallets, vendors.</summary>
+    /// <summary>Community: clans, homes, checkpoints, ranks, custom events, trade, wallets, vendors.</summary>
     [Collection("host")]
     public class CommunityJobsTests
     {
@@ -59,7 +59,7 @@ namespace VariantWeaver.Tests
 
         static WorldData World(Host host) => host.Plugin.Server.World;
 
-        // 32. Clans: create, invite, decline, join, kick, hand over, leave, disband.
+        // Clans: create, invite, decline, join, kick, hand over, leave, disband.
         [Fact]
         public void ClanIsCreatedJoinedHandedOverAndDisbanded()
         {
@@ -99,7 +99,7 @@ namespace VariantWeaver.Tests
             return graph;
         }
 
-        // 33. Homes: save, visit, remove.
+        // Homes: save, visit, remove.
         [Fact]
         public void HomeIsSavedVisitedAndRemoved()
         {
@@ -120,7 +120,7 @@ namespace VariantWeaver.Tests
             Assert.Empty(host.Errors);
         }
 
-        // 34. Checkpoints: a graph sets one, the player turns on return after death, returns, respawns there, clears it.
+        // Checkpoints: a graph sets one, the player turns on return after death, returns, respawns there, clears it.
         [Fact]
         public void CheckpointIsSetByGraphThenReturnedToAndUsedAfterDeath()
         {
@@ -153,7 +153,7 @@ namespace VariantWeaver.Tests
             finally { Player.m_debugMode = false; }
         }
 
-        // 35. Ranks: create, grant, remove; an automatic rule promotes a player who meets it.
+        // Ranks: create, grant, remove; an automatic rule promotes a player who meets it.
         [Fact]
         public void RankIsGrantedRemovedAndEarnedByAnAutomaticRule()
         {
@@ -195,7 +195,7 @@ namespace VariantWeaver.Tests
 
         static CustomEventView EventView(Remote who) => who.Last("customEventView") is { } view ? Transport.Parse<CustomEventView>(view.json) : null;
 
-        // 36. A player views the lobby, joins, leaves, joins again and starts a publicly startable event.
+        // A player views the lobby, joins, leaves, joins again and starts a publicly startable event.
         [Fact]
         public void PlayerJoinsLeavesAndStartsACustomEventLobby()
         {
@@ -215,7 +215,7 @@ namespace VariantWeaver.Tests
             Assert.Empty(host.Errors);
         }
 
-        // 37. Admin authors an event and runs it: a phase's Enter graph runs, the tick ends a timed phase, Next phase, Finish, Cancel, Delete.
+        // Admin authors an event and runs it: a phase's Enter graph runs, the tick ends a timed phase, Next phase, Finish, Cancel, Delete.
         [Fact]
         public void AdminRunsACustomEventThroughItsPhasesAndDeletesIt()
         {
@@ -247,7 +247,7 @@ namespace VariantWeaver.Tests
             Assert.Empty(host.Errors);
         }
 
-        // 37. A winner who leaves the results gets the win graph and no loss graph on top.
+        // A winner who leaves the results gets the win graph and no loss graph on top.
         [Fact]
         public void AWinnerLeavingTheEventResultsGetsNoLoss()
         {
@@ -286,7 +286,7 @@ namespace VariantWeaver.Tests
         static Packet Op(string op, string id = "", long number = 0, string json = "", string text = "", string a = "", string b = "")
             => new Packet { op = op, id = id, number = (int)number, value = number, json = json, text = text, a = a, b = b, token = Id.New() };
 
-        // 38. Two nearby players trade: invite, accept, offer an item, take it back, offer again, add wallet funds, both confirm.
+        // Two nearby players trade: invite, accept, offer an item, take it back, offer again, add wallet funds, both confirm.
         [Fact]
         public void TwoPlayersTradeAnItemForWalletFunds()
         {
@@ -317,7 +317,7 @@ namespace VariantWeaver.Tests
             Assert.Empty(host.Errors);
         }
 
-        // 38. Bob finds the host nearby and invites; the host offers wood and cancels. The return finds the inventory full,
+        // Bob finds the host nearby and invites; the host offers wood and cancels. The return finds the inventory full,
         // so it waits as a parcel until the host makes room and collects it.
         [Fact]
         public void CancelledTradeReturnsTheOfferAsAParcelToCollect()
@@ -344,7 +344,7 @@ namespace VariantWeaver.Tests
             Assert.Empty(host.Errors);
         }
 
-        // 39. A player deposits currency items into the wallet and withdraws some again.
+        // A player deposits currency items into the wallet and withdraws some again.
         [Fact]
         public void PlayerDepositsCoinsToTheWalletAndWithdrawsThem()
         {
@@ -360,7 +360,7 @@ namespace VariantWeaver.Tests
             Assert.Empty(host.Errors);
         }
 
-        // 40. Admin changes the economy settings, adjusts a wallet, runs PayDay and TaxMan.
+        // Admin changes the economy settings, adjusts a wallet, runs PayDay and TaxMan.
         [Fact]
         public void AdminSetsUpTheEconomyAdjustsAWalletAndRunsPaydayAndTax()
         {
@@ -400,7 +400,7 @@ namespace VariantWeaver.Tests
             => Transport.Json(new VendorListing { item = Transport.Parse<VendorItem>(Capture(item, amount)), paymentPrefab = "Coins", paymentAmount = price });
         static Packet Vendor(string op, VendorShop shop, string b = "", string json = "") => Op(op, shop.id, shop.revision, json, b: b);
 
-        // 41. A player places a vendor with a Vendor Deed: the deed is used up and the vendor stands in the world.
+        // A player places a vendor with a Vendor Deed: the deed is used up and the vendor stands in the world.
         [Fact]
         public void PlayerPlacesAVendorWithADeed()
         {
@@ -412,7 +412,7 @@ namespace VariantWeaver.Tests
             Assert.Empty(host.Errors);
         }
 
-        // 42. The owner stocks a lot, takes it back, restyles, packs and places the packed vendor again.
+        // The owner stocks a lot, takes it back, restyles, packs and places the packed vendor again.
         [Fact]
         public void OwnerStocksRestylesPacksAndReplacesAVendor()
         {
@@ -445,7 +445,7 @@ namespace VariantWeaver.Tests
             return transfer;
         }
 
-        // 43. A player opens a vendor, buys its lot and pays; the owner collects the earnings.
+        // A player opens a vendor, buys its lot and pays; the owner collects the earnings.
         [Fact]
         public void PlayerBuysFromAVendorAndTheOwnerCollectsThePayment()
         {
@@ -468,7 +468,7 @@ namespace VariantWeaver.Tests
             Assert.Empty(host.Errors);
         }
 
-        // 44. Admin removes a player's vendor; it leaves the world, takes no more sales, and its owner can still recover the stock.
+        // Admin removes a player's vendor; it leaves the world, takes no more sales, and its owner can still recover the stock.
         [Fact]
         public void AdminRemovesAPlayersVendor()
         {

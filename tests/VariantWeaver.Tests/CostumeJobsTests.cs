@@ -9,7 +9,7 @@ using Xunit;
 
 namespace VariantWeaver.Tests
 {
-    // Jobs 45-55: costumes, player size, prop hunt.
+    // Costumes, player size, prop hunt.
     [Collection("host")]
     public class CostumeJobsTests
     {
@@ -100,10 +100,9 @@ namespace VariantWeaver.Tests
             return graph;
         }
 
-        // --- Job 45 ---------------------------------------------------------------------------------------------
 
         [Fact]
-        public void Job45_AdminWearsHidesTheBarOfAndRemovesACostume()
+        public void AdminWearsHidesTheBarOfAndRemovesACostume()
         {
             using var host = Start();
             var bob = Join(host);
@@ -124,10 +123,9 @@ namespace VariantWeaver.Tests
             Assert.Empty(host.Errors);
         }
 
-        // --- Job 46 ---------------------------------------------------------------------------------------------
 
         [Fact]
-        public void Job46_AdminSavesCostumeRewardsAndKitClaimRows()
+        public void AdminSavesCostumeRewardsAndKitClaimRows()
         {
             using var host = Start();
             var world = host.Plugin.Server.World;
@@ -147,10 +145,9 @@ namespace VariantWeaver.Tests
             Assert.Empty(host.Errors);
         }
 
-        // --- Job 47 ---------------------------------------------------------------------------------------------
 
         [Fact]
-        public void Job47_PlayerClaimsACostumeWithTheKitItemAndWearsIt()
+        public void PlayerClaimsACostumeWithTheKitItemAndWearsIt()
         {
             using var host = Start();
             var reward = SaveReward(host);
@@ -167,7 +164,7 @@ namespace VariantWeaver.Tests
         }
 
         [Fact]
-        public void Job47_ACreatureCostumeGetsItsBodyBackAfterTravel()
+        public void ACreatureCostumeGetsItsBodyBackAfterTravel()
         {
             using var host = Start();
             var bob = Join(host);
@@ -194,7 +191,7 @@ namespace VariantWeaver.Tests
         }
 
         [Fact]
-        public void Job47_AGraphGrantsAPlayerACostume()
+        public void AGraphGrantsAPlayerACostume()
         {
             using var host = Start();
             var bob = Join(host);
@@ -237,10 +234,9 @@ namespace VariantWeaver.Tests
             Assert.Empty(host.Errors);
         }
 
-        // --- Job 48 ---------------------------------------------------------------------------------------------
 
         [Fact]
-        public void Job48_AdminRemovesAPlayersCostumeChangesItsExpiryAndRevokesIt()
+        public void AdminRemovesAPlayersCostumeChangesItsExpiryAndRevokesIt()
         {
             using var host = Start();
             var bob = Join(host);
@@ -266,10 +262,9 @@ namespace VariantWeaver.Tests
             Assert.Empty(host.Errors);
         }
 
-        // --- Job 49 ---------------------------------------------------------------------------------------------
 
         [Fact]
-        public void Job49_AdminSetsPlayerSizesAndEveryoneGetsTheRoster()
+        public void AdminSetsPlayerSizesAndEveryoneGetsTheRoster()
         {
             using var host = Start();
             var bob = Join(host);
@@ -291,7 +286,7 @@ namespace VariantWeaver.Tests
         }
 
         [Fact]
-        public void Job49_AGraphSizesAPlayerOnlyWhileTheyStayInItsZone()
+        public void AGraphSizesAPlayerOnlyWhileTheyStayInItsZone()
         {
             using var host = Start();
             var zone = new Zone { name = "Giant hall", position = Plugin.Data(host.LocalPlayer.transform.position) };
@@ -394,10 +389,9 @@ namespace VariantWeaver.Tests
             return new Packet { op = "propHuntTag", id = e.id, a = round, token = token, peer = id.UserID, number = unchecked((int)id.ID), position = Plugin.Data(point) };
         }
 
-        // --- Job 50 ---------------------------------------------------------------------------------------------
 
         [Fact]
-        public void Job50_AdminCreatesAnArenaPlacesTheBoardEditsAndDeletesIt()
+        public void AdminCreatesAnArenaPlacesTheBoardEditsAndDeletesIt()
         {
             using var host = Start();
             var e = SaveArena(host);
@@ -418,10 +412,9 @@ namespace VariantWeaver.Tests
             Assert.Empty(host.Errors);
         }
 
-        // --- Job 51 ---------------------------------------------------------------------------------------------
 
         [Fact]
-        public void Job51_PlayersViewJoinStartAndLeaveARoundFromTheBoard()
+        public void PlayersViewJoinStartAndLeaveARoundFromTheBoard()
         {
             using var host = GameHost.Host.Start(null, _ => { });
             host.Frames(3);
@@ -457,7 +450,7 @@ namespace VariantWeaver.Tests
         }
 
         [Fact]
-        public void Job51_ALateArrivalWatchesTheRunningRound()
+        public void ALateArrivalWatchesTheRunningRound()
         {
             using var host = Start();
             var bob = Join(host);
@@ -493,10 +486,9 @@ namespace VariantWeaver.Tests
             Assert.Empty(host.Errors);
         }
 
-        // --- Job 52 ---------------------------------------------------------------------------------------------
 
         [Fact]
-        public void Job52_HiderPicksAPropThenRerollsIt()
+        public void HiderPicksAPropThenRerollsIt()
         {
             using var host = Start();
             var bob = Join(host);
@@ -526,10 +518,9 @@ namespace VariantWeaver.Tests
             Assert.Empty(host.Errors);
         }
 
-        // --- Job 53 ---------------------------------------------------------------------------------------------
 
         [Fact]
-        public void Job53_SeekerTagsAHiddenPropWithTheSword()
+        public void SeekerTagsAHiddenPropWithTheSword()
         {
             using var host = Start();
             var bob = Join(host);
@@ -545,7 +536,7 @@ namespace VariantWeaver.Tests
         }
 
         [Fact]
-        public void Job53_SeekerShootsAHiddenPropWithTheCrossbow()
+        public void SeekerShootsAHiddenPropWithTheCrossbow()
         {
             using var host = Start();
             var bob = Join(host);
@@ -586,10 +577,9 @@ namespace VariantWeaver.Tests
             Assert.Empty(host.Errors);
         }
 
-        // --- Job 54 ---------------------------------------------------------------------------------------------
 
         [Fact]
-        public void Job54_TheRoundCountsDownHidesHuntsWhistlesAndFinishesByItself()
+        public void TheRoundCountsDownHidesHuntsWhistlesAndFinishesByItself()
         {
             using var host = Start();
             var bob = Join(host);
@@ -610,10 +600,9 @@ namespace VariantWeaver.Tests
             Assert.Empty(host.Errors);
         }
 
-        // --- Job 55 ---------------------------------------------------------------------------------------------
 
         [Fact]
-        public void Job55_AdminStopsTheRoundAndClearsFindsAndTheLeaderboard()
+        public void AdminStopsTheRoundAndClearsFindsAndTheLeaderboard()
         {
             using var host = Start();
             var bob = Join(host);

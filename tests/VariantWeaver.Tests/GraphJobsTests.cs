@@ -7,7 +7,7 @@ using Xunit;
 
 namespace VariantWeaver.Tests
 {
-    // Jobs 1–6 of JOBS.md, "Graphs and events".
+    // Graphs and events.
     [Collection("host")]
     public class GraphJobsTests
     {
@@ -74,7 +74,7 @@ namespace VariantWeaver.Tests
         // ---- one test per job ----------------------------------------------------------------
 
         [Fact]
-        public void Job1_AdminSavesPublishesToAZoneRepublishesLaysOutAndDeletesGraphs()
+        public void AdminSavesPublishesToAZoneRepublishesLaysOutAndDeletesGraphs()
         {
             using var host = Start();
             var zone = new Zone { name = "Gate", position = new Vec(50, 32, 50) };
@@ -109,7 +109,7 @@ namespace VariantWeaver.Tests
         }
 
         [Fact]
-        public void Job2_AdminLiveTestsAGraphOnAPlayerGetsTracesAndStopsIt()
+        public void AdminLiveTestsAGraphOnAPlayerGetsTracesAndStopsIt()
         {
             using var host = Start();
             var wait = N("Delay", number: 600);
@@ -132,7 +132,7 @@ namespace VariantWeaver.Tests
         }
 
         [Fact]
-        public void Job3_AdminPreviewsADraftAsAPlayerWithoutChangingTheWorld()
+        public void AdminPreviewsADraftAsAPlayerWithoutChangingTheWorld()
         {
             using var host = Start();
             var speech = N("Dialogue", text: "Welcome to the preview.");
@@ -152,7 +152,7 @@ namespace VariantWeaver.Tests
         }
 
         [Fact]
-        public void Job4_QuestBuilderFormBuildsAQuestGraphThatIsSavedAndPublishes()
+        public void QuestBuilderFormBuildsAQuestGraphThatIsSavedAndPublishes()
         {
             using var host = Start();
             host.Run("key F8");
@@ -180,7 +180,7 @@ namespace VariantWeaver.Tests
         }
 
         [Fact]
-        public void Job5_GraphsRunOnServerStartPlayerJoinAndPlayerLeave()
+        public void GraphsRunOnServerStartPlayerJoinAndPlayerLeave()
         {
             string dir = System.IO.Directory.CreateTempSubdirectory("graphjobs-").FullName;
             using (var host = Start(dir))
@@ -206,7 +206,7 @@ namespace VariantWeaver.Tests
         }
 
         [Fact]
-        public void Job5_NpcTalkAndZoneEntryRunTheirGraphsAndClientEffectsReportBack()
+        public void NpcTalkAndZoneEntryRunTheirGraphsAndClientEffectsReportBack()
         {
             using var host = Start();
             var gift = Chain("Wood gift", "Interact", N("GiveItem", reference: "Wood", number: 3), N("SetVariable", "gifted", "yes"));
@@ -231,7 +231,7 @@ namespace VariantWeaver.Tests
         }
 
         [Fact]
-        public void Job6_ScheduleAnnouncesAndRunsItsGraphOnTheServerTick()
+        public void ScheduleAnnouncesAndRunsItsGraphOnTheServerTick()
         {
             using var host = Start();
             var g = Chain("Hourly", "Manual", N("AddVariable", "ticks", scope: "Global"));

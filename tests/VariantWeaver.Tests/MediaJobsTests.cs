@@ -114,7 +114,7 @@ namespace VariantWeaver.Tests
         }
 
         [Fact]
-        public void Job75_AdminImportsRenamesAndDeletesSharedMediaFromTheLibrary()
+        public void AdminImportsRenamesAndDeletesSharedMediaFromTheLibrary()
         {
             using var host = StartAdmin();
             var png = Png();
@@ -137,7 +137,7 @@ namespace VariantWeaver.Tests
         }
 
         [Fact]
-        public void Job76_AdminRecordsCameraShotsAndAudioTracksThenPreviewsAndPreloadsThem()
+        public void AdminRecordsCameraShotsAndAudioTracksThenPreviewsAndPreloadsThem()
         {
             using var host = StartAdmin();
             var camera = Camera();
@@ -162,7 +162,7 @@ namespace VariantWeaver.Tests
         }
 
         [Fact]
-        public void Job77_PlayersInABossIntroductionZoneHearItsMusicAndSeeItsCameraShot()
+        public void PlayersInABossIntroductionZoneHearItsMusicAndSeeItsCameraShot()
         {
             using var host = StartAdmin();
             var camera = Camera();
@@ -182,7 +182,7 @@ namespace VariantWeaver.Tests
         }
 
         [Fact]
-        public void Job78_AdminCreatesAMusicZoneSetupAndGroupsObjectsToMoveDuplicateAndUngroup()
+        public void AdminCreatesAMusicZoneSetupAndGroupsObjectsToMoveDuplicateAndUngroup()
         {
             using var host = StartAdmin();
             var track = new AudioTrack { name = "Meadow", seconds = 30 };
@@ -213,7 +213,7 @@ namespace VariantWeaver.Tests
         }
 
         [Fact]
-        public void Job79_AdminPlacesALightTypeAnImageAndANoteThatPlayersSeeAndRead()
+        public void AdminPlacesALightTypeAnImageAndANoteThatPlayersSeeAndRead()
         {
             using var host = StartAdmin();
             var preset = new LightPreset { name = "Warm lantern", color = new Vec(1, 0.5f, 0.2f) };
@@ -240,7 +240,7 @@ namespace VariantWeaver.Tests
         }
 
         [Fact]
-        public void Job80_AdminChecksReadinessExportsAZipAndImportsItAtANewOrigin()
+        public void AdminChecksReadinessExportsAZipAndImportsItAtANewOrigin()
         {
             using var host = StartAdmin();
             var image = new WorldDecoration { kind = "Image", name = "Camp map", position = new Vec(2, 32, 0) };
@@ -270,7 +270,7 @@ namespace VariantWeaver.Tests
         }
 
         [Fact]
-        public void Job81_ChatCommandsSaveVisitAndRemoveHomesTravelReturnAndOpenCommunityPages()
+        public void ChatCommandsSaveVisitAndRemoveHomesTravelReturnAndOpenCommunityPages()
         {
             using var host = StartAdmin();
             host.Plugin.HomesRequireOwnedWard.Value = false;

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace VariantWeaver.Tests
 {
-    /// <summary>Jobs 20–31: quests, kits and travel, driven as the menu, the world objects and a second player send them.</summary>
+    /// <summary>Quests, kits and travel, driven as the menu, the world objects and a second player send them.</summary>
     [Collection("host")]
     public class TravelJobsTests
     {
@@ -84,7 +84,6 @@ namespace VariantWeaver.Tests
             return (smith, reward);
         }
 
-        // Job 20
         [Fact]
         public void PlayerTakesAQuestFromAnNpcTurnsInTheItemsAndGetsTheReward()
         {
@@ -121,7 +120,6 @@ namespace VariantWeaver.Tests
             return (elder, hunter, camp);
         }
 
-        // Job 21
         [Fact]
         public void HandedOffQuestWaitsAtTheNextNpcAndContinuesThere()
         {
@@ -138,7 +136,6 @@ namespace VariantWeaver.Tests
             Assert.Empty(host.Errors);
         }
 
-        // Job 22
         [Fact]
         public void JournalShowsTheQuestAndAbandonRemovesIt()
         {
@@ -161,7 +158,6 @@ namespace VariantWeaver.Tests
             Assert.Contains("No active quests to show.", host.Screen());
         }
 
-        // Job 23
         [Fact]
         public void QuestHudTracksTheQuestAndTheMapMarksItsDestination()
         {
@@ -185,7 +181,6 @@ namespace VariantWeaver.Tests
             Assert.DoesNotContain(host.Log, l => l.Contains("Journal icon"));
         }
 
-        // Job 24
         [Fact]
         public void AdminCreatesEditsAndDeletesAKit()
         {
@@ -204,7 +199,6 @@ namespace VariantWeaver.Tests
             Assert.Empty(host.Plugin.View.world.kits);
         }
 
-        // Job 25
         [Fact]
         public void PlayerClaimsAPublicKitFromTheMenu()
         {
@@ -221,7 +215,6 @@ namespace VariantWeaver.Tests
             Assert.Empty(host.Errors);
         }
 
-        // Job 26
         [Fact]
         public void AdminSavesAndDeletesWarps()
         {
@@ -238,7 +231,6 @@ namespace VariantWeaver.Tests
             Assert.Empty(host.Plugin.View.world.warps);
         }
 
-        // Job 27
         [Fact]
         public void PlayerTravelsToASavedWarp()
         {
@@ -251,7 +243,6 @@ namespace VariantWeaver.Tests
             Assert.Empty(host.Errors);
         }
 
-        // Job 28
         [Fact]
         public void PlayerReturnsToTheDeparturePoint()
         {
@@ -265,7 +256,6 @@ namespace VariantWeaver.Tests
             Assert.Equal("WeaverReturn: completed", host.Plugin.Status);
         }
 
-        // Job 29
         [Fact]
         public void CombatLocksTravelAndCompanionsTravelAlong()
         {
@@ -288,7 +278,6 @@ namespace VariantWeaver.Tests
             Assert.DoesNotContain(bob.Inbox, x => x.op == "effect" && x.a == "Teleport");
         }
 
-        // Job 30
         [Fact]
         public void AdminPlacesAPortalAndAPlayerUsesIt()
         {
@@ -309,7 +298,6 @@ namespace VariantWeaver.Tests
             Assert.False(gate);
         }
 
-        // Job 31
         [Fact]
         public void AdminTeleportsToAPlayerWhoApproves()
         {

@@ -11,7 +11,7 @@ using Remote = GameHost.Host.RemotePlayer;
 
 namespace VariantWeaver.Tests
 {
-    /// <summary>Jobs 7–19: NPCs, zones, spawners, encounters, world tools, chests and keys.</summary>
+    /// <summary>NPCs, zones, spawners, encounters, world tools, chests and keys.</summary>
     [Collection("host")]
     public class WorldJobsTests
     {
@@ -93,7 +93,7 @@ namespace VariantWeaver.Tests
 
         static void Pump(GameHost.Host host, Remote player) { for (int i = 0; i < 5; i++) { host.Frame(); player.Client.Update(); } }
 
-        // ---- 7. NPCs: saveNpc, deleteNpc ----
+        // ---- NPCs: saveNpc, deleteNpc ----
         [Fact]
         public void AdminSavesEditsAndDeletesAnNpc()
         {
@@ -114,7 +114,7 @@ namespace VariantWeaver.Tests
             Assert.Empty(host.Errors);
         }
 
-        // ---- 8. Talk: interact, effectResult, closeConversation ----
+        // ---- Talk: interact, effectResult, closeConversation ----
         [Fact]
         public void PlayerTalksToAnNpcPicksAReplyAndLeaves()
         {
@@ -137,7 +137,7 @@ namespace VariantWeaver.Tests
             Assert.Empty(host.Errors);
         }
 
-        // ---- 9. Trade node in a dialogue ----
+        // ---- Trade node in a dialogue ----
         static Npc Merchant(GameHost.Host host)
         {
             var thanks = new Node { kind = "Dialogue", text = "Pleasure doing business." };
@@ -164,7 +164,7 @@ namespace VariantWeaver.Tests
             Assert.Empty(host.Errors);
         }
 
-        // ---- 10. Zones: saveZone, tryZone, deleteZone ----
+        // ---- Zones: saveZone, tryZone, deleteZone ----
         [Fact]
         public void AdminSavesAZoneTriesItsEnterEventAndDeletesIt()
         {
@@ -181,7 +181,7 @@ namespace VariantWeaver.Tests
             Assert.Empty(host.Errors);
         }
 
-        // ---- 11. Zone events while moving (TickZones) ----
+        // ---- Zone events while moving (TickZones) ----
         [Fact]
         public void ZoneEventsFireAsThePlayerMovesInAndOut()
         {
@@ -203,7 +203,7 @@ namespace VariantWeaver.Tests
             Assert.Empty(host.Errors);
         }
 
-        // ---- 12. zoneEnemyRules, ZoneEnemyProtection ----
+        // ---- zoneEnemyRules, ZoneEnemyProtection ----
         [Fact]
         public void AZoneKeepsOrdinaryEnemiesOut()
         {
@@ -218,7 +218,7 @@ namespace VariantWeaver.Tests
             Assert.Empty(host.Errors);
         }
 
-        // ---- 13. Spawners: saveSpawner, triggerSpawner, spawnerStatus, deleteSpawner ----
+        // ---- Spawners: saveSpawner, triggerSpawner, spawnerStatus, deleteSpawner ----
         [Fact]
         public void AdminSavesTriggersReadsAndDeletesASpawner()
         {
@@ -237,7 +237,7 @@ namespace VariantWeaver.Tests
             Assert.Empty(host.Errors);
         }
 
-        // ---- 14. createEncounter ----
+        // ---- createEncounter ----
         [Fact]
         public void AdminCreatesAOneClickEncounterThatRunsWhenAPlayerEnters()
         {
@@ -259,7 +259,7 @@ namespace VariantWeaver.Tests
             Assert.Empty(host.Errors);
         }
 
-        // ---- 15. spawn, world ----
+        // ---- spawn, world ----
         [Fact]
         public void AdminSpawnsPrefabsAndSetsTimeAndWeather()
         {
@@ -275,7 +275,7 @@ namespace VariantWeaver.Tests
             Assert.Empty(host.Errors);
         }
 
-        // ---- 16. inspect, cleanupPreview, cleanupConfirm ----
+        // ---- inspect, cleanupPreview, cleanupConfirm ----
         [Fact]
         public void AdminInspectsAnObjectAndCleansUpNearbyCreatures()
         {
@@ -301,7 +301,7 @@ namespace VariantWeaver.Tests
             Assert.Empty(host.Errors);
         }
 
-        // ---- 17. saveChest, deleteChest ----
+        // ---- saveChest, deleteChest ----
         [Fact]
         public void AdminPlacesAndDeletesAnEventChest()
         {
@@ -317,7 +317,7 @@ namespace VariantWeaver.Tests
             Assert.Empty(host.Errors);
         }
 
-        // ---- 18. peekChest, claimChest ----
+        // ---- peekChest, claimChest ----
         // Presses Use on the chest's world object, then the menu's reply 1 ("Claim reward").
         static void OpenAndClaim(GameHost.Host host, EventChest chest)
         {
@@ -342,7 +342,7 @@ namespace VariantWeaver.Tests
             Assert.Empty(host.Errors);
         }
 
-        // ---- 19. giveChestKey, keyInventoryResult ----
+        // ---- giveChestKey, keyInventoryResult ----
         [Fact]
         public void PersonalChestKeysAreIssuedCheckedAndConsumed()
         {
