@@ -18,7 +18,7 @@ namespace VariantWeaver
     public sealed partial class AdminUI
     {
 #if LEFT_OUT_REPEAT // decompiled repeat of the quest card rows (AdminUI.33.cs); its fields dth/dtj no longer exist
-        private sealed partial class pq
+        private sealed partial class QuestCardRowSizes
         {
             internal string ItemLine(VariantWeaver.Core.ItemAmount item)
             {
@@ -1345,8 +1345,8 @@ namespace VariantWeaver
                         }
                     }
                 }
-#if LEFT_OUT_REPEAT // decompiled repeat of ImportContent (AdminUI.44.cs) without MoveNext; see README-left-out.md
-                private sealed partial class ur : IEnumerator<object>, IEnumerator, IDisposable
+#if LEFT_OUT_REPEAT // decompiled repeat of ImportContent (AdminUI.44.cs) without MoveNext; see README
+                private sealed partial class ImportContentRoutine : IEnumerator<object>, IEnumerator, IDisposable
                 {
                     private int state;
                     private object current;
@@ -1360,7 +1360,7 @@ namespace VariantWeaver
                     private float deadline;
 
                     [DebuggerHidden]
-                    public ur(int state)
+                    public ImportContentRoutine(int state)
                     {
                         this.state = state;
                     }
