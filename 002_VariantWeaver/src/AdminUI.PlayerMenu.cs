@@ -312,7 +312,7 @@ namespace VariantWeaver
                 // In preview there are no counts. Every branch below returns early for preview
                 // before it reads counts.
                 var counts = PlayerMenuPreviewActive ? null : QuestObjectives.ItemCounts(objectives, q.completedObjectives, ClientActions.Available);
-                // Each line is built by JournalLineScope (AdminUI.43.cs) from today's objective fields.
+                // Each line is built by JournalLineScope (AdminUI.ExportRoutinesAndScopes.cs) from today's objective fields.
                 var text = "Stage " + q.stage + "\n" + string.Join("\n", objectives.Take(maximumObjectives).Select(new JournalLineScope { counts = counts, journal = journal }.ObjectiveLine));
                 // Objectives beyond the cap are summarized in one line instead of making the
                 // tracker longer.

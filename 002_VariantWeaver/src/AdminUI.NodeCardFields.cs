@@ -11,7 +11,7 @@ using Path = System.IO.Path;
 namespace VariantWeaver;
 public sealed partial class AdminUI {
     List<CardField> BuildCardFields(Node n) {
-      // The field reads and writes live on NodeCardScope (AdminUI.43.cs); options are (stored value, label).
+      // The field reads and writes live on NodeCardScope (AdminUI.ExportRoutinesAndScopes.cs); options are (stored value, label).
       var s=new NodeCardScope{n=n,owner=this,family=NodeCatalog.Get(n.kind)?.Family,fields=new List<CardField>()}; var items=CardItems(); var w=p.View.world;
       if(s.family is "Condition Node" or "Action Node" or "Flow") s.AddChoice("Type",s.ReadKind,s.WriteKind,NodeCatalog.All.Where(s.InFamily).Select(d=>(d.Kind,d.Name)));
       switch(n.kind){

@@ -80,7 +80,7 @@ public sealed partial class AdminUI
         GUILayout.Label("Timeline · " + CameraTimeline.Duration(sceneCue).ToString("0.##") + " seconds", heading);
         GUILayout.Label("Click a camera to edit. Drag a card onto another to reorder; arrow buttons also work. Cue times stay at their absolute position on the timeline.", small);
         int remove = -1; var moveFrom = -1; var moveTo = -1;
-        // The card text is built by CameraPointScope (AdminUI.43.cs) from today's camera point fields.
+        // The card text is built by CameraPointScope (AdminUI.ExportRoutinesAndScopes.cs) from today's camera point fields.
         string CardText(int i) => new CameraPointScope { owner = this }.PointLabel(i);
         // Card height is the tallest wrapped card text at the 178 px content width plus 16 px
         // padding, never below 80, so every card in the lane shares one height; DefaultIfEmpty

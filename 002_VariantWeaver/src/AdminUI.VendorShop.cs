@@ -27,7 +27,7 @@ public sealed partial class AdminUI
 			vendorSearch = "";
 			GUI.FocusControl(null);
 		}
-		// Listings are filtered by VendorScope.IsListed (AdminUI.43.cs): a null item or an amount of
+		// Listings are filtered by VendorScope.IsListed (AdminUI.ExportRoutinesAndScopes.cs): a null item or an amount of
 		// zero or less is hidden, and the search matches item and payment names and prefab ids.
 		List<VendorListing> listings = (vendorShop.listings ?? new List<VendorListing>()).Where(new VendorScope { owner = this }.IsListed).ToList();
 		// If the selected id is filtered out by the search or missing from the shop, the selection

@@ -17,7 +17,7 @@ namespace VariantWeaver
 {
     public sealed partial class AdminUI
     {
-#if LEFT_OUT_REPEAT // decompiled repeat of the quest card rows (AdminUI.33.cs); its fields dth/dtj no longer exist
+#if LEFT_OUT_REPEAT // decompiled repeat of the quest card rows (AdminUI.QuestAndSceneDialogue.cs); its fields dth/dtj no longer exist
         private sealed partial class QuestCardRowSizes
         {
             internal string ItemLine(VariantWeaver.Core.ItemAmount item)
@@ -1345,7 +1345,7 @@ namespace VariantWeaver
                         }
                     }
                 }
-#if LEFT_OUT_REPEAT // decompiled repeat of ImportContent (AdminUI.44.cs) without MoveNext; see README
+#if LEFT_OUT_REPEAT // decompiled repeat of ImportContent (AdminPrivacyClient.cs) without MoveNext; see README
                 private sealed partial class ImportContentRoutine : IEnumerator<object>, IEnumerator, IDisposable
                 {
                     private int state;
