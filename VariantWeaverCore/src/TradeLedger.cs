@@ -278,9 +278,7 @@ public sealed class TradeLedger
         Require(session.first.items.Count > 0 || session.second.items.Count > 0 ||
             session.first.walletMinor > 0 || session.second.walletMinor > 0,
             "Add an item or payment before confirming.");
-        Require(State.parcels.Count + (session.first.items.Count > 0 ? 1 : 0) +
-            (session.second.items.Count > 0 ? 1 : 0) <= MaximumTransfers,
-            "The trade delivery archive is full.");
+        RequireParcelRoom(session);
         firstAccount.balanceMinor = firstBalance;
         secondAccount.balanceMinor = secondBalance;
         // Each side's items go to the other party. When one side offered nothing, Parcel returns
@@ -302,9 +300,7 @@ public sealed class TradeLedger
         TradeSession session = FindSession(id) ?? throw new InvalidOperationException("Trade missing.");
         // Cancelling a closed session does nothing, so repeated cancels are harmless.
         if (!Open(session)) return;
-        Require(State.parcels.Count + (session.first.items.Count > 0 ? 1 : 0) +
-            (session.second.items.Count > 0 ? 1 : 0) <= MaximumTransfers,
-            "The trade delivery archive is full.");
+        RequireParcelRoom(session);
         session.state = "cancelled";
         activeByOwner.Remove(session.first.identity);
         activeByOwner.Remove(session.second.identity);
@@ -813,6 +809,15 @@ public sealed class TradeLedger
     private static void Text(string value, int limit, string field, bool empty = false) =>
         Require(value is not null && value.Length <= limit && (empty || !string.IsNullOrWhiteSpace(value)),
             "Invalid trade " + field + ".");
+
+    /// <summary>
+    /// Settling or cancelling makes a parcel for each side that offered items, so there must be
+    /// room for all of them before anything changes.
+    /// </summary>
+    private void RequireParcelRoom(TradeSession session) =>
+        Require(State.parcels.Count + (session.first.items.Count > 0 ? 1 : 0) +
+            (session.second.items.Count > 0 ? 1 : 0) <= MaximumTransfers,
+            "The trade delivery archive is full.");
 
     private static void Require(bool value, string message)
     {
