@@ -34,6 +34,11 @@ sealed class CostumeModel : IDisposable
         if(renderer is MeshRenderer) { MeshFilter filter=renderer.GetComponent<MeshFilter>(); return filter?filter.sharedMesh:null; }
         return null;
     }
+    /// <summary>
+    /// A skinned renderer's localBounds are in its root bone's space; other bounds are in the
+    /// renderer's own space.
+    /// </summary>
+    internal static Transform BoundsSpace(Renderer renderer)=>renderer is SkinnedMeshRenderer skinned&&skinned.rootBone?skinned.rootBone:renderer.transform;
     static bool ActiveBranch(Transform transform,Transform root)
     { for(Transform at=transform;at&&at!=root;at=at.parent) if(!at.gameObject.activeSelf) return false; return true; }
     internal static string CheckPrefab(GameObject prefab)
@@ -166,7 +171,7 @@ sealed class CostumeModel : IDisposable
         foreach(Renderer renderer in renderers) if(renderer.enabled&&ActiveBranch(renderer.transform,root))
         {
             Mesh mesh=MeshOf(renderer); Bounds local=renderer is SkinnedMeshRenderer skinned?skinned.localBounds:mesh.bounds;
-            Transform space=renderer is SkinnedMeshRenderer rooted&&rooted.rootBone?rooted.rootBone:renderer.transform;
+            Transform space=BoundsSpace(renderer);
             for(int corner=0;corner<8;corner++)
             {
                 // Bits 0, 1 and 2 pick the x, y and z sign. For example, corner 5 gives (+x, -y,

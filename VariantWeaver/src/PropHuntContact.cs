@@ -53,8 +53,7 @@ internal static class PropHuntContact
             // Skinned renderers report bounds in their root bone's space through localBounds;
             // plain renderers use the mesh bounds in their own space.
             var source = renderer is SkinnedMeshRenderer skinned ? skinned.localBounds : mesh.bounds;
-            var space = renderer is SkinnedMeshRenderer rooted && rooted.rootBone ? rooted.rootBone : renderer.transform;
-            var local = normalize * space.localToWorldMatrix;
+            var local = normalize * CostumeModel.BoundsSpace(renderer).localToWorldMatrix;
             Bounds transformed = new(local.MultiplyPoint3x4(source.center), Vector3.zero);
             // Encapsulates all eight corners so a rotated child still yields an axis-aligned box
             // that covers it; bit 0, 1 and 2 of i pick the sign on x, y and z.
