@@ -289,8 +289,9 @@ namespace VariantWeaver; public sealed partial class Server {
     try {
       // request.flag revokes every unlock and claim of the account. Without it, unlocks and
       // claims of the chosen reward are matched by account.
-      World.costumeUnlocks=unlocks.Where(row=>request.flag?PlayerProfiles.ResolveAccount(row.player,World.identities)!=profile.account:!(row.reward==request.id&&PlayerProfiles.ResolveAccount(row.player,World.identities)==profile.account)).ToList();
-      World.costumeClaims=claims.Where(row=>request.flag?PlayerProfiles.ResolveAccount(row.player,World.identities)!=profile.account:!(row.reward==request.id&&PlayerProfiles.ResolveAccount(row.player,World.identities)==profile.account)).ToList();
+      bool Kept(string player,string reward)=>request.flag?PlayerProfiles.ResolveAccount(player,World.identities)!=profile.account:!(reward==request.id&&PlayerProfiles.ResolveAccount(player,World.identities)==profile.account);
+      World.costumeUnlocks=unlocks.Where(row=>Kept(row.player,row.reward)).ToList();
+      World.costumeClaims=claims.Where(row=>Kept(row.player,row.reward)).ToList();
       World.revision++;dirty=true;Record(Identity(peer),"Revoke player costume",profile.name+": "+(request.flag?"All costumes":rewardDefinition!.name));Save();
     } catch {
       // Rollback swaps back the original lists, which the filtering above replaced rather than
