@@ -23,9 +23,9 @@ namespace VariantWeaver
             bool multipleGroups = groups.Length > 1;
             if (multipleGroups)
             {
-                // Tab widths must match the per-button width below, or the scroll area will not
-                // fit the last tab.
-                float tabsWidth = groups.Sum(g => Mathf.Max(100f, tradeButton.CalcSize(new GUIContent(g)).x + 28f));
+                // Tab widths must match the per-button width and gap below, or the scroll area will
+                // not fit the last tab.
+                float tabsWidth = groups.Sum(g => Mathf.Max(100f, tradeButton.CalcSize(new GUIContent(g)).x + 28f) + 8f);
                 dialogueGroupScroll = GUI.BeginScrollView(new Rect(28f, 296f, contentWidth, 52f), dialogueGroupScroll, new Rect(0f, 0f, Mathf.Max(contentWidth - 16f, tabsWidth), 38f));
                 float tabX = 0f;
                 foreach (var group in groups)
@@ -44,9 +44,9 @@ namespace VariantWeaver
 
             var visibleReplies = replyIndexes.Where(i => dialogueNode.choices[i].group == dialogueGroup).ToList();
             float rowWidth = contentWidth - 24f, tabHeight = multipleGroups ? 53f : 0f, viewTop = 302f + tabHeight, viewHeight = height - viewTop - 49f;
-            // Content height must use the same row height as drawing, or the scroll range will cut
-            // off the last replies.
-            float contentHeight = visibleReplies.Sum(i => ReplyRowHeight(rowWidth, i));
+            // Content height must use the same row height and gap as drawing, or the scroll range
+            // will cut off the last replies.
+            float contentHeight = visibleReplies.Sum(i => ReplyRowHeight(rowWidth, i) + 10f);
             int replyIndex = -1;
             responseScroll = GUI.BeginScrollView(new Rect(28f, viewTop, contentWidth, viewHeight), responseScroll, new Rect(0f, 0f, rowWidth, Mathf.Max(viewHeight, contentHeight)));
             float y = 0f;
@@ -113,8 +113,8 @@ namespace VariantWeaver
             // Precomputes the whole card height with the same sizes and spacing used when drawing,
             // so the scroll view's content rect covers everything.
             float neededHeight = titleHeight + 66f + tradeLabel.CalcHeight(new GUIContent(card.instruction), contentWidth)
-                + objectives.Sum(o => Mathf.Max(38f, tradeSmall.CalcHeight(new GUIContent(QuestObjectives.Progress(o, card.completed, TradeBalance, TradeName)), contentWidth - 48f))) + (card.rewards.Count > 0 ? 32 : 0)
-                + card.rewards.Sum(r => Mathf.Max(36f, tradeSmall.CalcHeight(new GUIContent(r.amount.ToString() + " " + TradeName(r.prefab)), contentWidth - 46f)));
+                + objectives.Sum(o => Mathf.Max(38f, tradeSmall.CalcHeight(new GUIContent(QuestObjectives.Progress(o, card.completed, TradeBalance, TradeName)), contentWidth - 48f)) + 12f) + (card.rewards.Count > 0 ? 32 : 0)
+                + card.rewards.Sum(r => Mathf.Max(36f, tradeSmall.CalcHeight(new GUIContent(r.amount.ToString() + " " + TradeName(r.prefab)), contentWidth - 46f)) + 12f);
             questDetailsScroll = GUI.BeginScrollView(new Rect(area.x + 14f, area.y + 14f, area.width - 28f, area.height - 28f), questDetailsScroll, new Rect(0f, 0f, contentWidth, Mathf.Max(area.height - 28f, neededHeight)));
             GUI.Label(new Rect(0f, 0f, contentWidth, titleHeight), card.title, cardTitle);
             float y = titleHeight + 12f;
